@@ -1,0 +1,132 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using System.Xml;
+using System.Xml.Schema;
+using fi.zenleren.EMVLumoErrors;
+using fi.zenleren.EMVLumoUtil;
+using fi.zenleren.EMVLumoUtil.Storage;
+
+namespace fi.zenleren {
+    internal class EMVParser {
+        public event ErrorMessageEventHandler HasErrorMessage;
+
+        private void OnErrors(string functionName, string errorMessage) {
+            // Raise the event by using the () operator.
+            if (HasErrorMessage != null) {
+                HasErrorMessage("EMVParser", functionName, errorMessage);
+            } else {
+                Debugging.BreakHere("EMVParser", functionName, "[Event not handled] " + errorMessage);
+            }
+        }
+
+        private Stream m_Schema;
+        private XmlDocument m_XMLDocument;
+        private DataStorage m_Storage;
+        private TxtLogger m_TxtLogger;
+        private bool m_IsValid = true;
+
+        public EMVParser(ref DataStorage Storage, ref TxtLogger txtLogger) {
+            m_Storage = Storage;
+            m_TxtLogger = txtLogger;
+        }
+
+        public void SetSchema(string FileName) {
+            m_Schema = new FileStream(FileName, FileMode.Open);
+        }
+
+        /// <summary>
+        /// Parse XML file
+        /// </summary>
+        public bool Validate(string message) {
+            try {
+                m_IsValid = true;
+                var settings = new XmlReaderSettings();
+
+                if (m_Schema != null) {
+                    settings.ValidationType = ValidationType.Schema;
+                    m_Schema.Seek(0, SeekOrigin.Begin);
+                    var schema = XmlSchema.Read(m_Schema, EMVValidationEventHandler);
+                    settings.Schemas.Add(schema);
+                }
+                else {
+                    settings.ValidationType = ValidationType.None;
+                }
+
+                settings.ValidationEventHandler += EMVValidationEventHandler;
+
+                var st = new MemoryStream();
+                var tst = new UTF8Encoding();
+                st.Write(tst.GetBytes(message), 0, tst.GetByteCount(message));
+                st.Seek(0, SeekOrigin.Begin);
+
+                XmlReader reader = XmlReader.Create(st, settings);
+                m_XMLDocument = new XmlDocument();
+                m_XMLDocument.Load(reader);
+
+                if (m_IsValid) {
+                    return true;
+                }
+            }
+            catch (UnauthorizedAccessException e) {
+                OnErrors("Validate(A)", e.Message);
+                m_TxtLogger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.ErrorLog, "XML validation failed. Permission ? (" + e.Message + ")");
+                m_IsValid = false;
+            }
+            catch (Exception e) {
+                OnErrors("Validate(B)", e.Message);
+                m_TxtLogger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.ErrorLog, "XML validation failed. (" + e.Message + ")");
+                m_IsValid = false;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Validation event handler
+        /// </summary>
+        public void EMVValidationEventHandler(object sender, ValidationEventArgs args) {
+            m_IsValid = false;
+            m_TxtLogger.Log(TxtLogger.LogLevel.Warning, TxtLogger.LogType.ErrorLog, "XML Validation event handler. (" + args.Message + ")");
+        }
+        
+        private void ProcessChildNodes(XmlNode tempNode, ref Hashtable ht, ref string m_tempTag, ref string m_tempValue) {
+            var nodeList = tempNode.ChildNodes;
+            foreach (XmlNode node in nodeList) {
+                if (node.NodeType == XmlNodeType.Element) {
+                    m_tempTag = node.Name;
+                }
+                if (node.NodeType == XmlNodeType.Text) {
+                    m_tempValue = node.Value;
+                    ht.Add(m_tempTag, m_tempValue);
+                }
+                if (node.HasChildNodes) {
+                    ProcessChildNodes(node, ref ht, ref m_tempTag, ref m_tempValue);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Get parameters
+        /// </summary>
+        public Hashtable GetParameters() {
+            try {
+                var ht = new Hashtable();
+
+                string m_tempTag = "";
+                string m_tempValue = "";
+
+                XmlNode node = m_XMLDocument.DocumentElement;
+                ht.Add("MethodName", node.ChildNodes[0].Name);
+                ProcessChildNodes(node, ref ht, ref m_tempTag, ref m_tempValue);
+
+                return ht;
+            }
+            catch (Exception e) {
+                OnErrors("GetParameters", e.Message);
+                m_TxtLogger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.ErrorLog, "GetParameters failed: " + e.Message);
+            }
+            return null;
+        }
+    }
+}

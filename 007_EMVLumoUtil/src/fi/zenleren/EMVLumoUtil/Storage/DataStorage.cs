@@ -1,0 +1,706 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Text;
+using System.Threading;
+using fi.zenleren.EMVLumoErrors;
+
+namespace fi.zenleren.EMVLumoUtil.Storage
+{
+    /// <summary>
+    /// Front end over the SQLite-backed DataStore and the separate error database. Both are created
+    /// lazily on first use, and every call returns a neutral value (false, null, -1 or MinValue)
+    /// when they cannot be created.
+    /// </summary>
+    public class DataStorage
+    {
+        public enum StorageTypes
+        {
+            File,
+            SQLite
+        }
+
+        private DebugMessageEventHandler DebugMessageEvent;
+        private string EldFile = string.Empty;
+        private SqliteDatabase errorStorage;
+        private LoggedSerialDataEventHandler LoggedSerialDataEvent;
+        private string mstrStoragePath = string.Empty;
+        private bool mthLogging;
+        private string sDumpFile;
+        private StorageTypes StorageType = StorageTypes.SQLite;
+        private StorageTypes StorageTypeError = StorageTypes.SQLite;
+        private DataStore storage;
+
+
+        public DataStorage(string StoragePath)
+        {
+            mstrStoragePath = StoragePath;
+        }
+
+        /// <summary>
+        /// Lock-free add and remove: the compare-exchange is retried until no other thread has
+        /// swapped the delegate in between.
+        /// </summary>
+        public event DebugMessageEventHandler OnDebugMessageReceived
+        {
+            add
+            {
+                var debugMessageEventHandler = DebugMessageEvent;
+                DebugMessageEventHandler debugMessageEventHandler2;
+                do
+                {
+                    debugMessageEventHandler2 = debugMessageEventHandler;
+                    debugMessageEventHandler = Interlocked.CompareExchange(ref DebugMessageEvent,
+                        (DebugMessageEventHandler)Delegate.Combine(debugMessageEventHandler2, value),
+                        debugMessageEventHandler2);
+                } while ((object)debugMessageEventHandler != debugMessageEventHandler2);
+            }
+            remove
+            {
+                var debugMessageEventHandler = DebugMessageEvent;
+                DebugMessageEventHandler debugMessageEventHandler2;
+                do
+                {
+                    debugMessageEventHandler2 = debugMessageEventHandler;
+                    debugMessageEventHandler = Interlocked.CompareExchange(ref DebugMessageEvent,
+                        (DebugMessageEventHandler)Delegate.Remove(debugMessageEventHandler2, value),
+                        debugMessageEventHandler2);
+                } while ((object)debugMessageEventHandler != debugMessageEventHandler2);
+            }
+        }
+
+        public event LoggedSerialDataEventHandler OnSerialDataReceived
+        {
+            add
+            {
+                var loggedSerialDataEventHandler = LoggedSerialDataEvent;
+                LoggedSerialDataEventHandler loggedSerialDataEventHandler2;
+                do
+                {
+                    loggedSerialDataEventHandler2 = loggedSerialDataEventHandler;
+                    loggedSerialDataEventHandler = Interlocked.CompareExchange(ref LoggedSerialDataEvent,
+                        (LoggedSerialDataEventHandler)Delegate.Combine(loggedSerialDataEventHandler2, value),
+                        loggedSerialDataEventHandler2);
+                } while ((object)loggedSerialDataEventHandler != loggedSerialDataEventHandler2);
+            }
+            remove
+            {
+                var loggedSerialDataEventHandler = LoggedSerialDataEvent;
+                LoggedSerialDataEventHandler loggedSerialDataEventHandler2;
+                do
+                {
+                    loggedSerialDataEventHandler2 = loggedSerialDataEventHandler;
+                    loggedSerialDataEventHandler = Interlocked.CompareExchange(ref LoggedSerialDataEvent,
+                        (LoggedSerialDataEventHandler)Delegate.Remove(loggedSerialDataEventHandler2, value),
+                        loggedSerialDataEventHandler2);
+                } while ((object)loggedSerialDataEventHandler != loggedSerialDataEventHandler2);
+            }
+        }
+
+        private void BreakHere(string functionName, string message)
+        {
+            LogError("DataStorage", functionName, message);
+        }
+
+        /// <summary>
+        /// Reentrancy guard: the stores report their errors back here, so a failure while saving an
+        /// error would otherwise recurse. A second caller waits 50 ms once and drops its message if
+        /// logging is still busy. The flag is not atomic, so two threads can both get through.
+        /// </summary>
+        public void LogError(string className, string functionName, string errorMessage)
+        {
+            if (mthLogging)
+            {
+                Thread.Sleep(50);
+                if (mthLogging)
+                {
+                    return;
+                }
+            }
+            mthLogging = true;
+            try
+            {
+                if (errorStorage == null)
+                {
+                    // Without the error database the message goes only to Debugging and is never
+                    // written to the text file.
+                    Debugging.BreakHere(className, functionName, "There is no ERROREXTENSION_FILE object : " + errorMessage);
+                }
+                else if (!SaveError(className, functionName, errorMessage))
+                {
+                    Debugging.BreakHere(className, functionName, "Storing of error message failed : " + errorMessage);
+                }
+            }
+            finally
+            {
+                mthLogging = false;
+            }
+        }
+
+        public void ReceiveError(string className, string functionName, string errorMessage)
+        {
+            if (DebugMessageEvent != null)
+            {
+                DebugMessageEvent("ReceiveError : " + className + ":" + functionName + "- " + errorMessage);
+            }
+            LogError(className, functionName, errorMessage);
+        }
+
+        public string StoragePath
+        {
+            get { return mstrStoragePath; }
+            set { mstrStoragePath = value; }
+        }
+
+        public string EldFileName
+        {
+            get { return EldFile; }
+            set { EldFile = value; }
+        }
+
+        /// <summary>
+        /// Creates both stores on the first call and subscribes them to LogError. If creation
+        /// throws, the store fields that were already assigned keep their values and later calls
+        /// try again to create only the missing ones.
+        /// </summary>
+        private bool EnsureStorage()
+        {
+            var ensureStorage = false;
+            try
+            {
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    if (storage == null)
+                    {
+                        if (EldFile != string.Empty)
+                        {
+                            storage = new DataStore(mstrStoragePath, EldFile);
+                        }
+                        else
+                        {
+                            storage = new DataStore(mstrStoragePath, string.Empty);
+                        }
+                        storage.OnErrorMessage += LogError;
+                    }
+                    if (errorStorage == null)
+                    {
+                        errorStorage = new SqliteDatabase(mstrStoragePath);
+                        errorStorage.OnErrorMessage += LogError;
+                    }
+                    ensureStorage = true;
+                }
+            }
+            catch (Exception exception)
+            {
+                BreakHere("EnsureStorage", exception.Message);
+                ensureStorage = false;
+            }
+            return ensureStorage;
+        }
+
+        public int NewCounterValue(string CounterName)
+        {
+            var num = -1;
+            if (EnsureStorage())
+            {
+                num = storage.NewCounterValue(CounterName);
+            }
+            return num;
+        }
+
+        public DataTable GetTranslations
+        {
+            get
+            {
+                if (EnsureStorage())
+                {
+                    if ((StorageType == StorageTypes.SQLite) && storage.GetTranslations())
+                    {
+                        return storage.EnsureTranslationsLoaded();
+                    }
+                    return null;
+                }
+                return null;
+            }
+        }
+
+        public string GetTranslation(string LanguageCode, string TranslationID)
+        {
+            // Returns a one-character string holding NUL when the store is unavailable, not an
+            // empty string.
+            var text1 = '\0'.ToString();
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                text1 = storage.GetTranslation(LanguageCode, TranslationID);
+            }
+            return text1;
+        }
+
+        public string GetTranslation(string LanguageCode, string TranslationID, string DefaultText)
+        {
+            var text1 = '\0'.ToString();
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                text1 = storage.GetTranslation(LanguageCode, TranslationID, DefaultText);
+            }
+            return text1;
+        }
+
+        public bool SaveTranslation(string LanguageCode, string TranslationID, string LanguageText)
+        {
+            var flag = false;
+            if (EnsureStorage())
+            {
+                // An empty translations table is reloaded from the database before saving, so the
+                // save merges into the stored rows.
+                if (storage.EnsureTranslationsLoaded().Rows.Count == 0)
+                {
+                    storage.GetTranslations();
+                }
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    flag = storage.SaveTranslation(LanguageCode, TranslationID, LanguageText);
+                }
+            }
+            return flag;
+        }
+
+        public bool GetSetting(string SettingID, ref object SettingValue)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.GetSetting(SettingID, ref SettingValue);
+            }
+            return flag;
+        }
+
+        public bool GetSettingString(string SettingID, ref string SettingValue)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.GetSetting(SettingID, ref SettingValue);
+            }
+            return flag;
+        }
+
+        public bool SaveSettingString(string SettingID, string SettingValue)
+        {
+            var flag = false;
+            if (EnsureStorage())
+            {
+                if (storage.EnsureSettingsTableLoaded().Rows.Count == 0)
+                {
+                    storage.LoadSettingsTable();
+                }
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    flag = storage.SaveSetting(SettingID, SettingValue);
+                }
+            }
+            return flag;
+        }
+
+        public bool SetParameterStoreParamDate(DateTime newTime, string MID, string ParamName)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SetParameterStoreParamDate(newTime, MID, ParamName);
+            }
+            return flag;
+        }
+
+        public DateTime GetParameterStoreParamDate(string MID, string ParamName)
+        {
+            var date = DateTime.MinValue;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                date = storage.GetParameterStoreParamDate(MID, ParamName);
+            }
+            return date;
+        }
+
+        public byte[] GetParameterStoreParamData(string MID, string ParamName)
+        {
+            byte[] buffer = null;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                buffer = storage.GetParameterStoreParamData(MID, ParamName);
+            }
+            return buffer;
+        }
+
+        public bool UpdateParameterStore(string MID, string ParamName, byte[] ParamData)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.UpdateParameterStore(MID, ParamName, ParamData);
+            }
+            return flag;
+        }
+
+        public bool SaveTranslations()
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.LoadSaveData("TRANSLATIONS", true);
+            }
+            return flag;
+        }
+
+        public bool SaveSplitSale()
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.LoadSaveData("SPLITSALE", true);
+            }
+            return flag;
+        }
+
+        public bool SaveHotcardRows(string[] HotcardRange)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.LoadSaveData(HotcardRange);
+            }
+            return flag;
+        }
+
+        public bool SaveMessage(string ArchiveID, string MessageType, string MessageData, string ActionCode)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, ActionCode, 0, string.Empty);
+            }
+            return flag;
+        }
+
+        public bool SaveMessage(string ArchiveID, string MessageType, string MessageData, int Amount, string Compare)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, null, Amount, Compare);
+            }
+            return flag;
+        }
+
+        public bool SetSettlementRowStateDelivered(int RowID)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SetSettlementRowStateDelivered(RowID);
+            }
+            return flag;
+        }
+
+        /// <summary>
+        /// Only makes sure the stores exist and always returns -1. No rows are removed.
+        /// </summary>
+        public int RemoveDeliveredRows()
+        {
+            var num = -1;
+            EnsureStorage();
+            return num;
+        }
+
+        public bool SaveTransaction(string DeviceSN, string DeviceType, string AppVerInfo, int TransactionType,
+            string ArchiveID, int Amount, int AmountOther, string SettlementID, string TerminalID,
+            string ReceiptDataMerchant, string ReceiptDataCustomer, string ReceiptTagsMerchant,
+            string ReceiptTagsCustomer, int Result, string TVR, string TSI)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SaveTransaction(DeviceSN, DeviceType, AppVerInfo, TransactionType, ArchiveID, Amount,
+                    AmountOther, SettlementID, TerminalID, ReceiptDataMerchant, ReceiptDataCustomer,
+                    ReceiptTagsMerchant, ReceiptTagsCustomer, Result, TVR, TSI);
+            }
+            return flag;
+        }
+
+        public bool SaveError(string className, string functionName, string errorMessage)
+        {
+            var flag = false;
+            try
+            {
+                if (EnsureStorage() && (StorageTypeError == StorageTypes.SQLite))
+                {
+                    flag = errorStorage.SaveError(className, functionName, errorMessage);
+                }
+                // The dump directory is resolved once, from the current working directory. An
+                // empty value turns file logging off for the lifetime of this object.
+                if (sDumpFile == null)
+                {
+                    sDumpFile = "./";
+                    var info = new DirectoryInfo(sDumpFile);
+                    if (info.Exists)
+                    {
+                        sDumpFile = info.FullName;
+                    }
+                    else
+                    {
+                        sDumpFile = string.Empty;
+                    }
+                }
+                if (sDumpFile != string.Empty)
+                {
+                    // Errors are appended as ASCII, one line each, so non-ASCII characters become
+                    // '?'. The stream is not closed if Write throws.
+                    var stream = new FileStream(string.Concat(sDumpFile, @"\MESSAGELOG.txt"), FileMode.Append,
+                        FileAccess.Write);
+                    var s = string.Concat(className, "::", functionName, " => ", errorMessage, "\r\n");
+                    var bytes = Encoding.ASCII.GetBytes(s);
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Close();
+                }
+            }
+            catch (Exception exception)
+            {
+                // This reports through LogError, which the reentrancy guard stops from looping
+                // back here.
+                BreakHere("ErrorHandler", "Error opening dump file - " + exception.Message);
+                flag = false;
+            }
+            return flag;
+        }
+
+        public bool SaveReceipt(int ReceiptType, string ArchiveID, string ReceiptData)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.SaveReceipt(ReceiptType, ArchiveID, ReceiptData);
+            }
+            return flag;
+        }
+
+        public void BeginBulkMode()
+        {
+            if (EnsureStorage())
+            {
+                storage.BeginBulkMode();
+            }
+        }
+
+        /// <summary>
+        /// Unlike BeginBulkMode, this does not check that the store exists, so calling it first
+        /// throws a NullReferenceException.
+        /// </summary>
+        public void EndBulkMode()
+        {
+            storage.EndBulkMode();
+        }
+
+        public void BeginSQLTransaction()
+        {
+            if (EnsureStorage())
+            {
+                storage.BeginSQLTransaction();
+            }
+        }
+
+        public void CommitSQLTransaction()
+        {
+            if (EnsureStorage())
+            {
+                storage.CommitSQLTransaction();
+            }
+        }
+
+        public bool SaveTransactionData(string TranID)
+        {
+            var flag = false;
+            if (EnsureStorage())
+            {
+                if (storage.EnsureTransactionDataLoaded().Rows.Count == 0)
+                {
+                    storage.ReadTransactionData();
+                }
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    flag = storage.SaveTransactionData(TranID);
+                }
+            }
+            return flag;
+        }
+
+        public bool ReallySaveTransactionData()
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.ReallySaveTransactionData();
+            }
+            return flag;
+        }
+
+        public bool DeleteTransactionData(string TranID)
+        {
+            var flag = false;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                flag = storage.DeleteTransactionData(TranID);
+            }
+            return flag;
+        }
+
+        public DataTable GetSettings()
+        {
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
+            {
+                storage.LoadSettingsTable();
+                return storage.EnsureSettingsTableLoaded();
+            }
+            return null;
+        }
+
+        public DataTable GetSplitSale()
+        {
+            if (EnsureStorage())
+            {
+                if ((StorageType == StorageTypes.SQLite) && storage.SplitSaleLoaded())
+                {
+                    return storage.EnsureSplitSaleLoaded();
+                }
+                return null;
+            }
+            return null;
+        }
+
+        public DataTable GetHotcards(string HotcardRange)
+        {
+            if (EnsureStorage())
+            {
+                if ((StorageType == StorageTypes.SQLite) && storage.HotcardsLoaded(HotcardRange))
+                {
+                    return storage.EnsureHotcardsLoaded();
+                }
+                return null;
+            }
+            return null;
+        }
+
+        public DataTable TransactionMessageForCancellation(string FilingCode)
+        {
+            DataTable table = null;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite) &&
+                storage.ReadMessageForCancellation(FilingCode))
+            {
+                table = storage.CopyTransctionMessagesTable();
+            }
+            return table;
+        }
+
+        public DataTable TransactionMessages()
+        {
+            DataTable table = null;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite) && storage.ReadAllMessagesToSend())
+            {
+                table = storage.CopyTransctionMessagesTable();
+            }
+            return table;
+        }
+
+        public DataTable Transactions(string ArchiveId)
+        {
+            DataTable table = null;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite) && storage.ReadTransactions(ArchiveId))
+            {
+                table = storage.CopyTransactionsTable();
+            }
+            return table;
+        }
+
+        public DataTable PrintRequests(string ArchiveID, bool GetReceiptInfo)
+        {
+            DataTable table = null;
+            if (EnsureStorage() && (StorageType == StorageTypes.SQLite) &&
+                storage.ReadPrintRequests(ArchiveID, GetReceiptInfo))
+            {
+                table = storage.CopyPrintRequestsTable();
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// Vacuums only the main database when it is SQLite. The error database is reached only
+        /// when the main store type is not SQLite.
+        /// </summary>
+        public bool VacuumDB()
+        {
+            try
+            {
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    return storage.VacuumDB();
+                }
+                if (StorageTypeError == StorageTypes.SQLite)
+                {
+                    return errorStorage.VacuumDB();
+                }
+            }
+            catch (Exception exception)
+            {
+                BreakHere("VacuumDB", exception.Message);
+            }
+            return false;
+        }
+
+        public bool RunScript(string script)
+        {
+            try
+            {
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    return storage.RunScript(script);
+                }
+            }
+            catch (Exception exception)
+            {
+                BreakHere("RunScript", exception.Message);
+            }
+            return false;
+        }
+
+        public bool RunScript(string[] scripts)
+        {
+            try
+            {
+                if (StorageType == StorageTypes.SQLite)
+                {
+                    return storage.RunScript(scripts);
+                }
+            }
+            catch (Exception exception)
+            {
+                BreakHere("RunScript", exception.Message);
+            }
+            return false;
+        }
+
+        public void PassDebugMessage(string message)
+        {
+            if (DebugMessageEvent != null)
+            {
+                DebugMessageEvent(message);
+            }
+        }
+
+        public void PassSerialData(byte[] data)
+        {
+            if (LoggedSerialDataEvent != null)
+            {
+                LoggedSerialDataEvent(data);
+            }
+        }
+    }
+}
