@@ -1,0 +1,8 @@
+#!/bin/bash
+# Builds everything and runs the tests (under Xvfb, with the pty shim that Mono's SerialPort needs).
+# Extra arguments go to `dotnet test`, e.g. ./run-tests.sh --filter StorageTests
+set -e
+cd "$(dirname "$0")"
+gcc -shared -fPIC -O2 -o stubs/libptyshim.so stubs/ptyshim.c -ldl
+export MONO_IOMAP=all LD_PRELOAD="$PWD/stubs/libptyshim.so"
+xvfb-run -a dotnet test EMVLumo.slnx "$@"
