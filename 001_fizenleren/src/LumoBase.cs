@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using fi.zenleren.EMVLumoErrors;
+using fi.zenleren.EMVLumoEvents;
 using fi.zenleren.EMVLumoUtil.Storage;
 using fi.zenleren.EMVLumoUtil;
 
@@ -387,7 +388,7 @@ namespace fi.zenleren
 						// directory.
 						rk.SetValue(path, basePath + @"\" + thisProc.ProcessName + " -CURRPATH:" + path);
 						m_Autostart = true;
-						this.m_Storage.SaveSettingString("EMVLumoAgent_Autostart", System.Convert.ToString(this.m_Autostart));				
+						m_Storage.SaveSettingString("EMVLumoAgent_Autostart", System.Convert.ToString(this.m_Autostart));				
 					}
 					catch (Exception ex)
 					{
@@ -399,7 +400,7 @@ namespace fi.zenleren
 					{
 						rk.DeleteValue(path);
 						m_Autostart = false;
-						this.m_Storage.SaveSettingString("EMVLumoAgent_Autostart", System.Convert.ToString(this.m_Autostart));				
+						m_Storage.SaveSettingString("EMVLumoAgent_Autostart", System.Convert.ToString(this.m_Autostart));				
 					}
 					catch (Exception ex)
 					{
@@ -677,7 +678,7 @@ namespace fi.zenleren
 			{
 				// The comm type is compared ignoring case. XMLCOMM and any unrecognised type
 				// listen on m_ServerPort, and their errors propagate to the caller.
-				Comm.StartListen(CommAPIType.XMLCOMM, ref m_Storage, ref Lumo, m_ServerPort, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
+				Comm.StartListen(CommAPIType.XMLComm, ref m_Storage, ref Lumo, m_ServerPort, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
 			}
 			else if (m_CommType.ToUpper() == "DOPAYCOMM" || m_CommType.ToUpper() == "DOPAYCOMM WITH RFP")
 			{
@@ -694,7 +695,9 @@ namespace fi.zenleren
 					    Lumo.TerminalDeviceType = (EMVLumo.TerminalDeviceTypes) Enum.Parse(typeof(EMVLumo.TerminalDeviceTypes), m_DeviceType, true);				
 				    }
 				
-				    Comm.StartListen(CommAPIType.DOPAYCOMM, ref m_Storage, ref Lumo, m_ServerPortDoPay, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
+				    // DoPay has no request that opens the terminal, so it is opened before listening.
+				    Lumo.OpenConnection();
+				    Comm.StartListen(CommAPIType.DoPayComm, ref m_Storage, ref Lumo, m_ServerPortDoPay, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
                 }
                 catch (Exception e)
                 {
@@ -703,7 +706,7 @@ namespace fi.zenleren
 			}
 			else
 			{
-				Comm.StartListen(CommAPIType.XMLCOMM, ref m_Storage, ref Lumo, m_ServerPort, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
+				Comm.StartListen(CommAPIType.XMLComm, ref m_Storage, ref Lumo, m_ServerPort, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
 			}
         }
 

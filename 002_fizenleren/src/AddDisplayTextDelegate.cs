@@ -1,5 +1,3 @@
-using EMVLumo;
-
 namespace fi.zenleren
 {
     /// <summary>

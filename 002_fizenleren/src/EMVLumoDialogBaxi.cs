@@ -240,8 +240,8 @@ namespace fi.zenleren
                 dlg.ShowDialog();
                 System.Threading.Thread.Sleep(25);
 
-                // The returned result comes from m_Accepted, not from the ShowDialog return value.
-                result = dlg.m_Accepted;
+                // The returned result comes from Accepted, not from the ShowDialog return value.
+                result = dlg.Accepted;
 
                 // Receipts, archive reference and receiver are copied only when the dialog returns
                 // without throwing, so after a failure the properties still hold the previous

@@ -17,7 +17,7 @@ namespace fi.zenleren
 		/// </summary>
 		public delegate void BypassPINRequestHandler(ref bool BypassAccepted);
 		/// <summary>
-		/// These numeric values are cast straight to EMVTerminalDevice.CardEntryModes, so they must
+		/// These numeric values are cast straight to EMVLumo.CardEntryModes, so they must
 		/// stay numerically aligned with that enum.
 		/// </summary>
 		public enum CardEntryModes
@@ -76,7 +76,7 @@ namespace fi.zenleren
 		public delegate void TransactionFinishedHandler(byte StatusCode, int Result, string TransactionReceiverAN);
 		public delegate void TransactionStateChangedHandler(int TransactionType, int Amount, string ArchiveID, int Result, int InputType, string TVR, string TSI, byte State, string TransactionReceiverAN, bool CheckIdentity, string IssuerCountryCode, string TransactionSyncId);
 		/// <summary>
-		/// Cast by numeric value to EMVTransaction.EMVTransactionTypes in both directions. The gaps
+		/// Cast by numeric value to EMVLumo.TransactionTypes in both directions. The gaps
 		/// at 4, 5 and 7 must stay as they are.
 		/// </summary>
 		public enum TransactionTypes
@@ -536,7 +536,7 @@ namespace fi.zenleren
 			{
 				if ((m_Lumo != null))
 				{
-					m_TerminalDevType = m_Lumo.TerminalDeviceType;
+					m_TerminalDevType = (TerminalDeviceTypes)m_Lumo.TerminalDeviceType;
 				}
 				return m_TerminalDevType;
 			}
@@ -545,7 +545,7 @@ namespace fi.zenleren
 				m_TerminalDevType = value;
 				if ((m_Lumo != null))
 				{
-					m_Lumo.TerminalDeviceType = m_TerminalDevType;
+					m_Lumo.TerminalDeviceType = (EMVLumoEvents.EMVLumo.TerminalDeviceTypes)m_TerminalDevType;
 				}
 			}
 		}
@@ -659,7 +659,7 @@ namespace fi.zenleren
 				m_DebitPurchaseOnly = value;
 				if ((m_Lumo != null))
 				{
-					m_DebitPurchaseOnly = m_Lumo.DebitPurchaseOnly;
+					m_Lumo.DebitPurchaseOnly = value;
 				}
 			}
 		}
@@ -689,7 +689,7 @@ namespace fi.zenleren
 				m_HTTPProxyAuthentication = value;
 				if ((m_Lumo != null))
 				{
-					m_HTTPProxyAuthentication = m_Lumo.HTTPProxyAuthentication;
+					m_Lumo.HTTPProxyAuthentication = value;
 				}
 			}
 		}
@@ -730,7 +730,7 @@ namespace fi.zenleren
 				m_MultiCurrencyAmount = value;
 				if ((m_Lumo != null))
 				{
-					m_MultiCurrencyAmount = m_Lumo.MultiCurrencyAmount;
+					m_Lumo.MultiCurrencyAmount = value;
 				}
 			}
 		}
@@ -749,7 +749,7 @@ namespace fi.zenleren
 				m_MultiCurrencyAmountOther = value;
 				if ((m_Lumo != null))
 				{
-					m_MultiCurrencyAmountOther = m_Lumo.MultiCurrencyAmountOther;
+					m_Lumo.MultiCurrencyAmountOther = value;
 				}
 			}
 		}
@@ -812,7 +812,7 @@ namespace fi.zenleren
 				m_MenuState = value;
 				if ((m_Lumo != null))
 				{
-					m_MenuState = m_Lumo.MenuState;
+					m_Lumo.MenuState = value;
 				}
 			}
 		}
@@ -825,7 +825,7 @@ namespace fi.zenleren
 			}
 			set
 			{
-				m_Lumo.TransactionType = (EMVLumoPayment.EMVTransaction.EMVTransactionTypes)value;
+				m_Lumo.TransactionType = (EMVLumoEvents.EMVLumo.TransactionTypes)value;
 			}
 		}
 		public TransactionTypes BonusTransactionType
@@ -836,7 +836,7 @@ namespace fi.zenleren
 			}
 			set
 			{
-				m_Lumo.BonusTransactionType = (EMVLumoPayment.EMVTransaction.EMVTransactionTypes)value;
+				m_Lumo.BonusTransactionType = (EMVLumoEvents.EMVLumo.TransactionTypes)value;
 			}
 		}
 		/// <summary>
@@ -962,7 +962,7 @@ namespace fi.zenleren
 			{
 				if ((m_Lumo != null))
 				{
-					m_Lumo.CardEntryMode = (EMVLumoTerminal.EMVTerminalDevice.CardEntryModes)m_CardEntryMode;
+					m_Lumo.CardEntryMode = (EMVLumoEvents.EMVLumo.CardEntryModes)m_CardEntryMode;
 				}
 				return m_CardEntryMode;
 			}
@@ -971,7 +971,7 @@ namespace fi.zenleren
 				m_CardEntryMode = value;
 				if ((m_Lumo != null))
 				{
-					m_Lumo.CardEntryMode = (EMVLumoTerminal.EMVTerminalDevice.CardEntryModes)value;
+					m_Lumo.CardEntryMode = (EMVLumoEvents.EMVLumo.CardEntryModes)value;
 				}
 			}
 		}
@@ -1092,12 +1092,12 @@ namespace fi.zenleren
 				// Re-applying on every call overwrites whatever the terminal layer holds for these
 				// settings with the last value the host set or read through this class.
 				m_Lumo.CommunicationPortname = m_CommPortname;
-				m_Lumo.TerminalDeviceType = m_TerminalDevType;
+				m_Lumo.TerminalDeviceType = (EMVLumoEvents.EMVLumo.TerminalDeviceTypes)m_TerminalDevType;
 				m_Lumo.Amount = m_Amount;
 				m_Lumo.ArchiveID = m_ArchiveID;
 				m_Lumo.AmountOther = m_AmountOther;
 				m_Lumo.DataStoragePath = m_DataStoragePath;
-				m_Lumo.CardEntryMode = (EMVLumoTerminal.EMVTerminalDevice.CardEntryModes)m_CardEntryMode;
+				m_Lumo.CardEntryMode = (EMVLumoEvents.EMVLumo.CardEntryModes)m_CardEntryMode;
 				// Safe to repeat, because m_EventHandlersAdded stops the handlers from being
 				// attached a second time.
 				InitTransactionEvents(true);
@@ -1157,7 +1157,7 @@ namespace fi.zenleren
 				// Visual styles apply only to Windows Forms controls created after this call, so
 				// it runs before the transaction can open any dialogs.
 				System.Windows.Forms.Application.EnableVisualStyles();
-				functionReturnValue = m_Lumo.MakeTransaction((EMVLumoPayment.EMVTransaction.EMVTransactionTypes)TransactionType);
+				functionReturnValue = m_Lumo.MakeTransaction((EMVLumoEvents.EMVLumo.TransactionTypes)TransactionType);
 			}
 			return functionReturnValue;
 		}
@@ -1310,7 +1310,7 @@ namespace fi.zenleren
 			bool functionReturnValue = false;
 			if ((InitLumoComponent()))
 			{
-				functionReturnValue = m_Lumo.MakeMultiCurrencyTransaction((EMVLumoPayment.EMVTransaction.EMVTransactionTypes)TransactionType);
+				functionReturnValue = m_Lumo.MakeMultiCurrencyTransaction((EMVLumoEvents.EMVLumo.TransactionTypes)TransactionType);
 			}
 			return functionReturnValue;
 		}
@@ -1382,7 +1382,7 @@ namespace fi.zenleren
 			bool functionReturnValue = false;
 			if ((InitLumoComponent()))
 			{
-				functionReturnValue = m_Lumo.SendTransactionsBatch(BatchMethod);
+				functionReturnValue = m_Lumo.SendTransactionsBatch((EMVLumoEvents.EMVLumo.TransactionBatchMethods)BatchMethod);
 			}
 			return functionReturnValue;
 		}
@@ -1591,7 +1591,6 @@ namespace fi.zenleren
 					m_Lumo.OnHotCardAction += HotCardAction;
 					m_Lumo.OnIsCardPresent += IsCardPresent;
 					m_Lumo.OnTerminalStateChanged += TerminalStateChanged;
-					m_Lumo.OnMgStripeReaden += MgStripeReaden;
 					m_Lumo.OnGotInput += GotInput;
 					m_Lumo.OnBonusInformationReaden += BonusInformationReaden;
 					m_EventHandlersAdded = true;
@@ -1615,7 +1614,6 @@ namespace fi.zenleren
 				m_Lumo.OnHotCardAction -= HotCardAction;
 				m_Lumo.OnIsCardPresent -= IsCardPresent;
 				m_Lumo.OnTerminalStateChanged -= TerminalStateChanged;
-				m_Lumo.OnMgStripeReaden -= MgStripeReaden;
 				m_Lumo.OnGotInput -= GotInput;
 				m_Lumo.OnBonusInformationReaden -= BonusInformationReaden;
 				m_EventHandlersAdded = false;

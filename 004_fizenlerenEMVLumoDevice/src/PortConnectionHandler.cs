@@ -74,11 +74,11 @@ namespace fi.zenleren.EMVLumoDevice
             ManagementOperationObserver observer = new ManagementOperationObserver();
             WqlEventQuery query;
 
-            ManagementScope mScope = new ManagementScope(@"root\CIMV2");
-            mScope.Options.EnablePrivileges = true;
-
             try
             {
+                ManagementScope mScope = new ManagementScope(@"root\CIMV2");
+                mScope.Options.EnablePrivileges = true;
+
                 query = new WqlEventQuery();
                 query.EventClassName = "__InstanceOperationEvent";
                 // WMI polls once a second, so an attach or detach can be reported up to about a

@@ -762,7 +762,8 @@ namespace fi.zenleren.EMVLumoDevice
                 m_Port = value;
                 if (m_Port != null)
                 {
-                    m_Port.ReceivedBytesThreshold = 1;
+                    // Mono has no ReceivedBytesThreshold (NotImplementedException); the listener polls BytesToRead.
+                    try { m_Port.ReceivedBytesThreshold = 1; } catch (NotImplementedException) { }
                 }
             }
 
@@ -3851,6 +3852,9 @@ namespace fi.zenleren.EMVLumoDevice
                                 SagemRsp.DataLength = BitConverter.ToInt32(m_rxMsgFrame, 3);
                             }
                             SagemRsp.SerialFrame = m_rxMsgFrame;
+                            // The header is complete: a failure further on must not leave the index
+                            // at 7 for the next frame.
+                            m_rxIndex = 0;
                             break;
                         }
                     }
@@ -3862,6 +3866,7 @@ namespace fi.zenleren.EMVLumoDevice
                 if (!NewMessage)
                 {
                     OnErrors("GetSagemResponse", "Reading timeout in HEADER");
+                    m_rxIndex = 0;
                     return false;
                 }
 

@@ -13,7 +13,7 @@ namespace fi.zenleren
 	/// <summary>
 	/// Transaction dialog.
 	/// </summary>
-	internal class TransactionDialog : Form
+	internal partial class TransactionDialog : Form
 	{
 		private Terminal term;
 		
@@ -1102,7 +1102,8 @@ namespace fi.zenleren
 			SetYesNoButtons();
 			setNotificationLabel(Instructions + "\n"  + Question);
 			waitForInput();
-			Accepted = m_Result;
+			// Yes proceeds with the terminal's proposed action, no refuses it.
+			Result = m_Result ? ActionCode : -1;
 			
 			hideElements();
 		}

@@ -292,12 +292,12 @@ namespace fi.zenleren
                                     }
                                     break;
                                 }
-                                else if (m_Lumo.GetLastMethodCall() == EMVLumo.TerminalCommandResults.RESULT_TERMINAL_NOT_READY)
+                                else if ((int)m_Lumo.GetLastMethodCall() == (int)EMVLumo.TerminalCommandResults.RESULT_TERMINAL_NOT_READY)
                                 {
                                     returnData += "<DoPay>False</DoPay><GetInfo>Terminal not ready</GetInfo>";
                                     break;
                                 }
-                                else if (m_Lumo.GetLastMethodCall() == EMVLumo.TerminalCommandResults.RESULT_NO_TRANSMISSION_RECEIPT)
+                                else if ((int)m_Lumo.GetLastMethodCall() == (int)EMVLumo.TerminalCommandResults.RESULT_NO_TRANSMISSION_RECEIPT)
                                 {
                                     if (TransactionType == 96 || TransactionType == 97)
                                     {

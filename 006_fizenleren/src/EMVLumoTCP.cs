@@ -39,7 +39,7 @@ namespace fi.zenleren
             this.m_Lumo = Lumo;
 
             // Select communication protocol
-            if (CommType == CommAPIType.XmlComm)
+            if (CommType == CommAPIType.XMLComm)
             {
                 this.XMLAPI = new XMLComm(ref Storage, ref Lumo, Port, DisconnectTimeout, ref txtLogger);
                 XMLAPI.HasErrorMessage +=this.HasErrorMessage;
@@ -65,7 +65,7 @@ namespace fi.zenleren
         {
             if (m_Lumo != null)
             {
-                if (m_CommType == CommAPIType.XmlComm)
+                if (m_CommType == CommAPIType.XMLComm)
                 {
                     this.RemovePaymentEvents();
 

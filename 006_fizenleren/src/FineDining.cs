@@ -4,6 +4,7 @@ using System.Threading;
 using System.Windows.Forms;
 using fi.zenleren.EMVLumoUtil.Storage;
 using fi.zenleren.EMVLumoUtil;
+using fi.zenleren.EMVLumoEvents;
 
 namespace fi.zenleren
 {

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Diagnostics;
 using fi.zenleren.EMVLumoUtil.Storage;
 using fi.zenleren.EMVLumoUtil;
-using fi.zenleren.EMVLumoUtil.Signature;
+using fi.zenleren.EMVLumoEvents;
 
 //Version 1.0.0.1
 namespace fi.zenleren
@@ -159,7 +159,7 @@ namespace fi.zenleren
 				else if (methodName.Equals("GetMerchantInformationOnCustomerReceipt"))
 				{
 					//Send
-					message.GetMerchantInformationOnReceipt(m_Lumo.MerchantInformationOnCustomerReceipt);
+					message.GetMerchantInformationOnCustomerReceipt(m_Lumo.MerchantInformationOnCustomerReceipt);
 					m_Server.Send(message);
 				}
 				else if (methodName.Equals("GetAmountOther"))

@@ -102,8 +102,8 @@ namespace fi.zenleren
 
         /// <summary>
         /// Each hashtable entry becomes one child of Result, with the key as the element name and
-        /// the value as text. Keys and values must both be strings or the casts throw
-        /// InvalidCastException. Hashtable order is not defined, so the children can come out in
+        /// the value as text. Keys must be strings; values are written with Convert.ToString, so the
+        /// int amounts work too. Hashtable order is not defined, so the children can come out in
         /// any order. An empty table gives an empty Result.
         /// </summary>
         private void NormalMethodCall(string MethodName, Hashtable Result)
@@ -116,7 +116,7 @@ namespace fi.zenleren
             foreach (DictionaryEntry entry in Result)
             {
                 m_writer.WriteStartElement((string)entry.Key);
-                m_writer.WriteString((string)entry.Value);
+                m_writer.WriteString(System.Convert.ToString(entry.Value));
                 m_writer.WriteEndElement(); // individual item
             }
 

@@ -4,7 +4,7 @@ namespace LumoAPI {
     /// </summary>
     class Constant {
         public const string RootElement = "EMVLumo";
-        public const string NameSpace = "http://www.zenleren.fi/EMVLumo";
+        public const string NameSpace = "http://www.paymentterminal.example/EMVLumo";
         public Constant() {
 
         }

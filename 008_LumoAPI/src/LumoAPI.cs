@@ -1264,7 +1264,7 @@ namespace LumoAPI
 
                 // Only children of EMVLumo elements in this namespace are handled. Elements
                 // outside it are ignored.
-                XmlNodeList nodes = doc.GetElementsByTagName("EMVLumo", "http://www.zenleren.fi/EMVLumo");
+                XmlNodeList nodes = doc.GetElementsByTagName("EMVLumo", "http://www.paymentterminal.example/EMVLumo");
                 foreach (XmlNode node in nodes)
                 {
                     // One message may carry several child elements, and each is dispatched in
@@ -1324,7 +1324,7 @@ namespace LumoAPI
                         {
                             _connection.SendMessage(HandleHotCardAction(childNode));
                         }
-                        else if (childNode.Name == LumoEvent.ManualAuthorizationRequest.ToString())
+                        else if (childNode.Name == LumoEvent.ManualAuthorization.ToString())
                         {
                             _connection.SendMessage(HandleManualAuthorizationRequest(childNode));
                         }
@@ -1867,7 +1867,7 @@ namespace LumoAPI
 
                 // With no listener, an empty authorization code is returned.
                 Dictionary<LumoParameter, string> parameters = new Dictionary<LumoParameter, string> { { LumoParameter.AuthorizationCode, authorizationCode } };
-                response = XmlFormatter.GetEventMessage(LumoEvent.ManualAuthorizationRequest, parameters);
+                response = XmlFormatter.GetEventMessage(LumoEvent.ManualAuthorization, parameters);
             }
 
             return response;
@@ -2171,7 +2171,7 @@ namespace LumoAPI
                     {
                         transactionType = Int32.Parse(childNode.InnerText);
                     }
-                    else if (childNode.Name == LumoParameter.Amount.ToString())
+                    else if (childNode.Name == LumoParameter.Sum.ToString())
                     {
                         amount = Int32.Parse(childNode.InnerText);
                     }

@@ -336,7 +336,7 @@ namespace LumoAPI
         CheckSignature,
         IsCardPresent,
         HotCardAction,
-        ManualAuthorizationRequest,
+        ManualAuthorization,
         PrintTransmissionReceipt,
         RefundRequest,
         MgStripeRead,

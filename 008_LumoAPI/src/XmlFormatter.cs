@@ -11,7 +11,7 @@ namespace LumoAPI
     /// </summary>
     static class XmlFormatter
     {
-        private const string xmlns = "http://www.zenleren.fi/EMVLumo";
+        private const string xmlns = "http://www.paymentterminal.example/EMVLumo";
 
         /// <summary>
         /// For example, property Amount with value 1500 gives &lt;EMVLumo

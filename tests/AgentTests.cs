@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using fi.zenleren;
+using fi.zenleren.EMVLumoUtil.Storage;
+using Xunit;
+
+namespace LumoTests
+{
+    /// <summary>
+    /// The agent (EMVLumoAgent.exe) as a user starts it: headless with the TCP service, and with its
+    /// window, which loads stored settings from -DATAPATH and talks to a watchdog.
+    /// </summary>
+    public class AgentTests : IDisposable
+    {
+        private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"));
+        private Process m_Agent;
+
+        public AgentTests() { Directory.CreateDirectory(m_Folder); }
+
+        public void Dispose()
+        {
+            try { if (m_Agent != null && !m_Agent.HasExited) m_Agent.Kill(); m_Agent?.WaitForExit(5000); } catch (Exception) { }
+            try { Directory.Delete(m_Folder, true); } catch (Exception) { }
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private void StartAgent(string args)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe");
+            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " " + args) { UseShellExecute = false });
+        }
+
+        private static TcpClient Connect(int port)
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return new TcpClient("127.0.0.1", port); }
+                catch (SocketException) { if (i == 200) throw; Thread.Sleep(100); }
+            }
+        }
+
+        [Fact]
+        public void HeadlessAgentServesDoPayPurchase()
+        {
+            using (var terminal = new TerminalStandIn())
+            {
+                // DoPay's listener takes its port from the agent's storage (EMVLumo_OldTCP_ServerPort).
+                int port = FreePort();
+                new DataStorage(m_Folder).SaveSettingString("EMVLumo_OldTCP_ServerPort", port.ToString());
+                StartAgent("-NOGUI -TCPTYPE:DOPAYCOMM -COMPORT:" + terminal.PortName + " -COMTYPE:30");
+                using (var client = Connect(port))
+                {
+                    client.ReceiveTimeout = 60000;
+                    byte[] request = Encoding.UTF8.GetBytes("<EmvCard><DoPay>1</DoPay><SetAmount>1250</SetAmount><SetArchieve>A1</SetArchieve></EmvCard>");
+                    client.GetStream().Write(request, 0, request.Length);
+                    string answer = new StreamReader(client.GetStream(), Encoding.GetEncoding(28605)).ReadToEnd();
+                    Assert.Contains("<DoPay>True</DoPay>", answer);
+                    Assert.Contains("<GetArchieve>A1</GetArchieve>", answer);
+                    Assert.Contains("12,50 " + TerminalStandIn.Currency, answer);
+                }
+            }
+        }
+
+        [Fact]
+        public void LoadConfigurationReadsBackSavedSettingsAndTheRunEntry()
+        {
+            var saved = new LumoBase();
+            saved.Init(m_Folder, false, 0);
+            saved.TCPCommType = "DOPAYCOMM WITH RFP";
+            saved.ServerPortDoPay = 2024;
+            saved.WatchdogPort = 4545;
+            saved.AutoWatchdogConnect = true;
+            saved.VikingTerminal = true;
+            saved.APILanguage = "sv";
+            saved.AutoStart = true;
+            saved.SaveConfiguration();
+
+            var loaded = new LumoBase();
+            loaded.Init(m_Folder, false, 0);
+            loaded.Start();
+            Assert.Equal(new object[] { "DOPAYCOMM WITH RFP", 2024, 4545, true, true, "sv", true },
+                new object[] { loaded.TCPCommType, loaded.ServerPortDoPay, loaded.WatchdogPort, loaded.AutoWatchdogConnect, loaded.VikingTerminal, loaded.APILanguage, loaded.AutoStart });
+
+            // Unticking removes the Run entry, which decides AutoStart on the next load.
+            loaded.AutoStart = false;
+            loaded.Start();
+            Assert.False(loaded.AutoStart);
+        }
+
+        [Fact]
+        public void WindowAnswersWatchdogStatusRequests()
+        {
+            int watchdogPort = FreePort(), servicePort = FreePort();
+            var storage = new DataStorage(m_Folder);
+            storage.SaveSettingString("EMVLumoAgent_AutoWatchdogConnect", "True");
+            storage.SaveSettingString("EMVLumoAgent_WatchdogPort", watchdogPort.ToString());
+            storage.SaveSettingString("EMVLumoAgent_StartTCP", "True");
+            storage.SaveSettingString("EMVLumoAgent_CommType", "XMLCOMM");
+            storage.SaveSettingString("EMVLumoAgent_ServerPort", servicePort.ToString());
+            var watchdog = new TcpListener(IPAddress.Loopback, watchdogPort);
+            watchdog.Start();
+            var accept = watchdog.AcceptTcpClientAsync();
+            StartAgent("");
+            Assert.True(accept.Wait(60000), "the window did not connect to the watchdog");
+            using (var client = accept.Result)
+            {
+                client.ReceiveTimeout = 10000;
+                var stream = client.GetStream();
+                Func<string, long> ask = status =>
+                {
+                    byte[] request = Encoding.UTF8.GetBytes("<EMVLumo><" + status + "/></EMVLumo>\0");
+                    stream.Write(request, 0, request.Length);
+                    var answer = new MemoryStream();
+                    for (int b; (b = stream.ReadByte()) > 0; ) answer.WriteByte((byte)b);
+                    Match m = Regex.Match(Encoding.UTF8.GetString(answer.ToArray()), "<StatusCode>(-?\\d+)</StatusCode><StatusInfo>" + status + "</StatusInfo>");
+                    Assert.True(m.Success, status);
+                    return long.Parse(m.Groups[1].Value);
+                };
+                Assert.InRange(new DateTime(ask("IsAlive")), DateTime.Now.AddMinutes(-1), DateTime.Now);
+                Assert.True(ask("ThreadCount") > 1);
+                ask("HandleCount");
+                Assert.InRange(ask("IdleMessageTime"), 0, 120000);
+                // The TCP service started from the stored settings.
+                Assert.Equal(1, ask("LumoAgentState"));
+            }
+            watchdog.Stop();
+        }
+    }
+}

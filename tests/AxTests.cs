@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using fi.zenleren;
+using Xunit;
+
+namespace LumoTests
+{
+    /// <summary>EMVLumoAx as a COM host drives it, in-process over the terminal stand-in.</summary>
+    public class AxTests
+    {
+        [Fact]
+        public void PurchaseThroughEMVLumoAx()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ax-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            using (var terminal = new TerminalStandIn())
+            {
+                var ax = new EMVLumoAx();
+                ax.TerminalDeviceType = EMVLumoAx.TerminalDeviceTypes.SagemML30;
+                ax.CommunicationPortname = terminal.PortName;
+                ax.DataStroragePath = folder;
+                int receipts = 0;
+                ax.OnPrintTransactionReceipt += (type, data) => receipts++;
+                Assert.True(ax.OpenConnection(), ax.FailureInfo);
+                // The setter used to read the core's value back instead of writing it, so nothing reached the terminal.
+                ax.MenuState = true;
+                ax.Amount = 1250;
+                Assert.True(ax.MakeTransaction(EMVLumoAx.TransactionTypes.Purchase));
+                Assert.Equal(2, receipts);
+                Assert.Contains(TerminalStandIn.ReceiptHeader, ax.ReceiptMerchant);
+                Assert.Contains("12,50 " + TerminalStandIn.Currency, ax.ReceiptCustomer);
+                Assert.Contains("EnableDisableMenu", terminal.Requests);
+                ax.CloseConnection();
+            }
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+}
