@@ -80,6 +80,7 @@ namespace LumoTests
             m_Lumo.OnStatusUpdateReceived += (code, info) => { if (code == (int)EMVLumo.StatusUpdateStatusCodes.SU_EVT_EndDoDisplay) m_Got.Set(); };
             Assert.True(m_Lumo.DoDisplay("<DoDisplay><Clear>true</Clear><Active>False</Active><RowText><Row>1</Row><Inverse>false</Inverse><Alignment>Center</Alignment><Text>Processing...</Text></RowText></DoDisplay>"));
             Got();
+            Assert.Equal("Processing...", m_StandIn.Displayed);
         }
 
         [Fact]

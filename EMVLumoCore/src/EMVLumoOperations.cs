@@ -349,11 +349,14 @@ namespace fi.zenleren.EMVLumoEvents
                 XmlElement root = doc.DocumentElement;
                 display.ClearScreen = root["Clear"] != null && Convert.ToBoolean(root["Clear"].InnerText.Trim());
                 display.Active = root["Active"] != null && Convert.ToBoolean(root["Active"].InnerText.Trim());
-                // 007's DisplayRow has no members yet, so a row carries none of Row, Inverse,
-                // Alignment and Text.
                 foreach (XmlElement row in root.GetElementsByTagName("RowText"))
                 {
-                    display.Rows.Add(new DisplayRow());
+                    DisplayRow item = new DisplayRow();
+                    item.Row = row["Row"] != null ? Convert.ToInt32(row["Row"].InnerText.Trim()) : display.Rows.Count + 1;
+                    item.Inverse = row["Inverse"] != null && Convert.ToBoolean(row["Inverse"].InnerText.Trim());
+                    if (row["Alignment"] != null) item.Alignment = row["Alignment"].InnerText.Trim();
+                    if (row["Text"] != null) item.Text = row["Text"].InnerText;
+                    display.Rows.Add(item);
                 }
             }
             catch (Exception e)
