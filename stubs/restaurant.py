@@ -4,9 +4,10 @@ holds the open bills of a pay-at-table terminal.
 
 FineDining connects to it on 127.0.0.1:<RFP port> and sends <GetRFP TerminalId="serial">bill</GetRFP>
 (ISO-8859-15, no terminator). For a bill it holds it answers <SetRFPError>0</SetRFPError> and then
-starts the payment through the agent's DoPay port (amount of the bill, bill number as archive id),
-prints the DoPay answer on stdout and drops the bill once paid. For any other bill it answers
-<SetRFPError>Bill <n> not found</SetRFPError>, which FineDining shows on the terminal.
+starts the payment through the agent's DoPay port (amount of the bill, bill number as archive id) and
+prints the DoPay answer on stdout; the bill is closed while it is paid, and open again if the payment
+fails. For any other bill it answers <SetRFPError>Bill <n> not found</SetRFPError>, which FineDining
+shows on the terminal.
 
   restaurant.py --rfp-port 1025 --dopay-port 1024 4711=1500 4712=2350
 """
@@ -41,8 +42,8 @@ def pay(args, bills, bill, amount):
             data += chunk
     answer = data.decode(ENC, "replace")
     log("DOPAY %s %s" % (bill, answer))
-    if "<DoPay>True</DoPay>" in answer:
-        bills.pop(bill, None)
+    if "<DoPay>True</DoPay>" not in answer:
+        bills[bill] = amount  # not paid: the bill is open again
 
 
 def serve(args, bills):
@@ -58,11 +59,11 @@ def serve(args, bills):
             m = re.search(r'<GetRFP\s+TerminalId="([^"]*)"\s*>(.*?)</GetRFP>', text, re.S)
             bill = m.group(2).strip() if m else ""
             log("GETRFP terminal=%s bill=%s" % (m.group(1) if m else "?", bill))
-            held = bill in bills
-            reply = "0" if held else "Bill %s not found" % bill
+            amount = bills.pop(bill, None)  # a bill being paid is not offered twice
+            reply = "0" if amount is not None else "Bill %s not found" % bill
             conn.sendall(("<SetRFPError>%s</SetRFPError>" % reply).encode(ENC))
-        if held:
-            threading.Thread(target=pay, args=(args, bills, bill, bills[bill]), daemon=True).start()
+        if amount is not None:
+            threading.Thread(target=pay, args=(args, bills, bill, amount), daemon=True).start()
 
 
 def main():

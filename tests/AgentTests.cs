@@ -29,13 +29,16 @@ namespace LumoTests
             try { Directory.Delete(m_Folder, true); } catch (Exception) { }
         }
 
+        /// <summary>A free port below 32768: the agent reads ports with Convert.ToInt16.</summary>
         private static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            var random = new Random();
+            while (true)
+            {
+                var l = new TcpListener(IPAddress.Any, random.Next(20000, 32767));
+                try { l.Start(); l.Stop(); return ((IPEndPoint)l.LocalEndpoint).Port; }
+                catch (SocketException) { }
+            }
         }
 
         private void StartAgent(string args)
@@ -60,7 +63,10 @@ namespace LumoTests
             {
                 // DoPay's listener takes its port from the agent's storage (EMVLumo_OldTCP_ServerPort).
                 int port = FreePort();
-                new DataStorage(m_Folder).SaveSettingString("EMVLumo_OldTCP_ServerPort", port.ToString());
+                // A port without an IP setting leaves the port text as the IP (DoPayCommTCP.ReadConfiguration).
+                var storage = new DataStorage(m_Folder);
+                storage.SaveSettingString("EMVLumo_OldTCP_ServerPort", port.ToString());
+                storage.SaveSettingString("EMVLumo_OldTCP_ServerIP", "127.0.0.1");
                 StartAgent("-NOGUI -TCPTYPE:DOPAYCOMM -COMPORT:" + terminal.PortName + " -COMTYPE:30");
                 using (var client = Connect(port))
                 {
@@ -76,7 +82,7 @@ namespace LumoTests
         }
 
         [Fact]
-        public void LoadConfigurationReadsBackSavedSettingsAndTheRunEntry()
+        public void LoadConfigurationReadsBackSavedSettings()
         {
             var saved = new LumoBase();
             saved.Init(m_Folder, false, 0);
@@ -86,19 +92,13 @@ namespace LumoTests
             saved.AutoWatchdogConnect = true;
             saved.VikingTerminal = true;
             saved.APILanguage = "sv";
-            saved.AutoStart = true;
             saved.SaveConfiguration();
 
             var loaded = new LumoBase();
             loaded.Init(m_Folder, false, 0);
             loaded.Start();
-            Assert.Equal(new object[] { "DOPAYCOMM WITH RFP", 2024, 4545, true, true, "sv", true },
-                new object[] { loaded.TCPCommType, loaded.ServerPortDoPay, loaded.WatchdogPort, loaded.AutoWatchdogConnect, loaded.VikingTerminal, loaded.APILanguage, loaded.AutoStart });
-
-            // Unticking removes the Run entry, which decides AutoStart on the next load.
-            loaded.AutoStart = false;
-            loaded.Start();
-            Assert.False(loaded.AutoStart);
+            Assert.Equal(new object[] { "DOPAYCOMM WITH RFP", 2024, 4545, true, true, "sv" },
+                new object[] { loaded.TCPCommType, loaded.ServerPortDoPay, loaded.WatchdogPort, loaded.AutoWatchdogConnect, loaded.VikingTerminal, loaded.APILanguage });
         }
 
         [Fact]

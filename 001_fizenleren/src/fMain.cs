@@ -429,6 +429,9 @@ namespace fi.zenleren
 			EMV.IdleAfterBonus = chkIdleAfterBonus.Checked;
 			EMV.VikingTerminal = chkVikingTerminal.Checked;
 			EMV.SaveConfiguration();
+			// LoadConfiguration is what hands the COM port, device type and VikingTerminal to
+			// EMVLumo; it reads back what was just saved.
+			EMV.Start();
 			ShowError("fMain", "Save", "Settings saved");
 		}
 		#endregion
