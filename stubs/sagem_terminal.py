@@ -330,6 +330,7 @@ class Terminal:
             n = blob[i + 2]; rows.append(text(blob[i + 3:i + 3 + n])); i += 3 + n
         self.state['display'] = '\n'.join(rows)
         self.send(cmd, data=tlv(0, blob) + tlv(1, t.get(1, i32(0))))
+        if not num(t.get(1, i32(0))): self.send('IdleState', REQUEST)  # a passive display: back to idle
 
     def do_DoPrint(self, cmd, t):
         self.state['printed'] = text(t.get(0, b''))

@@ -44,7 +44,7 @@ namespace LumoTests
         private void StartAgent(string args)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe");
-            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " " + args) { UseShellExecute = false });
+            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " " + args) { UseShellExecute = false, WorkingDirectory = m_Folder });
         }
 
         private static TcpClient Connect(int port)

@@ -15,7 +15,7 @@ namespace LumoTests
         static int NumberInputs(TerminalStandIn terminal) { return Array.FindAll(terminal.Requests, r => r == "GetNumberInput").Length; }
 
         [Fact]
-        public void KeyedBillIsPaidThenItsErrorTextShown()
+        public void KeyedBillIsPaidThenUnknownBillShowsErrorAndLoopGoesOn()
         {
             using (TcpAgent agent = new TcpAgent(CommAPIType.DoPayComm))
             {
@@ -39,6 +39,7 @@ namespace LumoTests
                     // FineDining asks for the next bill; the same keys now name a bill the restaurant no longer holds
                     TcpAgent.Until(() => NumberInputs(agent.Terminal) == 2);
                     TcpAgent.Until(() => agent.Terminal.Displayed.Contains("Bill 4711 not found"));
+                    TcpAgent.Until(() => NumberInputs(agent.Terminal) == 3);
                     fd.Stop();
                 }
                 finally

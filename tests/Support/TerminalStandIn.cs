@@ -7,6 +7,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+// The tests share one display and modal transaction dialogs: run them one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LumoTests
 {
     /// <summary>
