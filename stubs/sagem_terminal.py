@@ -255,7 +255,8 @@ class Terminal:
         self.send('PrintTransactionReceipt', REQUEST, receipt('1'))
         if result == APPROVED: self.batch.append(amount if kind != 1 else -amount)
         self.last = (archive, receipt('1'))
-        self.finish(head + tlv(2, s(archive)) + tlv(3, i32(result)) + tlv(4, i32(0)) + tlv(0x13, s('SYNC' + archive))
+        an = tlv(8, s('%010d' % len(self.batch))) if result == APPROVED else b''  # receiver AN: the batch's count
+        self.finish(head + tlv(2, s(archive)) + tlv(3, i32(result)) + tlv(4, i32(0)) + an + tlv(0x13, s('SYNC' + archive))
                     + tlv(0x14, s(MASKED)) + tlv(0x15, s(CURRENCY)), 'Complete')
 
     def finish(self, data, how):

@@ -58,6 +58,7 @@ namespace LumoTests
             m_Lumo.ArchiveID = "AR0001";
             Assert.True(m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.PURCHASE));
             Assert.Equal((int)AuthorizationResults.OnlineAuthorized, m_Lumo.TransactionResult);
+            Assert.Equal("0000000001", an);
             Assert.Equal(an, m_Lumo.TransactionReceiverAN);
             Assert.Equal("AR0001", m_Lumo.ArchiveID);
             Assert.Equal("", m_Lumo.FailureInfo);
