@@ -63,10 +63,9 @@ namespace LumoTests
             {
                 // DoPay's listener takes its port from the agent's storage (EMVLumo_OldTCP_ServerPort).
                 int port = FreePort();
-                // A port without an IP setting leaves the port text as the IP (DoPayCommTCP.ReadConfiguration).
+                // A port with no IP setting (the IP was read from the port's value).
                 var storage = new DataStorage(m_Folder);
                 storage.SaveSettingString("EMVLumo_OldTCP_ServerPort", port.ToString());
-                storage.SaveSettingString("EMVLumo_OldTCP_ServerIP", "127.0.0.1");
                 StartAgent("-NOGUI -TCPTYPE:DOPAYCOMM -COMPORT:" + terminal.PortName + " -COMTYPE:30");
                 using (var client = Connect(port))
                 {

@@ -695,7 +695,7 @@ namespace fi.zenleren
 					    Lumo.TerminalDeviceType = (EMVLumo.TerminalDeviceTypes) Enum.Parse(typeof(EMVLumo.TerminalDeviceTypes), m_DeviceType, true);				
 				    }
 				
-				    // DoPay has no request that opens the terminal, so it is opened before listening.
+				    // DoPay has no request that opens the terminal, and FineDining waits for it to be ready.
 				    Lumo.OpenConnection();
 				    Comm.StartListen(CommAPIType.DoPayComm, ref m_Storage, ref Lumo, m_ServerPortDoPay, m_DisconnectTimeout, ref m_TxtLogger, IdleAfterBonus);
                 }

@@ -65,6 +65,7 @@ namespace fi.zenleren
                 if (Value.ToString() != "")
                     this.m_ServerPort = Convert.ToInt16(Value);
 
+                Value = "";
                 m_Storage.GetSetting("EMVLumo_OldTCP_ServerIP", ref Value);
                 if (Value.ToString() != "")
                     this.m_HostIP = ((string)Value);

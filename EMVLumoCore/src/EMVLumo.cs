@@ -668,9 +668,9 @@ namespace fi.zenleren.EMVLumoEvents
             m_CheckReceiptSignature = false;
             m_TransactionReceiverAN = "";
             m_TransactionDone.Reset();
-            if (m_Terminal == null)
+            // DoPay sets only the port and the device type: the terminal is opened when first needed.
+            if (m_Terminal == null && !OpenConnection())
             {
-                m_FailureInfo = "No connection to the terminal";
                 OnErrors(functionName, m_FailureInfo);
                 return false;
             }

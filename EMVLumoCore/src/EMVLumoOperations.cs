@@ -489,8 +489,8 @@ namespace fi.zenleren.EMVLumoEvents
 
         private bool Connected(string functionName)
         {
-            if (m_Sagem != null) return true;
-            OnErrors(functionName, "No connection to the terminal");
+            if (m_Sagem != null || OpenConnection()) return true;
+            OnErrors(functionName, m_FailureInfo);
             return false;
         }
         #endregion
