@@ -42,11 +42,11 @@ namespace LumoTests
             Task<bool> made = Task.Run(() => m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.PURCHASE));
             Control status = Find("12.34", "statusLabel");
             Form dialog = status.FindForm();
-            string shown = "";
-            for (int i = 0; i < 600 && !made.IsCompleted && !shown.StartsWith("Tapahtuma") && !shown.StartsWith("Kortti"); i++) { Thread.Sleep(50); shown = Text(status); }
-            Assert.Equal("Tapahtuma hyväksytty", shown);
+            var shown = new System.Collections.Generic.List<string>();
+            status.Invoke((Action)(() => { shown.Add(status.Text); status.TextChanged += (s, e) => { lock (shown) shown.Add(status.Text); }; }));
             Assert.Same(made, await Task.WhenAny(made, Task.Delay(40000)));
             Assert.True(made.Result);
+            lock (shown) Assert.Contains("Tapahtuma hyväksytty", shown);
             Assert.Contains("12,34 EUR", m_Lumo.ReceiptCustomer);
             Assert.True(dialog.IsDisposed);
         }

@@ -277,6 +277,7 @@ namespace fi.zenleren {
                     // if there are no more bytes to read then the client has disconnected
                     if (bytesRead < 1) {
                         m_Receiving = false;
+                        m_Connected = false;
                         return;
                     }
 
