@@ -9,7 +9,7 @@ namespace baxi_dotnet
 {
 	internal class BaxiCtrl : IDisposable
 	{
-		public const int StartUpMs = 300, UpdateMs = 1500;
+		private const int StartUpMs = 300, UpdateMs = 1500;
 		private static readonly object s_Lock = new object();
 		private static BaxiCtrl s_PortOwner;
 		private DateTime m_ReadyAt;

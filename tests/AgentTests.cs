@@ -35,7 +35,7 @@ namespace LumoTests
             var random = new Random();
             while (true)
             {
-                var l = new TcpListener(IPAddress.Any, random.Next(20000, 32767));
+                var l = new TcpListener(IPAddress.Loopback, random.Next(20000, 32767));
                 try { l.Start(); l.Stop(); return ((IPEndPoint)l.LocalEndpoint).Port; }
                 catch (SocketException) { }
             }

@@ -41,6 +41,7 @@ namespace LumoTests
         public void ReceivedErrorIsStoredInTheErrorDatabase()
         {
             DataStorage storage = new DataStorage(m_Folder);
+            // The stores open on first use, as when LumoBase reads its settings before an error.
             string value = "";
             storage.GetSettingString("BoxRS232", ref value);
             storage.ReceiveError("LumoBase", "Init", "port missing");

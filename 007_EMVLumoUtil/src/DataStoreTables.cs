@@ -350,7 +350,9 @@ sealed partial class DataStore
     {
         return Run("SaveTransactionData", false, () =>
         {
-            if (transactionDataTable.Select("TranID = '" + tranId.Replace("'", "''") + "'").Length == 0)
+            bool known = false;
+            foreach (DataRow row in transactionDataTable.Rows) known |= row.RowState != DataRowState.Deleted && tranId.Equals(row["TranID"]);
+            if (!known)
                 transactionDataTable.Rows.Add(tranId, DateTime.Now);
             return true;
         });

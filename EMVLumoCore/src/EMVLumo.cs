@@ -166,7 +166,7 @@ namespace fi.zenleren.EMVLumoEvents
         private string m_ReceiptTransmission = "";
         private string m_ReceiptTransmissionTLV = "";
         private int m_TerminalState;
-        private bool m_DialogShown;
+        private volatile bool m_DialogShown;
         private ManualResetEvent m_TransactionDone = new ManualResetEvent(false);
         private ManualResetEvent m_TerminalInfoRead = new ManualResetEvent(false);
         #endregion
@@ -890,11 +890,17 @@ namespace fi.zenleren.EMVLumoEvents
             {
                 OnErrors("TransactionFinished", e.Message);
             }
-            if (OnTransactionFinished != null)
+            try
             {
-                OnTransactionFinished(StatusCode, Result, TransactionReceiverAN);
+                if (OnTransactionFinished != null)
+                {
+                    OnTransactionFinished(StatusCode, Result, TransactionReceiverAN);
+                }
             }
-            m_TransactionDone.Set();
+            finally
+            {
+                m_TransactionDone.Set();
+            }
         }
 
         private void Terminal_PrintTransactionReceipt(int ReceiptType, string ReceiptData)
