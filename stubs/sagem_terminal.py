@@ -345,7 +345,15 @@ class Terminal:
         self.state['menu'] = str(num(t.get(0, b'')))
         self.send(cmd)
 
-    def do_other(self, cmd, t):                              # PrintPreviousReceipt, PrintMerchantInfo, MakeUpdateCheck
+    def do_PrintPreviousReceipt(self, cmd, t):               # on the terminal's own printer
+        self.state['printed'] = ('COPY Archive: ' + self.last[0]) if self.last else ''
+        self.send(cmd)
+
+    def do_PrintMerchantInfo(self, cmd, t):
+        self.state['printed'] = 'Merchant:%s\nPOS:%s\nTerminal:%s' % (PROPS[3], PROPS[4], PROPS[5])
+        self.send(cmd)
+
+    def do_other(self, cmd, t):                              # MakeUpdateCheck: no update to make
         self.send(cmd) if cmd in CMD else log('unknown command', cmd)
 
 
