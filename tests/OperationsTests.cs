@@ -44,6 +44,7 @@ namespace LumoTests
             string pan = null, validity = null;
             int type = -1;
             m_Lumo.OnBonusInformationReaden += (p, t, settlement, segment, v) => { pan = p; type = t; validity = v; m_Got.Set(); };
+            m_Lumo.PreBonusCardText = "";   // not DoDisplay XML: the text stays empty
             Assert.True(m_Lumo.ReadBonusInformation());
             Got();
             Assert.Equal(TerminalStandIn.LoyaltyPAN, pan);

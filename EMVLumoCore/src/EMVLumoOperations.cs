@@ -58,37 +58,37 @@ namespace fi.zenleren.EMVLumoEvents
         public string PreBonusCardText
         {
             get { return m_PreBonusCardText; }
-            set { m_PreBonusCardText = value; m_ChangeableTexts.PreBonusCardText = ParseDisplayXml(value); }
+            set { m_PreBonusCardText = value; m_ChangeableTexts.PreBonusCardText = ChangeableText(value); }
         }
 
         public string PrePaycardText
         {
             get { return m_PrePaycardText; }
-            set { m_PrePaycardText = value; m_ChangeableTexts.PrePaycardText = ParseDisplayXml(value); }
+            set { m_PrePaycardText = value; m_ChangeableTexts.PrePaycardText = ChangeableText(value); }
         }
 
         public string BonusOKText
         {
             get { return m_BonusOKText; }
-            set { m_BonusOKText = value; m_ChangeableTexts.OKText = ParseDisplayXml(value); }
+            set { m_BonusOKText = value; m_ChangeableTexts.OKText = ChangeableText(value); }
         }
 
         public string BonusNOKText
         {
             get { return m_BonusNOKText; }
-            set { m_BonusNOKText = value; m_ChangeableTexts.NOKText = ParseDisplayXml(value); }
+            set { m_BonusNOKText = value; m_ChangeableTexts.NOKText = ChangeableText(value); }
         }
 
         public string FinalSumWithBonusCardText
         {
             get { return m_FinalSumWithBonusCardText; }
-            set { m_FinalSumWithBonusCardText = value; m_ChangeableTexts.WaitingWithBonusCardText = ParseDisplayXml(value); }
+            set { m_FinalSumWithBonusCardText = value; m_ChangeableTexts.WaitingWithBonusCardText = ChangeableText(value); }
         }
 
         public string FinalSumWithPaycardText
         {
             get { return m_FinalSumWithPaycardText; }
-            set { m_FinalSumWithPaycardText = value; m_ChangeableTexts.WaitingWithPaycardText = ParseDisplayXml(value); }
+            set { m_FinalSumWithPaycardText = value; m_ChangeableTexts.WaitingWithPaycardText = ChangeableText(value); }
         }
 
         /// <summary>
@@ -333,6 +333,14 @@ namespace fi.zenleren.EMVLumoEvents
         public MethodCalls GetLastMethodCall()
         {
             return m_LastMethodCall;
+        }
+
+        /// <summary>
+        /// A changeable text: its DoDisplay, or an empty one when the text is not DoDisplay XML.
+        /// </summary>
+        private EMVLumoUtil.DoDisplay ChangeableText(string XMLText)
+        {
+            return ParseDisplayXml(XMLText) ?? new EMVLumoUtil.DoDisplay();
         }
 
         /// <summary>
