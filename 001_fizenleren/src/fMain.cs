@@ -58,16 +58,12 @@ namespace fi.zenleren
 		private NumericUpDown numServerPortDoPay;
 		private Label lblServerPortRFP;
 		private NumericUpDown numServerPortRFP;
-		private Label lblDisconnectTimeout;
-		private NumericUpDown numDisconnectTimeout;
 		private Label lblCommPort;
 		private TextBox txtCommPort;
 		private Label lblDeviceType;
 		private ComboBox cbDeviceType;
 		private Label lblLanguage;
 		private TextBox txtLanguage;
-		private Label lblHTTPTimeout;
-		private NumericUpDown numHTTPTimeout;
 		private Label lblWatchdogPort;
 		private NumericUpDown numWatchdogPort;
 		private CheckBox chkAutoCommPort;
@@ -113,17 +109,7 @@ namespace fi.zenleren
 			{
 				tabMain.TabPages.Remove(tabTest);
 			}
-			string merchantId = "0";
-			try
-			{
-				merchantId = EMV.FindMerchantId();
-			}
-			catch (Exception ex)
-			{
-				ShowError("fMain", "FindMerchantId", ex.Message);
-			}
-			this.Text = "EMV.Lumo Agent " + VersionInfo.BuildLabel + " - Merchant " + merchantId;
-			trayIcon.Text = this.Text.Length > 63 ? this.Text.Substring(0, 63) : this.Text;
+			ShowMerchantId();
 			trayIcon.Visible = EMV.StartInTray;
 
 			if (EMV.StartTCP)
@@ -140,6 +126,24 @@ namespace fi.zenleren
 			}
 		}
 
+		/// <summary>
+		/// The merchant id is the terminal's once it is open (TerminalStateChanged shows it again).
+		/// </summary>
+		private void ShowMerchantId()
+		{
+			string merchantId = "0";
+			try
+			{
+				merchantId = EMV.FindMerchantId();
+			}
+			catch (Exception ex)
+			{
+				ShowError("fMain", "FindMerchantId", ex.Message);
+			}
+			this.Text = "EMV.Lumo Agent " + VersionInfo.BuildLabel + " - Merchant " + merchantId;
+			trayIcon.Text = this.Text.Length > 63 ? this.Text.Substring(0, 63) : this.Text;
+		}
+
 		private void fMain_Shown(object sender, EventArgs e)
 		{
 			if (EMV.StartInTray)
@@ -151,6 +155,8 @@ namespace fi.zenleren
 		private void fMain_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			EMV.CloseComm();
+			// The terminal's threads would keep the process running.
+			EMV.Lumo.CloseConnection();
 			if (m_Watchdog != null)
 			{
 				m_Watchdog.Close();
@@ -324,6 +330,11 @@ namespace fi.zenleren
 			{
 				m_LastIdle = DateTime.Now;
 			}
+			// Ready: the terminal has told its properties, the merchant id among them.
+			if (TerminalState == (int)EMVLumo.TerminalStates.Ready)
+			{
+				this.BeginInvoke(new MethodInvoker(ShowMerchantId));
+			}
 		}
 		#endregion
 
@@ -383,11 +394,9 @@ namespace fi.zenleren
 			numServerPort.Value = EMV.ServerPort;
 			numServerPortDoPay.Value = EMV.ServerPortDoPay;
 			numServerPortRFP.Value = EMV.ServerPortRFP;
-			numDisconnectTimeout.Value = EMV.DisconnectTimeout;
 			txtCommPort.Text = EMV.CommPort;
 			cbDeviceType.Text = EMV.DeviceType;
 			txtLanguage.Text = EMV.APILanguage;
-			numHTTPTimeout.Value = EMV.HTTPRequestTimeout;
 			numWatchdogPort.Value = EMV.WatchdogPort;
 			chkAutoCommPort.Checked = EMV.AutoCommPort;
 			chkHTTPProxy.Checked = EMV.HTTPProxyAuthentication;
@@ -407,11 +416,9 @@ namespace fi.zenleren
 			EMV.ServerPort = (int)numServerPort.Value;
 			EMV.ServerPortDoPay = (int)numServerPortDoPay.Value;
 			EMV.ServerPortRFP = (int)numServerPortRFP.Value;
-			EMV.DisconnectTimeout = (int)numDisconnectTimeout.Value;
 			EMV.CommPort = txtCommPort.Text;
 			EMV.DeviceType = cbDeviceType.Text;
 			EMV.APILanguage = txtLanguage.Text;
-			EMV.HTTPRequestTimeout = (int)numHTTPTimeout.Value;
 			EMV.WatchdogPort = (int)numWatchdogPort.Value;
 			EMV.AutoCommPort = chkAutoCommPort.Checked;
 			EMV.HTTPProxyAuthentication = chkHTTPProxy.Checked;
@@ -477,16 +484,12 @@ namespace fi.zenleren
 			this.numServerPortDoPay = new System.Windows.Forms.NumericUpDown();
 			this.lblServerPortRFP = new System.Windows.Forms.Label();
 			this.numServerPortRFP = new System.Windows.Forms.NumericUpDown();
-			this.lblDisconnectTimeout = new System.Windows.Forms.Label();
-			this.numDisconnectTimeout = new System.Windows.Forms.NumericUpDown();
 			this.lblCommPort = new System.Windows.Forms.Label();
 			this.txtCommPort = new System.Windows.Forms.TextBox();
 			this.lblDeviceType = new System.Windows.Forms.Label();
 			this.cbDeviceType = new System.Windows.Forms.ComboBox();
 			this.lblLanguage = new System.Windows.Forms.Label();
 			this.txtLanguage = new System.Windows.Forms.TextBox();
-			this.lblHTTPTimeout = new System.Windows.Forms.Label();
-			this.numHTTPTimeout = new System.Windows.Forms.NumericUpDown();
 			this.lblWatchdogPort = new System.Windows.Forms.Label();
 			this.numWatchdogPort = new System.Windows.Forms.NumericUpDown();
 			this.chkAutoCommPort = new System.Windows.Forms.CheckBox();
@@ -614,7 +617,7 @@ namespace fi.zenleren
 			// 
 			// tabSettings
 			// 
-			this.tabSettings.Controls.AddRange(new System.Windows.Forms.Control[] { this.lblCommType, this.cbCommType, this.lblServerPort, this.numServerPort, this.lblServerPortDoPay, this.numServerPortDoPay, this.lblServerPortRFP, this.numServerPortRFP, this.lblDisconnectTimeout, this.numDisconnectTimeout, this.lblCommPort, this.txtCommPort, this.lblDeviceType, this.cbDeviceType, this.lblLanguage, this.txtLanguage, this.lblHTTPTimeout, this.numHTTPTimeout, this.lblWatchdogPort, this.numWatchdogPort });
+			this.tabSettings.Controls.AddRange(new System.Windows.Forms.Control[] { this.lblCommType, this.cbCommType, this.lblServerPort, this.numServerPort, this.lblServerPortDoPay, this.numServerPortDoPay, this.lblServerPortRFP, this.numServerPortRFP, this.lblCommPort, this.txtCommPort, this.lblDeviceType, this.cbDeviceType, this.lblLanguage, this.txtLanguage, this.lblWatchdogPort, this.numWatchdogPort });
 			this.tabSettings.Controls.AddRange(new System.Windows.Forms.Control[] { this.chkAutoCommPort, this.chkHTTPProxy, this.chkMenuDisabled, this.chkStartTCP, this.chkStartInTray, this.chkAutoStart, this.chkShowXMLMessages, this.chkAutoWatchdogConnect, this.chkIdleAfterBonus, this.chkVikingTerminal, this.btnSave });
 			this.tabSettings.Name = "tabSettings";
 			this.tabSettings.Text = "Settings";
@@ -660,59 +663,39 @@ namespace fi.zenleren
 			this.numServerPortRFP.Name = "numServerPortRFP";
 			this.numServerPortRFP.Size = new System.Drawing.Size(90, 22);
 			// 
-			// lblDisconnectTimeout, numDisconnectTimeout
-			// 
-			this.lblDisconnectTimeout.Location = new System.Drawing.Point(8, 118);
-			this.lblDisconnectTimeout.Size = new System.Drawing.Size(130, 20);
-			this.lblDisconnectTimeout.Text = "Disconnect (ms)";
-			this.numDisconnectTimeout.Location = new System.Drawing.Point(140, 115);
-			this.numDisconnectTimeout.Maximum = 32767;
-			this.numDisconnectTimeout.Name = "numDisconnectTimeout";
-			this.numDisconnectTimeout.Size = new System.Drawing.Size(90, 22);
-			// 
 			// lblCommPort, txtCommPort
 			// 
-			this.lblCommPort.Location = new System.Drawing.Point(8, 145);
+			this.lblCommPort.Location = new System.Drawing.Point(8, 118);
 			this.lblCommPort.Size = new System.Drawing.Size(130, 20);
 			this.lblCommPort.Text = "COM port";
-			this.txtCommPort.Location = new System.Drawing.Point(140, 142);
+			this.txtCommPort.Location = new System.Drawing.Point(140, 115);
 			this.txtCommPort.Name = "txtCommPort";
 			this.txtCommPort.Size = new System.Drawing.Size(160, 22);
 			// 
 			// lblDeviceType, cbDeviceType
 			// 
-			this.lblDeviceType.Location = new System.Drawing.Point(8, 172);
+			this.lblDeviceType.Location = new System.Drawing.Point(8, 145);
 			this.lblDeviceType.Size = new System.Drawing.Size(130, 20);
 			this.lblDeviceType.Text = "Device type";
-			this.cbDeviceType.Location = new System.Drawing.Point(140, 169);
+			this.cbDeviceType.Location = new System.Drawing.Point(140, 142);
 			this.cbDeviceType.Name = "cbDeviceType";
 			this.cbDeviceType.Size = new System.Drawing.Size(160, 22);
 			// 
 			// lblLanguage, txtLanguage
 			// 
-			this.lblLanguage.Location = new System.Drawing.Point(8, 199);
+			this.lblLanguage.Location = new System.Drawing.Point(8, 172);
 			this.lblLanguage.Size = new System.Drawing.Size(130, 20);
 			this.lblLanguage.Text = "Language";
-			this.txtLanguage.Location = new System.Drawing.Point(140, 196);
+			this.txtLanguage.Location = new System.Drawing.Point(140, 169);
 			this.txtLanguage.Name = "txtLanguage";
 			this.txtLanguage.Size = new System.Drawing.Size(90, 22);
 			// 
-			// lblHTTPTimeout, numHTTPTimeout
-			// 
-			this.lblHTTPTimeout.Location = new System.Drawing.Point(8, 226);
-			this.lblHTTPTimeout.Size = new System.Drawing.Size(130, 20);
-			this.lblHTTPTimeout.Text = "HTTP timeout (ms)";
-			this.numHTTPTimeout.Location = new System.Drawing.Point(140, 223);
-			this.numHTTPTimeout.Maximum = 32767;
-			this.numHTTPTimeout.Name = "numHTTPTimeout";
-			this.numHTTPTimeout.Size = new System.Drawing.Size(90, 22);
-			// 
 			// lblWatchdogPort, numWatchdogPort
 			// 
-			this.lblWatchdogPort.Location = new System.Drawing.Point(8, 253);
+			this.lblWatchdogPort.Location = new System.Drawing.Point(8, 199);
 			this.lblWatchdogPort.Size = new System.Drawing.Size(130, 20);
 			this.lblWatchdogPort.Text = "Watchdog port";
-			this.numWatchdogPort.Location = new System.Drawing.Point(140, 250);
+			this.numWatchdogPort.Location = new System.Drawing.Point(140, 196);
 			this.numWatchdogPort.Maximum = 32767;
 			this.numWatchdogPort.Name = "numWatchdogPort";
 			this.numWatchdogPort.Size = new System.Drawing.Size(90, 22);
