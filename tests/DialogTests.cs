@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,17 +52,44 @@ namespace LumoTests
             Assert.True(dialog.IsDisposed);
         }
 
+        static void Press(Control b)
+        {
+            b.Invoke((Action)(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) })));
+        }
+
         /// <summary>Makes a purchase in which the terminal puts the question, and presses the button.</summary>
         async Task<bool> MakeAndPress(TerminalStandIn.Question question, string button)
         {
             m_StandIn.Ask(question);
             m_Lumo.Amount = 567;
             Task<bool> made = Task.Run(() => m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.PURCHASE));
-            Control b = Find("5.67", button);
-            b.Invoke((Action)(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) })));
+            Press(Find("5.67", button));
             Assert.Same(made, await Task.WhenAny(made, Task.Delay(40000)));
             return made.Result;
+        }
+
+        [Fact]
+        public async Task RefundWithoutArchiveIdTakesTheTypedReference()
+        {
+            m_Lumo.Amount = 890;
+            m_Lumo.ArchiveID = "";
+            Task<bool> made = Task.Run(() => m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.REFUND));
+            Control box = Find("8.90", "codeBox");
+            // The empty box is on the screen (white there), not only marked visible.
+            Point p = (Point)box.Invoke((Func<Point>)(() => box.PointToScreen(new Point(box.Width / 2, box.Height / 2))));
+            using (Bitmap shot = new Bitmap(1, 1))
+            using (Graphics g = Graphics.FromImage(shot))
+            {
+                for (int i = 0; i < 50 && shot.GetPixel(0, 0).ToArgb() != Color.White.ToArgb(); i++, Thread.Sleep(100))
+                    g.CopyFromScreen(p, Point.Empty, shot.Size);
+                Assert.Equal(Color.White.ToArgb(), shot.GetPixel(0, 0).ToArgb());
+            }
+            box.Invoke((Action)(() => box.Text = "R4711"));
+            Press(Find("8.90", "noButton"));
+            Assert.Same(made, await Task.WhenAny(made, Task.Delay(40000)));
+            Assert.True(made.Result);
+            Assert.Contains("Archive: R4711", m_Lumo.ReceiptCustomer);
         }
 
         [Fact]

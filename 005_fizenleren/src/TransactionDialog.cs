@@ -1195,8 +1195,10 @@ namespace fi.zenleren
             codeBox.Width += 30;
             codeBox.MaxLength = 12;
 
-            // GetArchiveID runs from Load before the form is shown. Show makes it visible so the
-            // operator can type. Invoke from the UI thread runs the callback directly.
+            // GetArchiveID runs from Load before the form is shown. Mono counts the form visible
+            // already during Load, so Show alone does not map it: Hide, then Show makes it visible
+            // so the operator can type. Invoke from the UI thread runs the callback directly.
+            this.Hide();
             this.Show();
             setStatusLabel(m_Lang.GetTranslation(m_LangID, "TransactionDialog", "ARCHIVE_ID", "Arkistoviite"));
             ManualAuthorizationCallback d = new ManualAuthorizationCallback(ManualAuthorizationCallbackFunction);

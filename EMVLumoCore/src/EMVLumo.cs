@@ -725,6 +725,7 @@ namespace fi.zenleren.EMVLumoEvents
             try
             {
                 TransactionDialog dlg = new TransactionDialog(ref m_Terminal, m_UILanguageID);
+                dlg.HasErrorMessage += m_Storage.ReceiveError;
                 if (multiCurrency)
                 {
                     dlg.MultiCurrencyTransaction((Terminal.TransactionTypes)m_TransactionType, m_MultiCurrencyAmount, m_ArchiveID,
