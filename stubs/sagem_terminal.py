@@ -46,7 +46,8 @@ TRACK2 = PAN + '=28121010000012300000'
 LOYALTY = ('6046420000005678', 2, 'STL01', 'GOLD', '2812')
 FLEET_PIN = '1234'
 PROPS = ['SN20180001', '1.02', 'ML30', 'MID4711', 'POS1', 'TID0815']
-HEADER, CURRENCY = 'STAND-IN SHOP', 'EUR'
+HEADER, CURRENCY, CURRENCY_CODE = 'STAND-IN SHOP', 'EUR', '978'
+CODES = {'978': 'EUR', '752': 'SEK', '578': 'NOK', '208': 'DKK', '840': 'USD'}   # ISO 4217 numeric -> letters
 
 
 def crc16(data):
@@ -153,7 +154,7 @@ class Terminal:
         self.host_port = host_port
         self.state = {'keys': '1234', 'display': '', 'printed': '', 'language': '', 'menu': '1',
                       'button': '1', 'menuitem': '1', 'carddelay': '300', 'requests': '', 'state': '4'}
-        self.questions, self.batch, self.last = [], [], None
+        self.questions, self.batch, self.last, self.rows = [], [], None, {}
         self.cancel, self.running, self.archive_no = False, False, 0
         self.waiting, self.replies = None, queue.Queue()
         self.jobs = queue.Queue()
@@ -216,6 +217,11 @@ class Terminal:
     # ---- transactions
     def do_MakeTransaction(self, cmd, t):
         kind, amount, archive = num(t.get(0, b'')), num(t.get(1, b'')), text(t.get(3, b''))
+        others = []                                          # a multi-currency price: tag 0x10 "currency=amount;..."
+        for item in filter(None, text(t.get(0x10, b'')).split(';')):
+            code, _, cents = item.partition('=')
+            if code.upper() in (CURRENCY, CURRENCY_CODE): amount = int(cents)   # charged in its own currency
+            else: others.append(money(int(cents), CODES.get(code, code.upper())))
         if not archive:
             self.archive_no += 1; archive = 'A%06d' % self.archive_no
         self.running, self.cancel, self.state['state'] = True, False, '7'
@@ -250,7 +256,7 @@ class Terminal:
         self.send(cmd, ASYNC_OK, head + tlv(7, i32(ENTERING_PIN)))
         if result == APPROVED and not code and kind == 0:
             result, code = self.authorize(kind, amount, archive)
-        receipt = lambda copy: receipt_data(copy, kind, amount, archive, result, code)
+        receipt = lambda copy: receipt_data(copy, kind, amount, archive, result, code, others)
         self.send('PrintTransactionReceipt', REQUEST, receipt('0'))
         self.send('PrintTransactionReceipt', REQUEST, receipt('1'))
         if result == APPROVED: self.batch.append(amount if kind != 1 else -amount)
@@ -326,10 +332,11 @@ class Terminal:
         self.send(cmd, data=tlv(3, i32(min(int(self.state['menuitem']), max(len(items), 1)))))
 
     def do_DoDisplay(self, cmd, t):
-        blob, rows, i = t.get(0, b'\0\0\0\0\0'), [], 5
+        blob, i = t.get(0, b'\0\0\0\0\0'), 5
+        if not blob[0]: self.rows = {}                       # clear flag: 0 clears (as Sagem.cs reads it)
         while i + 3 <= len(blob):
-            n = blob[i + 2]; rows.append(text(blob[i + 3:i + 3 + n])); i += 3 + n
-        self.state['display'] = '\n'.join(rows)
+            n = blob[i + 2]; self.rows[blob[i]] = text(blob[i + 3:i + 3 + n]); i += 3 + n
+        self.state['display'] = '\n'.join(self.rows[r] for r in sorted(self.rows))
         self.send(cmd, data=tlv(0, blob) + tlv(1, t.get(1, i32(0))))
         if not num(t.get(1, i32(0))): self.send('IdleState', REQUEST)  # a passive display: back to idle
 
@@ -357,15 +364,16 @@ class Terminal:
         self.send(cmd) if cmd in CMD else log('unknown command', cmd)
 
 
-def money(cents): return '%s%d,%02d %s' % ('-' if cents < 0 else '', abs(cents) // 100, abs(cents) % 100, CURRENCY)
+def money(cents, currency=CURRENCY): return '%s%d,%02d %s' % ('-' if cents < 0 else '', abs(cents) // 100, abs(cents) % 100, currency)
 
 
-def receipt_data(copy, kind, amount, archive, result, code):
+def receipt_data(copy, kind, amount, archive, result, code, others=()):
     """Receipt as Sagem's TLVTagsForReceipt reads it: outer tag/length, then 4-char tag, 4 hex length, value."""
     items = [('0062', copy), ('0005', 'Merchant'), ('0006', PROPS[3]), ('0007', 'Terminal'), ('0008', PROPS[5]),
              ('000D', 'Card'), ('000E', MASKED), ('0015', 'Refund' if kind == 1 else 'Purchase'), ('0016', money(amount)),
              ('0019', 'Archive'), ('001A', archive), ('001D', ('APPROVED ' + code) if result == APPROVED else 'DECLINED'),
              ('001E', 'TOTAL'), ('001F', money(amount))]
+    if others: items.append(('0075', 'Also: ' + ', '.join(others)))   # the price in the other currencies
     if copy == '0': items.append(('0000', HEADER))
     inner = b''.join(s(k) + s('%04X' % len(v)) + s(v) for k, v in items)
     return struct.pack('>II', 0, len(inner)) + inner

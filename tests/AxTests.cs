@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using fi.zenleren;
 using Xunit;
 
@@ -30,6 +31,39 @@ namespace LumoTests
                 Assert.Contains(TerminalStandIn.ReceiptHeader, ax.ReceiptMerchant);
                 Assert.Contains("12,50 " + TerminalStandIn.Currency, ax.ReceiptCustomer);
                 Assert.Contains("EnableDisableMenu", terminal.Requests);
+                ax.CloseConnection();
+            }
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void RestartTwiceThenPurchase()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ax-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            using (var terminal = new TerminalStandIn(false))
+            {
+                var ax = new EMVLumoAx();
+                ax.TerminalDeviceType = EMVLumoAx.TerminalDeviceTypes.SagemML30;
+                ax.CommunicationPortname = terminal.PortName;
+                ax.DataStroragePath = folder;
+                // A reboot reports TerminalRebooting, then the start-up ends with the properties read again (TerminalReady).
+                var ready = new AutoResetEvent(false);
+                bool rebooting = false;
+                ax.OnTerminalStateChanged += state =>
+                {
+                    if (state == (int)EMVLumoAx.TerminalStates.TerminalRebooting) rebooting = true;
+                    else if (rebooting && state == (int)EMVLumoAx.TerminalStates.TerminalReady) { rebooting = false; ready.Set(); }
+                };
+                Assert.True(ax.OpenConnection(), ax.FailureInfo);
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(ax.RestartTerminal());
+                    Assert.True(ready.WaitOne(30000), "restart " + (i + 1) + " did not end");
+                }
+                ax.Amount = 1250;
+                Assert.True(ax.MakeTransaction(EMVLumoAx.TransactionTypes.Purchase), ax.FailureInfo);
+                Assert.Contains("12,50 " + TerminalStandIn.Currency, ax.ReceiptCustomer);
                 ax.CloseConnection();
             }
             try { Directory.Delete(folder, true); } catch (IOException) { }

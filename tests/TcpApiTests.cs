@@ -216,5 +216,16 @@ namespace LumoTests
             string answer = DoPay("<EmvCard><DoPay>1</DoPay><SetAmount>" + TerminalStandIn.DeclinedAmount + "</SetAmount><SetArchieve>A2</SetArchieve></EmvCard>");
             Assert.Matches("^<EmvCard><DoPay>False</DoPay><GetInfo>.+</GetInfo>", answer);
         }
+
+        [Fact]
+        public void MultiCurrencyPurchaseIsChargedInTheTerminalsCurrency()
+        {
+            // DoPay gives no "other" amount table. The price is 10,00 EUR or 5,00 SEK: the terminal charges its own currency.
+            string answer = DoPay("<EmvCard><DoPay>1</DoPay><SetAmount CurrencyCode=\"978\">1000</SetAmount><AddAmount CurrencyCode=\"752\">500</AddAmount><SetArchieve>M1</SetArchieve></EmvCard>");
+            Assert.StartsWith("<EmvCard><DoPay>True</DoPay>", answer);
+            Assert.Contains("<GetCurrency>EUR</GetCurrency>", answer);
+            Assert.Matches("(?s)<GetReceipt>.*TOTAL: +10,00 EUR.*</GetReceipt>", answer);
+            Assert.Contains("5,00 SEK", answer);
+        }
     }
 }

@@ -494,12 +494,12 @@ namespace fi.zenleren
 
 					m_VikingTerminal = System.Convert.ToBoolean(strVikingTerminal);
 				}
-				// Port and device type are applied only when a port name is set and not on Windows
-				// CE. Enum.Parse ignores case, and a name that matches no TerminalDeviceTypes
+				// Port and device type are applied only when a port name is set or AutoCommPort, and
+				// not on Windows CE. Enum.Parse ignores case, and a name that matches no TerminalDeviceTypes
 				// member throws into the catch below.
-				if (m_CommPortName != null && m_CommPortName != "" && System.Environment.OSVersion.Platform != System.PlatformID.WinCE)
+				if ((m_AutoCommPort || m_CommPortName != null && m_CommPortName != "") && System.Environment.OSVersion.Platform != System.PlatformID.WinCE)
 				{
-					Lumo.CommunicationPortname = m_CommPortName;
+					Lumo.CommunicationPortname = CommPortToOpen();
 					Lumo.TerminalDeviceType = (EMVLumo.TerminalDeviceTypes) Enum.Parse(typeof(EMVLumo.TerminalDeviceTypes), m_DeviceType, true);				
 				}
 				Lumo.VikingTerminal = m_VikingTerminal;
@@ -623,6 +623,20 @@ namespace fi.zenleren
 		}
 		
 		/// <summary>
+		/// With AutoCommPort the port of the first Sagem terminal that Sagem finds (over WMI; "N/A"
+		/// when it finds none), else CommPort.
+		/// </summary>
+		private string CommPortToOpen()
+		{
+			string port = m_CommPortName;
+			if (m_AutoCommPort)
+			{
+				new fi.zenleren.EMVLumoDevice.Sagem(out port);
+			}
+			return port;
+		}
+		
+		/// <summary>
 		/// Runs on the background thread started by StartComm. FineDining listens on
 		/// m_ServerPortRFP.
 		/// </summary>
@@ -686,9 +700,9 @@ namespace fi.zenleren
                 // name that Enum.Parse rejects is logged to file, and the listener is not started.
                 try
                 {
-				    if (m_CommPortName != null)
+				    if (m_AutoCommPort || m_CommPortName != null)
 				    {
-					    Lumo.CommunicationPortname = m_CommPortName;
+					    Lumo.CommunicationPortname = CommPortToOpen();
 				    }
 				    if (m_DeviceType != null)
 				    {

@@ -222,6 +222,7 @@ namespace fi.zenleren
 				if (AutoCommPort == true)
 				{
 					EMV.AutoCommPort = true;
+					EMV.DeviceType = DeviceType;
 				}
 				else if (UseCommPort == true)
 				{

@@ -298,8 +298,8 @@ namespace fi.zenleren
 		}
 		
 		/// <summary>
-		/// MulticurrencyAmount maps int currency codes to int amounts in hundredths. Only codes
-		/// defined in CurrencyCodes are shown.
+		/// MulticurrencyAmount maps currency codes (978, "978" or "EUR") to int amounts in
+		/// hundredths. Only codes defined in CurrencyCodes are shown.
 		/// </summary>
 		public void MultiCurrencyTransaction(Terminal.TransactionTypes PaymentType, 
 			Hashtable MulticurrencyAmount, string ArchiveID, Hashtable MulticurrencyAmountOther, 
@@ -336,7 +336,7 @@ namespace fi.zenleren
             if (m_MulticurrencyTransaction)
             {
                 lblAmount.Font = new Font("Tahoma", 16F, FontStyle.Bold);
-                lblAmount.Size = new Size(lblAmount.Size.Width + 82, lblAmount.Size.Height + 10);
+                lblAmount.Size = new Size(lblAmount.Size.Width + 82, lblAmount.Size.Height + 24); // two lines above pnlStatus
                 lblAmount.Top =  10;
                 lblAmount.TextAlign = ContentAlignment.TopRight;
                 
@@ -348,14 +348,17 @@ namespace fi.zenleren
                     lblAmount.Text = "";
                     foreach (DictionaryEntry de in m_MulticurrencyAmount)
                     {
-                        // Key and value are unboxed as int. Any other boxed type throws
+                        // The key is read as text, so a number, its digits and the name all
+                        // parse. The value is unboxed as int; any other boxed type throws
                         // InvalidCastException, which is caught below, leaving the label with the
                         // lines built so far.
-                        string currency = ((Terminal.CurrencyCodes)Enum.Parse(typeof(Terminal.CurrencyCodes), ((int)de.Key).ToString(), true)).ToString();
+                        Terminal.CurrencyCodes code;
+                        bool parsed = Enum.TryParse(de.Key.ToString(), true, out code);
+                        string currency = code.ToString();
                         string value = "";
-                        // Enum.Parse above also accepts undefined numeric codes. Only currencies
+                        // TryParse above also accepts undefined numeric codes. Only currencies
                         // defined in CurrencyCodes get a line.
-                        if (Enum.IsDefined(typeof(Terminal.CurrencyCodes), Convert.ToInt32(de.Key)))
+                        if (parsed && Enum.IsDefined(typeof(Terminal.CurrencyCodes), code))
                         {
                          
                             // Values are in hundredths, padded to at least three digits so there

@@ -134,8 +134,9 @@ namespace fi.zenleren.EMVLumoEvents
         private int m_Amount;
         private int m_AmountOther;
         private string m_ArchiveID = "";
-        private Hashtable m_MultiCurrencyAmount;
-        private Hashtable m_MultiCurrencyAmountOther;
+        // An absent table is no amounts.
+        private Hashtable m_MultiCurrencyAmount = new Hashtable();
+        private Hashtable m_MultiCurrencyAmountOther = new Hashtable();
         private bool m_DebitPurchaseOnly;
         private bool m_ForceOnlineAuthorization;
         private string m_UILanguageID = "";
@@ -234,13 +235,11 @@ namespace fi.zenleren.EMVLumoEvents
             try
             {
                 CheckStorage();
+                // Sagem gets the port in its constructor, which makes its port watcher from it. The
+                // port is opened only after the events are subscribed: Sagem listens once it is open.
                 m_Port = new SerialPort(m_CommunicationPortname);
-                m_Port.Open();
-                // Sagem gets its port only after the events are subscribed: it listens as soon as it
-                // has one.
-                SerialPort noPort = null;
                 EldLogger eldLogger = new EldLogger(ref m_Storage);
-                m_Sagem = new Sagem(ref noPort, ref eldLogger);
+                m_Sagem = new Sagem(ref m_Port, ref eldLogger);
                 m_Sagem.HTTPRequestTimeout = m_HTTPRequestTimeout;
                 m_Sagem.HTTPProxyAuthentication = m_HTTPProxyAuthentication;
                 m_Sagem.OnlineAvailable = m_OnlineAvailable;
@@ -251,7 +250,7 @@ namespace fi.zenleren.EMVLumoEvents
                 InitTransactionEvents();
                 InitOperationEvents();
                 m_TerminalInfoRead.Reset();
-                m_Sagem.CommPort = m_Port;
+                m_Port.Open();
                 // A terminal that is already running sends no ContinueStartUp.
                 m_Sagem.GetTerminalProperties();
                 if (!m_TerminalInfoRead.WaitOne(15000, false))
@@ -260,6 +259,8 @@ namespace fi.zenleren.EMVLumoEvents
                     CloseConnection();
                     return false;
                 }
+                // A MenuState set before the connection (the stored setting) reaches the terminal now.
+                if (m_MenuState) m_Sagem.EnableDisableMenu(true);
                 return true;
             }
             catch (Exception e)
@@ -276,9 +277,6 @@ namespace fi.zenleren.EMVLumoEvents
             if (m_Sagem != null)
             {
                 CloseOperationEvents();
-                // Without a port Dispose does not touch the port watcher, which Sagem only makes
-                // when it gets the port in its constructor.
-                m_Sagem.CommPort = null;
                 m_Sagem.Dispose();
                 m_Sagem = null;
                 m_Terminal = null;
@@ -379,13 +377,13 @@ namespace fi.zenleren.EMVLumoEvents
         public Hashtable MultiCurrencyAmount
         {
             get { return m_MultiCurrencyAmount; }
-            set { m_MultiCurrencyAmount = value; }
+            set { m_MultiCurrencyAmount = value ?? new Hashtable(); }
         }
 
         public Hashtable MultiCurrencyAmountOther
         {
             get { return m_MultiCurrencyAmountOther; }
-            set { m_MultiCurrencyAmountOther = value; }
+            set { m_MultiCurrencyAmountOther = value ?? new Hashtable(); }
         }
 
         public bool DebitPurchaseOnly

@@ -37,6 +37,7 @@ namespace fi.zenleren.EMVLumoCore
         public enum CurrencyCodes
         {
             EUR = 978,
+            SEK = 752,
         }
 
         /// <summary>

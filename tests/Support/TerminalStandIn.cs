@@ -104,7 +104,7 @@ namespace LumoTests
         public string Answer(Question q) { return Get("answer." + q); }
         /// <summary>Digits the terminal keys for number and amount input (and the fleet card PIN).</summary>
         public string KeyedDigits { get { return Get("keys"); } set { Set("keys", value); } }
-        /// <summary>Rows last shown by DoDisplay, joined by "\n".</summary>
+        /// <summary>Rows the display shows, in row order, joined by "\n" (a DoDisplay that does not clear keeps the other rows).</summary>
         public string Displayed { get { return Get("display"); } }
         /// <summary>Text of the last DoPrint.</summary>
         public string Printed { get { return Get("printed"); } }
