@@ -349,9 +349,10 @@ class Terminal:
         self.state['printed'] = ('COPY Archive: ' + self.last[0]) if self.last else ''
         self.send(cmd)
 
-    def do_PrintMerchantInfo(self, cmd, t):
-        self.state['printed'] = 'Merchant:%s\nPOS:%s\nTerminal:%s' % (PROPS[3], PROPS[4], PROPS[5])
+    def do_PrintMerchantInfo(self, cmd, t):                  # the host prints it: a generic print request
+        info = s('Merchant:%s\nPOS:%s\nTerminal:%s' % (PROPS[3], PROPS[4], PROPS[5]))
         self.send(cmd)
+        self.send('GenericPrintRequest', REQUEST, struct.pack('>II', 0, len(info)) + info)
 
     def do_other(self, cmd, t):                              # MakeUpdateCheck: no update to make
         self.send(cmd) if cmd in CMD else log('unknown command', cmd)

@@ -216,5 +216,19 @@ namespace LumoTests
             string answer = DoPay("<EmvCard><DoPay>1</DoPay><SetAmount>" + TerminalStandIn.DeclinedAmount + "</SetAmount><SetArchieve>A2</SetArchieve></EmvCard>");
             Assert.Matches("^<EmvCard><DoPay>False</DoPay><GetInfo>.+</GetInfo>", answer);
         }
+
+        [Fact]
+        public void SettlementAnswersTrue()
+        {
+            Assert.Equal("<EmvCard><DoPay>True</DoPay></EmvCard>", DoPay("<EmvCard><DoPay>96</DoPay></EmvCard>"));
+        }
+
+        [Fact]
+        public void MerchantInfoAfterBatch()
+        {
+            Assert.StartsWith("<EmvCard><DoPay>True</DoPay><Transmission>", DoPay("<EmvCard><DoPay>99</DoPay></EmvCard>"));
+            string info = DoPay("<EmvCard><GetMerchantInfo>1</GetMerchantInfo></EmvCard>");
+            Assert.Matches("(?s)^<EmvCard><Generic>Merchant:" + TerminalStandIn.MerchantID + ".+Terminal:" + TerminalStandIn.TerminalID + ".*</Generic></EmvCard>$", info);
+        }
     }
 }

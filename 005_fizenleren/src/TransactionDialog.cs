@@ -416,9 +416,11 @@ namespace fi.zenleren
 			
             if (m_ManualInput)
             {
-                // Setting Checked raises CheckedChanged, which runs changeReaderMode, including
-                // its cancel wait and a payment restart, while the form is still loading.
+                // Load starts the payment in manual mode after this, so the handler, which cancels
+                // and restarts the payment, does not run for it.
+                radioButtonManual.CheckedChanged -= new System.EventHandler(this.radioButtonManual_CheckedChanged);
                 radioButtonManual.Checked = true;
+                radioButtonManual.CheckedChanged += new System.EventHandler(this.radioButtonManual_CheckedChanged);
             }
 			
             // Outside RFP the form is kept topmost and re-activated every ACTIVATEWINDOWTICKS

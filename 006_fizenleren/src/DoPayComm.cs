@@ -396,9 +396,11 @@ namespace fi.zenleren
                     {
                         InitTransactionFinishedEvent();
                         InitReceiptEvents();
+                        EMVLumo.CardEntryModes cardEntryMode = m_Lumo.CardEntryMode;
                         m_Lumo.CardEntryMode = EMVLumo.CardEntryModes.MSD;
                         m_BonusInformation.TransactionType = (int)m_Lumo.BonusTransactionType;
                         transactionOK = m_Lumo.CreateBonusTransaction(m_BonusInformation.PAN, m_BonusInformation.BonusType, m_Lumo.Amount, m_BonusInformation.Validity);
+                        m_Lumo.CardEntryMode = cardEntryMode;
                         RemoveReceiptEvents();
                         RemoveTransactionFinishedEvent();
                     }
@@ -844,6 +846,7 @@ namespace fi.zenleren
             m_LastMerchantReceipt = "";
             m_LastTransmissionReceipt = "";
             m_LastReceiptType = ReceiptTypeEvent.None;
+            m_ReceiptEvent.Reset();
             
             InitReceiptEvents();
 

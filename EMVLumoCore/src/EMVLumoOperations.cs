@@ -42,8 +42,6 @@ namespace fi.zenleren.EMVLumoEvents
         /// <summary>Set when a bonus transaction has ended; CreateBonusTransaction waits for it.</summary>
         private ManualResetEvent m_BonusTransactionDone = new ManualResetEvent(false);
         private bool m_BonusTransactionAccepted = false;
-        /// <summary>Set by a transmission receipt between SendTransactionsBatch and the end of the transmission.</summary>
-        private bool m_TransmissionReceiptReceived = false;
         #endregion
 
         #region Properties
@@ -160,7 +158,6 @@ namespace fi.zenleren.EMVLumoEvents
 
         private void Sagem_PrintTransmissionReceipt(byte[] rcptData)
         {
-            m_TransmissionReceiptReceived = true;
             if (OnPrintTransmissionReceipt != null) OnPrintTransmissionReceipt(Encoding.GetEncoding(28591).GetString(rcptData));
         }
 
@@ -187,8 +184,8 @@ namespace fi.zenleren.EMVLumoEvents
 
         /// <summary>
         /// The terminal's reply to DoDisplay means the text is shown: FineDining waits for
-        /// SU_EVT_EndDoDisplay. The end of a transmission without a transmission receipt is told
-        /// through GetLastMethodCall, which DoPay polls.
+        /// SU_EVT_EndDoDisplay. The end of a transmission is told through GetLastMethodCall, which
+        /// DoPay polls; a transmission receipt comes before it.
         /// </summary>
         private void Sagem_OperationStatus(int StatusCode, string StatusInfo)
         {
@@ -196,7 +193,7 @@ namespace fi.zenleren.EMVLumoEvents
             {
                 if (OnStatusUpdateReceived != null) OnStatusUpdateReceived((int)StatusUpdateStatusCodes.SU_EVT_EndDoDisplay, StatusInfo);
             }
-            else if (StatusCode == (int)EMVLumoAPI.StatusCode.SendingTransmissionEnd && !m_TransmissionReceiptReceived)
+            else if (StatusCode == (int)EMVLumoAPI.StatusCode.SendingTransmissionEnd)
             {
                 m_LastMethodCall = (MethodCalls)TerminalCommandResults.RESULT_NO_TRANSMISSION_RECEIPT;
             }
@@ -424,8 +421,8 @@ namespace fi.zenleren.EMVLumoEvents
 
         /// <summary>
         /// Sends the stored transactions to the host with the batch method. A transmission receipt
-        /// comes as OnPrintTransmissionReceipt; a transmission that ends without one sets
-        /// GetLastMethodCall to RESULT_NO_TRANSMISSION_RECEIPT.
+        /// comes as OnPrintTransmissionReceipt; the end of the transmission sets GetLastMethodCall
+        /// to RESULT_NO_TRANSMISSION_RECEIPT, after the receipt when one came. FailureInfo is the batch's.
         /// </summary>
         public bool SendTransactionsBatch(TransactionBatchMethods BatchMethod)
         {
@@ -434,7 +431,7 @@ namespace fi.zenleren.EMVLumoEvents
                 m_LastMethodCall = (MethodCalls)TerminalCommandResults.RESULT_TERMINAL_NOT_READY;
                 return false;
             }
-            m_TransmissionReceiptReceived = false;
+            m_FailureInfo = "";
             m_LastMethodCall = MethodCalls.ListenEvent;
             return m_Sagem.SendTransactions((int)BatchMethod);
         }
