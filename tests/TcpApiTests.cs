@@ -227,5 +227,19 @@ namespace LumoTests
             Assert.Matches("(?s)<GetReceipt>.*TOTAL: +10,00 EUR.*</GetReceipt>", answer);
             Assert.Contains("5,00 SEK", answer);
         }
+
+        [Fact]
+        public void SettlementAnswersTrue()
+        {
+            Assert.Equal("<EmvCard><DoPay>True</DoPay></EmvCard>", DoPay("<EmvCard><DoPay>96</DoPay></EmvCard>"));
+        }
+
+        [Fact]
+        public void MerchantInfoAfterBatch()
+        {
+            Assert.StartsWith("<EmvCard><DoPay>True</DoPay><Transmission>", DoPay("<EmvCard><DoPay>99</DoPay></EmvCard>"));
+            string info = DoPay("<EmvCard><GetMerchantInfo>1</GetMerchantInfo></EmvCard>");
+            Assert.Matches("(?s)^<EmvCard><Generic>Merchant:" + TerminalStandIn.MerchantID + ".+Terminal:" + TerminalStandIn.TerminalID + ".*</Generic></EmvCard>$", info);
+        }
     }
 }
