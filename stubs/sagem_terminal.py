@@ -303,9 +303,11 @@ class Terminal:
         self.send('PrintTransmissionReceipt', REQUEST, struct.pack('>II', 0, len(rcpt)) + rcpt)
         self.send('SendingTransmissionData', REQUEST, tlv(0, i32(0xF0)))
         self.state['state'] = '4'
+        self.send('IdleState', REQUEST)
 
     def do_PrintPreviousPaymentReceipt(self, cmd, t):
         self.send(cmd, data=self.last[1] if self.last else b'')
+        self.send('IdleState', REQUEST)
 
     def do_GetPreviousPaymentParameters(self, cmd, t):
         if not self.last: return self.send(cmd)
@@ -348,6 +350,7 @@ class Terminal:
     def do_PrintPreviousReceipt(self, cmd, t):               # on the terminal's own printer
         self.state['printed'] = ('COPY Archive: ' + self.last[0]) if self.last else ''
         self.send(cmd)
+        self.send('IdleState', REQUEST)
 
     def do_PrintMerchantInfo(self, cmd, t):
         self.state['printed'] = 'Merchant:%s\nPOS:%s\nTerminal:%s' % (PROPS[3], PROPS[4], PROPS[5])

@@ -178,6 +178,38 @@ namespace LumoTests
         }
     }
 
+    /// <summary>The synchronous purchase on an agent of its own: an agent that freezes fails this class alone.</summary>
+    [Collection("Terminal agent")]
+    public class MakeTransactionTcpApiTests : IClassFixture<XmlAgent>
+    {
+        XmlAgent m_Agent;
+        public MakeTransactionTcpApiTests(XmlAgent agent) { m_Agent = agent; }
+
+        [Fact]
+        public void MakeTransactionWithPinBypassAnsweredByPos()
+        {
+            int port = m_Agent.Port;
+            Pos.Ask(port, "<SetMessagesInTransactionDialog><Value>False</Value></SetMessagesInTransactionDialog>");
+            Pos.Ask(port, "<SetAmount><Value>1500</Value></SetAmount>");
+            m_Agent.Terminal.Ask(TerminalStandIn.Question.PinBypass);
+            string all = "";
+            DateTime end = DateTime.Now.AddSeconds(60);
+            using (Pos pos = new Pos(port))
+            {
+                pos.Send("<EMVLumo><MakeTransaction><TransactionType>0</TransactionType></MakeTransaction></EMVLumo>");
+                // a frozen agent sends nothing but its keep-alives: the deadline ends the wait
+                for (string msg = pos.Next(); msg != null && DateTime.Now < end; msg = pos.Next())
+                {
+                    all += msg + "\n";
+                    if (msg.Contains("<BypassPINRequest />"))
+                        pos.Send("<EMVLumo><BypassPINRequest><BypassAccepted>True</BypassAccepted></BypassPINRequest></EMVLumo>");
+                }
+            }
+            Assert.Contains("<MakeTransaction><Result>True</Result></MakeTransaction>", all);
+            Assert.Equal("1", m_Agent.Terminal.Answer(TerminalStandIn.Question.PinBypass));
+        }
+    }
+
     /// <summary>A POS on DoPay: one request per connection, the answer in ISO-8859-15, then the agent closes.</summary>
     [Collection("Terminal agent")]
     public class DoPayTcpApiTests : IClassFixture<DoPayAgent>

@@ -14,6 +14,7 @@ namespace fi.zenleren
 		private EMVParser m_parser;
 		private bool m_StoppingCheckEvents = false;
 		private bool m_ContinueCheckEvents = false;
+		private bool m_InSyncTransaction = false;
 		private DataStorage m_Storage;
 		private EMVLumo m_Lumo;
 		private TxtLogger m_TxtLogger;
@@ -100,6 +101,9 @@ namespace fi.zenleren
 
 		public void SyncronousSendMode(bool modeIsOn)
 		{
+			// The listen loop inside MakeTransaction (it clears the flag at its next round) reads nothing: the question handler reads the answer alone
+			if (m_InSyncTransaction)
+				return;
 			if (modeIsOn)
 			{
 				m_StoppingCheckEvents = true;
@@ -764,6 +768,7 @@ namespace fi.zenleren
 					m_Disconnect = false;
 					m_Server.KeepSocketOpen = true;
 					string type = (string)HT["TransactionType"];
+					m_InSyncTransaction = true;
 					bool result = m_Lumo.MakeTransaction((EMVLumo.TransactionTypes)Convert.ToInt32(type));
 					message.MakeTransaction(result);
 					//Send
@@ -789,6 +794,7 @@ namespace fi.zenleren
 					m_Disconnect = false;
 					m_Server.KeepSocketOpen = true;
 					string type = (string)HT["TransactionType"];
+					m_InSyncTransaction = true;
 					bool result = m_Lumo.MakeMultiCurrencyTransaction((EMVLumo.TransactionTypes)Convert.ToInt32(type));
 					message.MakeMultiCurrencyTransaction(result);
 					//Send
@@ -1209,6 +1215,7 @@ namespace fi.zenleren
 			string StringMessage = "";
 			while (m_Running)
 			{
+				m_InSyncTransaction = false;
 				if (m_StoppingCheckEvents)
 				{
 					while (m_ContinueCheckEvents == false)
