@@ -155,7 +155,7 @@ class Terminal:
         self.state = {'keys': '1234', 'display': '', 'printed': '', 'language': '', 'menu': '1',
                       'button': '1', 'menuitem': '1', 'carddelay': '300', 'requests': '', 'state': '4'}
         self.questions, self.batch, self.last, self.rows = [], [], None, {}
-        self.cancel, self.running, self.archive_no = False, False, 0
+        self.cancel, self.running, self.archive_no, self.told = False, False, 0, False
         self.waiting, self.replies = None, queue.Queue()
         self.jobs = queue.Queue()
         self.link = Link(link_fd, self.on_frame)
@@ -190,6 +190,7 @@ class Terminal:
             except Exception as e: log('error in', cmd, repr(e))
 
     def startup(self):
+        self.told = False
         self.send('ContinueStartUp', REQUEST, tlv(0, i32(1)))
 
     # ---- start-up and terminal information
@@ -200,6 +201,8 @@ class Terminal:
 
     def do_GetTerminalProperties(self, cmd, t):
         self.send(cmd, data=b''.join(tlv(i, s(v)) for i, v in enumerate(PROPS)) + tlv(0x0A, i32(0)))
+        if self.told: self.send('IdleState', REQUEST)        # read again (LoadParameters): back to idle
+        self.told = True                                     # the first read opens the connection
 
     def do_GetTerminalState(self, cmd, t):
         self.send(cmd, data=tlv(0, i32(int(self.state['state']))))

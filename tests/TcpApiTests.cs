@@ -176,6 +176,21 @@ namespace LumoTests
             Assert.Contains("<TransactionFinished>", all);
             Assert.Equal("1", m_Agent.Terminal.Answer(TerminalStandIn.Question.PinBypass));
         }
+
+        [Fact]
+        public void BatchAndLoadParametersEndWithTheConnectionClosed()
+        {
+            // In the default mode the socket is kept open until the terminal is idle again; an open one gets only keep-alives.
+            foreach (string request in new[] { "<SendTransactionsBatch><BatchMethod>0</BatchMethod></SendTransactionsBatch>", "<LoadParameters/>" })
+                using (Pos pos = new Pos(m_Agent.Port))
+                {
+                    pos.Send("<EMVLumo>" + request + "</EMVLumo>");
+                    DateTime end = DateTime.Now.AddSeconds(30);
+                    string msg = pos.Next();
+                    while (msg != null && DateTime.Now < end) msg = pos.Next();
+                    Assert.Null(msg);
+                }
+        }
     }
 
     /// <summary>The synchronous purchase on an agent of its own: an agent that freezes fails this class alone.</summary>
