@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -138,5 +139,54 @@ namespace LumoTests
             }
             watchdog.Stop();
         }
+
+        [Fact]
+        public void WindowClosedWhileXmlCommRunsExitsCleanly()
+        {
+            int servicePort = FreePort();
+            var storage = new DataStorage(m_Folder);
+            storage.SaveSettingString("EMVLumoAgent_StartTCP", "True");
+            storage.SaveSettingString("EMVLumoAgent_CommType", "XMLCOMM");
+            storage.SaveSettingString("EMVLumoAgent_ServerPort", servicePort.ToString());
+            StartAgent("");
+            Connect(servicePort).Close();
+            Thread.Sleep(2000);
+            // What a window manager sends when the user closes the window.
+            IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children;
+            int count;
+            XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+            var close = new XClientMessageEvent { type = 33, format = 32, message_type = XInternAtom(display, "WM_PROTOCOLS", false), protocol = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+            for (int i = 0; i < count; i++)
+            {
+                IntPtr name;
+                close.window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+                if (XFetchName(display, close.window, out name) != 0 && Marshal.PtrToStringAnsi(name).StartsWith("EMV.Lumo Agent"))
+                {
+                    XSendEvent(display, close.window, false, IntPtr.Zero, ref close);
+                }
+            }
+            XCloseDisplay(display);
+            Assert.True(m_Agent.WaitForExit(30000), "the window did not end the process");
+            Assert.Equal(0, m_Agent.ExitCode);
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct XClientMessageEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public int send_event;
+            public IntPtr display, window, message_type;
+            public int format;
+            public IntPtr protocol;
+        }
+
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport("libX11.so.6")] private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+        [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XClientMessageEvent e);
     }
 }

@@ -180,7 +180,11 @@ namespace fi.zenleren
 		{
 			if (this.InvokeRequired)
 			{
-				this.BeginInvoke(new ErrorMessageEventHandler(ShowError), className, functionName, errorMessage);
+				// Once the window is gone, the error only reaches the log and the storage.
+				if (this.IsHandleCreated)
+				{
+					this.BeginInvoke(new ErrorMessageEventHandler(ShowError), className, functionName, errorMessage);
+				}
 				return;
 			}
 			txtErrors.AppendText(DateTime.Now.ToString("HH:mm:ss") + " " + className + "." + functionName + ": " + errorMessage + "\r\n");
