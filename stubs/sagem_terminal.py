@@ -150,8 +150,8 @@ class Link:
 
 
 class Terminal:
-    def __init__(self, link_fd, host_port):
-        self.host_port = host_port
+    def __init__(self, link_fd, host_port, slave):
+        self.host_port, self.slave = host_port, slave
         self.state = {'keys': '1234', 'display': '', 'printed': '', 'language': '', 'menu': '1',
                       'button': '1', 'menuitem': '1', 'carddelay': '300', 'requests': '', 'state': '4'}
         self.questions, self.batch, self.last, self.rows = [], [], None, {}
@@ -201,8 +201,11 @@ class Terminal:
 
     def do_GetTerminalProperties(self, cmd, t):
         self.send(cmd, data=b''.join(tlv(i, s(v)) for i, v in enumerate(PROPS)) + tlv(0x0A, i32(0)))
-        if self.told: self.send('IdleState', REQUEST)        # read again (LoadParameters): back to idle
-        self.told = True                                     # the first read opens the connection
+        attr = termios.tcgetattr(self.slave)                 # the agent's open sets a speed: not B75
+        opened, attr[4], attr[5] = attr[4] != termios.B75, termios.B75, termios.B75
+        termios.tcsetattr(self.slave, termios.TCSANOW, attr)
+        if self.told and not opened: self.send('IdleState', REQUEST)   # read again (LoadParameters): back to idle
+        self.told = True                                     # the first read after an open opens the connection
 
     def do_GetTerminalState(self, cmd, t):
         self.send(cmd, data=tlv(0, i32(int(self.state['state']))))
@@ -405,7 +408,7 @@ def main():
     attr = termios.tcgetattr(slave)
     attr[4] = attr[5] = termios.B50                          # a speed no owner sets: a change means "opened"
     termios.tcsetattr(slave, termios.TCSANOW, attr)
-    term = Terminal(master, int(sys.argv[2]))
+    term = Terminal(master, int(sys.argv[2]), slave)
     socketserver.ThreadingTCPServer.daemon_threads = True
     ctl = socketserver.ThreadingTCPServer(('127.0.0.1', 0), Control)
     ctl.terminal = term

@@ -29,6 +29,9 @@ namespace LumoTests
                 {
                     TcpAgent.Until(() => oscarOut.Contains("LISTENING"));
                     agent.Terminal.KeyedDigits = "4711";
+                    // The agent restarted against a terminal that keeps running: it opens the port again.
+                    agent.Lumo.CloseConnection();
+                    Assert.True(agent.Lumo.OpenConnection(), agent.Lumo.FailureInfo);
                     FineDining fd = new FineDining(ref agent.Storage, ref agent.Lumo, rfpPort, ref agent.Logger);
                     Thread t = new Thread(fd.Start);
                     t.IsBackground = true;
