@@ -180,10 +180,13 @@ namespace fi.zenleren
 		{
 			if (this.InvokeRequired)
 			{
-				// Once the window is gone, the error only reaches the log and the storage.
-				if (this.IsHandleCreated)
+				// Once the window is gone, or goes while this runs, the error only reaches the log and the storage.
+				try
 				{
 					this.BeginInvoke(new ErrorMessageEventHandler(ShowError), className, functionName, errorMessage);
+				}
+				catch (InvalidOperationException)
+				{
 				}
 				return;
 			}
