@@ -91,6 +91,29 @@ namespace LumoTests
         }
 
         [Fact]
+        public void ReceiptHandlerFailureIsReportedAndTheTransactionStillEnds()
+        {
+            var errors = new List<string>();
+            m_Sagem.HasErrorMessage += (c, f, e) => { lock (errors) errors.Add(f + ": " + e); };
+            m_Sagem.OnPrintTransactionReceipt += (type, text) => { throw new IOException("printer out of paper"); };
+            Assert.True(Purchase(1250));
+            Assert.True(m_Done.WaitOne(30000));
+            Assert.Equal((int)AuthorizationResults.OnlineAuthorized, m_Result);
+            lock (errors) Assert.Contains("ResponseParser: printer out of paper", errors);
+        }
+
+        [Fact]
+        public void PortGivenAfterConstructionIsDisposedCleanly()
+        {
+            SerialPort none = null;
+            DataStorage storage = new DataStorage(m_Dir);
+            EldLogger logger = new EldLogger(ref storage);
+            Sagem later = new Sagem(ref none, ref logger);
+            later.CommPort = new SerialPort(m_StandIn.PortName, 9600);
+            later.Dispose();
+        }
+
+        [Fact]
         public void CancelEndsTheRunningTransaction()
         {
             m_StandIn.CardDelayMs = 20000;

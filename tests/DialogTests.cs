@@ -103,6 +103,22 @@ namespace LumoTests
         }
 
         [Fact]
+        public async Task CloseAfterAReaderModeChangeCancelsTheRestartedPayment()
+        {
+            m_StandIn.CardDelayMs = 20000;
+            m_Lumo.Amount = 432;
+            Task<bool> made = Task.Run(() => m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.PURCHASE));
+            RadioButton manual = (RadioButton)Find("4.32", "radioButtonManual");
+            // Cancels the payment and starts it again in manual mode; the cancelled one's end is swallowed.
+            manual.Invoke((Action)(() => manual.Checked = true));
+            Form dialog = manual.FindForm();
+            dialog.Invoke((Action)(() => dialog.Close()));
+            Assert.Same(made, await Task.WhenAny(made, Task.Delay(40000)));
+            Assert.False(made.Result);
+            Assert.Equal(2, Array.FindAll(m_StandIn.Requests, r => r == "CancelTransaction").Length);
+        }
+
+        [Fact]
         public async Task HotCardRefusedWithTheNoButtonReachesTheTerminal()
         {
             Assert.False(await MakeAndPress(TerminalStandIn.Question.HotCard, "noButton"));

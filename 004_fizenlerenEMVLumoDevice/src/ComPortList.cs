@@ -53,17 +53,24 @@ namespace fi.zenleren.EMVLumoDevice
             try
             {
                 SelectQuery s = new SelectQuery("Win32_PnPEntity");
-                ManagementObjectSearcher myDevice = new ManagementObjectSearcher(s);
                 string comPort;
                 string devId;
-                foreach (ManagementObject obj in myDevice.Get())
+                using (ManagementObjectSearcher myDevice = new ManagementObjectSearcher(s))
+                using (ManagementObjectCollection found = myDevice.Get())
+                foreach (ManagementObject obj in found)
                 {
-                    if (obj["Name"].ToString().ToUpper().Contains("(COM") || 
-                        obj["Name"].ToString().ToUpper().Contains("TELIUM COMM"))
+                    // An entity without a Name reads as "" and matches neither text.
+                    if (Convert.ToString(obj["Name"]).ToUpper().Contains("(COM") || 
+                        Convert.ToString(obj["Name"]).ToUpper().Contains("TELIUM COMM"))
                     {
-                        // "Port (COM3)" becomes "3)" here, then "COM3" below.
-                        comPort = obj["Name"].ToString().Substring(obj["Name"].ToString().IndexOf("(COM") + 4);
-                        comPort = "COM" + comPort.TrimEnd(')');
+                        // "Port (COM3)" becomes "3)" here, then "COM3" below. A name without
+                        // "(COM" has no port and is stored as "N/A".
+                        comPort = "N/A";
+                        if (obj["Name"].ToString().ToUpper().IndexOf("(COM") >= 0)
+                        {
+                            comPort = obj["Name"].ToString().Substring(obj["Name"].ToString().ToUpper().IndexOf("(COM") + 4);
+                            comPort = "COM" + comPort.TrimEnd(')');
+                        }
                         devId = (obj["PNPDeviceID"]).ToString().ToUpper();
                         // The upper-cased ID is used only for matching. The entry keeps the casing
                         // WMI reported.

@@ -88,6 +88,12 @@ namespace fi.zenleren.EMVLumoDevice
                 // branch in UsbEventArrived.
                 query.Condition = @"TargetInstance ISA 'Win32_USBControllerDevice'";
 
+                // A watcher from an earlier Start is stopped and released before it is replaced.
+                if (m_MEW != null)
+                {
+                    m_MEW.Stop();
+                    m_MEW.Dispose();
+                }
                 m_MEW = new ManagementEventWatcher(query);
 
                 // The handler runs on a WMI thread, so PortStateChangeReceived subscribers run

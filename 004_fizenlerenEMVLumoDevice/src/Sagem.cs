@@ -149,8 +149,8 @@ namespace fi.zenleren.EMVLumoDevice
             CommPort = CommunicationPort;
 
             // The connection watcher is only created when a port was given.
-            // RemovePortConnectionEvent and AddPortConnectionEvent test m_Port for the same
-            // reason.
+            // RemovePortConnectionEvent and AddPortConnectionEvent test for the watcher, since a
+            // port assigned later through CommPort gets none.
             if (m_Port != null)
             {
                 m_PortConnectionHandler = new PortConnectionHandler();
@@ -644,8 +644,16 @@ namespace fi.zenleren.EMVLumoDevice
                 {
                     // Slot 0 is parsed outside the lock. Only the shift is locked, and
                     // AddReceivedMessageToArray only appends, so slot 0 is not overwritten while
-                    // it is parsed.
-                    ParseReply(m_ReceivedArray[0]);
+                    // it is parsed. A message whose parsing throws is reported and dropped, so
+                    // the parser thread goes on with the next one.
+                    try
+                    {
+                        ParseReply(m_ReceivedArray[0]);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        OnErrors("ResponseParser", ex.Message);
+                    }
                     lock (this)
                     {
                         for (int i = 0; i < (m_ReceivedMessages - 1); i++)
@@ -1090,7 +1098,7 @@ namespace fi.zenleren.EMVLumoDevice
 
         private void RemovePortConnectionEvent()
         {
-            if (m_Port != null)
+            if (m_PortConnectionHandler != null)
             {
                 m_PortConnectionHandler.PortStateChangeReceived -= new PortConnectionHandler.PortStateChangedHandler(pch_PortStateChangeReceived);
             }
@@ -1098,7 +1106,7 @@ namespace fi.zenleren.EMVLumoDevice
 
         private void AddPortConnectionEvent()
         {
-            if (m_Port != null)
+            if (m_PortConnectionHandler != null)
             {
                 m_PortConnectionHandler.PortStateChangeReceived += new PortConnectionHandler.PortStateChangedHandler(pch_PortStateChangeReceived);
             }
@@ -3066,7 +3074,7 @@ namespace fi.zenleren.EMVLumoDevice
                 if (Tags.ContainsKey("007A"))
                 {
                     fr += "".PadLeft(LineLength, '-') + "\r\n";
-                    fr += AlignLeftAndRight(Tags["0006"].ToString() + ":", Tags["001F"].ToString(), LineLength);
+                    fr += AlignLeftAndRight(Tags["007A"].ToString() + ":", Tags["001F"].ToString(), LineLength);
                     fr += "".PadLeft(LineLength, '-') + "\r\n";
                 }
                 else if (Tags.ContainsKey("001E"))

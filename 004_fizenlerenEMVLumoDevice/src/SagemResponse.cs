@@ -103,14 +103,14 @@ namespace fi.zenleren.EMVLumoDevice
 
         /// <summary>
         /// Data must hold at least seven bytes: type in bytes 0-1 (big-endian), command ID in 2-3,
-        /// transaction ID in 4-5 and status in 6. With an empty Data it returns false and changes
+        /// transaction ID in 4-5 and status in 6. With a shorter Data it returns false and changes
         /// nothing.
         /// </summary>
         public bool ParseMessage()
         {
             bool result = false;
 
-            if (m_Data.Length > 0)
+            if (m_Data.Length >= 7)
             {
                 // get type
                 m_CommandType = (SagemMessage.SagemCommands) (m_Data[0] << 8 | m_Data[1]);

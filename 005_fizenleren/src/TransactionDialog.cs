@@ -1166,6 +1166,8 @@ namespace fi.zenleren
 			codeBox.Left = this.Width / 3 - (codeBox.Width / 2);
 			noButton.Left = (this.Width / 3) * 2 - (noButton.Width / 2);
 			btnKeyb.Left = (this.Width - 67);
+			// Each prompt starts empty, not with the digits of the previous one.
+			codeBox.Text = "";
 			codeBox.Visible = true;
 			codeBox.BringToFront();
 			Application.DoEvents();
@@ -1536,7 +1538,6 @@ namespace fi.zenleren
 		private void term_TransactionFinished(byte StatusCode, int Result,
 			string TransactionReceiverAN)
 		{
-            m_EndOfTransaction = true;
 			// StatusCode is exposed as TransactionResult. Failures detected inside this dialog use
 			// 0xFF.
 			m_TransactionResult = StatusCode;
@@ -1633,7 +1634,7 @@ namespace fi.zenleren
 						}
 						else if (Enum.IsDefined(typeof(Terminal.FailureCodes), Convert.ToInt32(de.Value)))
 						{
-							resKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString() + "\r\n";
+							resKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString();
 							res = resKey;
 						}
 						else
@@ -1681,6 +1682,9 @@ namespace fi.zenleren
                 return;
             }
 
+            // Set after the swallowed event above, so a close stays blocked while the restarted
+            // payment runs.
+            m_EndOfTransaction = true;
             Finished = true;
             if (Result == 1)
             {
