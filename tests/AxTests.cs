@@ -37,6 +37,34 @@ namespace LumoTests
         }
 
         [Fact]
+        public void MultiCurrencyPurchaseThenOneStripeReadEvent()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ax-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            using (var terminal = new TerminalStandIn())
+            {
+                var ax = new EMVLumoAx();
+                ax.TerminalDeviceType = EMVLumoAx.TerminalDeviceTypes.SagemML30;
+                ax.CommunicationPortname = terminal.PortName;
+                ax.DataStroragePath = folder;
+                Assert.True(ax.OpenConnection(), ax.FailureInfo);
+                // The price is 10,00 EUR or 5,00 SEK: the terminal charges its own currency and prints the other.
+                ax.MultiCurrencyAmount = new System.Collections.Hashtable { { 978, 1000 }, { 752, 500 } };
+                Assert.True(ax.MakeMultiCurrencyTransaction(EMVLumoAx.TransactionTypes.Purchase), ax.FailureInfo);
+                Assert.Contains("10,00 EUR", ax.ReceiptCustomer);
+                Assert.Contains("5,00 SEK", ax.ReceiptCustomer);
+                int reads = 0;
+                ax.OnMgStripeReaden += track2 => Interlocked.Increment(ref reads);
+                Assert.True(ax.ReadMagStipe());
+                for (int i = 0; i < 100 && reads == 0; i++) Thread.Sleep(100);
+                Thread.Sleep(500);
+                Assert.Equal(1, reads);
+                ax.CloseConnection();
+            }
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        [Fact]
         public void RestartTwiceThenPurchase()
         {
             string folder = Path.Combine(Path.GetTempPath(), "ax-" + Guid.NewGuid().ToString("N"));
