@@ -103,6 +103,18 @@ namespace LumoTests
         }
 
         [Fact]
+        public async Task ManualEntryPurchaseStartsOnceWithoutCancel()
+        {
+            m_Lumo.CardEntryMode = EMVLumo.CardEntryModes.MSD;
+            m_Lumo.Amount = 321;
+            Task<bool> made = Task.Run(() => m_Lumo.MakeTransaction(EMVLumo.TransactionTypes.PURCHASE));
+            Assert.Same(made, await Task.WhenAny(made, Task.Delay(40000)));
+            Assert.True(made.Result);
+            Assert.Single(Array.FindAll(m_StandIn.Requests, r => r == "MakeTransaction"));
+            Assert.DoesNotContain("CancelTransaction", m_StandIn.Requests);
+        }
+
+        [Fact]
         public async Task CloseAfterAReaderModeChangeCancelsTheRestartedPayment()
         {
             m_StandIn.CardDelayMs = 20000;
