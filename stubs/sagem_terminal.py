@@ -14,10 +14,11 @@ Control channel: TCP on 127.0.0.1:<control port>, one command per line, one repl
   ask <Question>     the next transaction puts it (CardPresent, VisualIdentification, HotCard,
                      Refund, PinBypass, ManualAuthorization)                         -> ok
   get <key>          answer.<Question> ("1"/"0", refund "accepted,full", manual auth code),
-                     keys, display, printed, language, menu, carddelay, requests (host commands
-                     received, comma separated), hostreply (last payment host answer),
+                     keys, display, printed, language, menu, carddelay, bonusdelay, requests (host
+                     commands received, comma separated), hostreply (last payment host answer),
                      state (terminal state number)                                    -> value
-  set <key> <value>  keys (digits keyed for input), button, menuitem, carddelay (ms)  -> ok
+  set <key> <value>  keys (digits keyed for input), button, menuitem, carddelay (ms),
+                     bonusdelay (ms until a loyalty card is read)                     -> ok
   startup            sends the start-up sequence (ContinueStartUp) now                -> ok
 """
 import os, sys, tty, termios, struct, threading, time, queue, socketserver
@@ -153,7 +154,7 @@ class Terminal:
     def __init__(self, link_fd, host_port, slave):
         self.host_port, self.slave = host_port, slave
         self.state = {'keys': '1234', 'display': '', 'printed': '', 'language': '', 'menu': '1',
-                      'button': '1', 'menuitem': '1', 'carddelay': '300', 'requests': '', 'state': '4'}
+                      'button': '1', 'menuitem': '1', 'carddelay': '300', 'bonusdelay': '0', 'requests': '', 'state': '4'}
         self.questions, self.batch, self.last, self.rows = [], [], None, {}
         self.cancel, self.running, self.archive_no, self.told = False, False, 0, False
         self.waiting, self.replies = None, queue.Queue()
@@ -295,8 +296,11 @@ class Terminal:
     def do_ReadBonusInformation(self, cmd, t):
         if num(t.get(0, b'')): return self.send(cmd)         # cancelled: nothing read
         pan, kind, settle, segment, valid = LOYALTY
-        self.send(cmd, data=tlv(0, s(pan)) + tlv(1, i32(kind)) + tlv(2, s(settle)) + tlv(4, s(segment))
+        send = lambda: self.send(cmd, data=tlv(0, s(pan)) + tlv(1, i32(kind)) + tlv(2, s(settle)) + tlv(4, s(segment))
                   + tlv(5, s(valid[2:] + valid[:2])) + tlv(6, i32(num(t.get(1, b'')))) + tlv(7, i32(1)))
+        delay = int(self.state['bonusdelay']) / 1000.0
+        if not delay: return send()
+        threading.Thread(target=lambda: (time.sleep(delay), send()), daemon=True).start()   # the card is shown later
 
     def do_RequestMagStripe(self, cmd, t):
         self.send(cmd, data=b'' if num(t.get(0, b'')) else tlv(0, s(TRACK2)) + tlv(3, i32(1)))

@@ -178,6 +178,33 @@ namespace LumoTests
         }
 
         [Fact]
+        public void PosThatLeavesWithoutRequestIsClosed()
+        {
+            new TcpClient("127.0.0.1", m_Agent.Port).Close();
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.LocalEndPoint.Port == m_Agent.Port && c.State == TcpState.CloseWait);
+            Assert.Contains("<GetAmount>", Pos.Ask(m_Agent.Port, "<GetAmount/>"));
+        }
+
+        [Fact]
+        public void PortInUseDoesNotSpinTheListenLoop()
+        {
+            TcpListener busy = new TcpListener(IPAddress.Any, TcpAgent.FreePort());
+            busy.Start();
+            int errors = 0;
+            EMVLumoTCP comm = new EMVLumoTCP();
+            comm.HasErrorMessage += (c, f, m) => { if (f.StartsWith("Listen")) Interlocked.Increment(ref errors); };
+            int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+            Thread t = new Thread(() => comm.StartListen(CommAPIType.XMLComm, ref m_Agent.Storage, ref m_Agent.Lumo, port, 200, ref m_Agent.Logger, false));
+            t.IsBackground = true;
+            t.Start();
+            Thread.Sleep(1000);
+            comm.StopListen();
+            busy.Stop();
+            Assert.Equal(0, errors);
+        }
+
+        [Fact]
         public void BatchAndLoadParametersEndWithTheConnectionClosed()
         {
             // In the default mode the socket is kept open until the terminal is idle again; an open one gets only keep-alives.
@@ -273,6 +300,30 @@ namespace LumoTests
             Assert.Contains("<GetCurrency>EUR</GetCurrency>", answer);
             Assert.Matches("(?s)<GetReceipt>.*TOTAL: +10,00 EUR.*</GetReceipt>", answer);
             Assert.Contains("5,00 SEK", answer);
+        }
+
+        [Fact]
+        public void UnknownTypeOrBadAmountAnswersFalseAndServesOn()
+        {
+            int purchases = Array.FindAll(m_Agent.Terminal.Requests, r => r == "MakeTransaction").Length;
+            Assert.StartsWith("<EmvCard><DoPay>False</DoPay><GetInfo>", DoPay("<EmvCard><DoPay>5</DoPay><SetAmount>1500</SetAmount></EmvCard>"));
+            Assert.StartsWith("<EmvCard><DoPay>False</DoPay><GetInfo>", DoPay("<EmvCard><DoPay>1</DoPay><SetAmount>15.00</SetAmount></EmvCard>"));
+            Assert.Equal(purchases, Array.FindAll(m_Agent.Terminal.Requests, r => r == "MakeTransaction").Length);
+            Assert.StartsWith("<EmvCard><DoPay>True</DoPay>", DoPay("<EmvCard><DoPay>1</DoPay><SetAmount>1500</SetAmount></EmvCard>"));
+        }
+
+        [Fact]
+        public void LoyaltyReadThatNeverEndsAnswersFalse()
+        {
+            m_Agent.Terminal.BonusDelayMs = 600000;
+            try
+            {
+                Assert.StartsWith("<EmvCard><DoPay>False</DoPay>", DoPay("<EmvCard><DoPay>7</DoPay></EmvCard>"));
+            }
+            finally
+            {
+                m_Agent.Terminal.BonusDelayMs = 0;
+            }
         }
 
         [Fact]

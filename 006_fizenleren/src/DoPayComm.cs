@@ -117,7 +117,15 @@ namespace fi.zenleren
                 string data = m_Server.Receive();
                 if (data != null && data != "")
                 {
-                    CheckData(data);
+                    try
+                    {
+                        CheckData(data);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrors("StartListen", ex.Message);
+                        m_Server.Send("<EmvCard><DoPay>False</DoPay><GetInfo>" + ex.Message + "</GetInfo></EmvCard>");
+                    }
                     m_Server.Close();
                 }
             }
@@ -341,7 +349,8 @@ namespace fi.zenleren
                     default:
                         m_TxtLogger.Log(TxtLogger.LogLevel.ERROR, TxtLogger.LogType.FILE, "TransactionType (" + TransactionType.ToString() + ") is not recognized.");
                         OnErrors("CheckData(DoPay)", "TransactionType (" + TransactionType.ToString() + ") is not recognized. DoPay message: " + data.ToString());
-                        break;
+                        m_Server.Send(returnData + "<DoPay>False</DoPay><GetInfo>TransactionType (" + TransactionType.ToString() + ") is not recognized.</GetInfo></EmvCard>");
+                        return;
                 }
 
                 if (bonusRead)
@@ -379,7 +388,7 @@ namespace fi.zenleren
                         }
                     }
 
-                    if (m_BonusInformation == null || m_BonusInformation.PAN == "" || m_Lumo.Amount == 0)
+                    if (m_BonusInformation == null || string.IsNullOrEmpty(m_BonusInformation.PAN) || m_Lumo.Amount == 0)
                     {
                         if (m_BonusInformation == null)
                         {
@@ -387,7 +396,7 @@ namespace fi.zenleren
                         }
                         else
                         {
-                            if (m_BonusInformation.PAN == "") { failureReason = "Loaylty card number missing"; }
+                            if (string.IsNullOrEmpty(m_BonusInformation.PAN)) { failureReason = "Loaylty card number missing"; }
                             else if (m_Lumo.Amount == 0) { failureReason = "Amount missing"; }
                             transactionOK = false;
                         }
@@ -760,7 +769,7 @@ namespace fi.zenleren
 
         private bool WaitForBonus()
         {
-            m_BonusInformationEvent.WaitOne();
+            if (!m_BonusInformationEvent.WaitOne(30000, false)) { return false; }
 
             if (m_BonusInformation.PAN != "" && m_BonusInformation.PAN != null) { return true; }
             return false;

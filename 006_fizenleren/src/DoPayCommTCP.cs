@@ -63,7 +63,7 @@ namespace fi.zenleren
                 object Value = "";
                 m_Storage.GetSetting("EMVLumo_OldTCP_ServerPort", ref Value);
                 if (Value.ToString() != "")
-                    this.m_ServerPort = Convert.ToInt16(Value);
+                    this.m_ServerPort = Convert.ToInt32(Value);
 
                 Value = "";
                 m_Storage.GetSetting("EMVLumo_OldTCP_ServerIP", ref Value);
@@ -120,6 +120,8 @@ namespace fi.zenleren
         public String Receive()
         {
             Byte[] buffer = new Byte[256];
+            Char[] chars = new Char[256];
+            Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
             String Data = null;
 
             try
@@ -132,13 +134,13 @@ namespace fi.zenleren
                 // Loop to receive all the data sent by the client.
                 while ((i = myStream.Read(buffer, 0, buffer.Length)) != 0)
                 {
-                    // Translate data bytes to a UTF-8 string.
-                    Data += System.Text.Encoding.UTF8.GetString(buffer, 0, i);
+                    // Translate data bytes to a UTF-8 string; the decoder keeps a character split between reads.
+                    Data += new String(chars, 0, utf8.GetChars(buffer, 0, i, chars, 0));
                     if (Data.IndexOf("</EmvCard>") > 0)
                         break;
                 }
 
-                if (Data.IndexOf("<EmvCard") == -1)
+                if (Data == null || Data.IndexOf("<EmvCard") == -1)
                     return null;
                 if (Data.IndexOf("</EmvCard>") == -1)
                     return null;

@@ -33,7 +33,7 @@ namespace fi.zenleren {
         }
 
         public void SetSchema(string FileName) {
-            m_Schema = new FileStream(FileName, FileMode.Open);
+            m_Schema = new MemoryStream(File.ReadAllBytes(FileName));
         }
 
         /// <summary>

@@ -200,24 +200,26 @@ namespace fi.zenleren
 
                     if (SendRFPToOscar(m_RFPNumber, terminalId))
                     {
-                        // Cleared only after a completed exchange. After a connect failure the
-                        // value remains; it is overwritten only when new input arrives.
+                        // Cleared after a completed exchange, and after a failed one below, so it is
+                        // never sent again without new input.
                         m_RFPNumber = "";
 
                         if (ProcessMessage())
                         {
                             m_methodCallState = m_Lumo.GetLastMethodCall();
                             bool bpCreated = false;
+                            TimeOuts startTimeOut = new TimeOuts(30 * 1000);
 
-                            // Waits with no timeout until the terminal begins posting or starts
-                            // the transaction started by the reply.
-                            while (m_methodCallState != EMVLumo.MethodCalls.BeginPosting && m_methodCallState != EMVLumo.MethodCalls.TransactionOnGoing)
+                            // Waits up to 30 seconds, pumping events, until the terminal begins
+                            // posting or starts the transaction started by the reply.
+                            while (m_methodCallState != EMVLumo.MethodCalls.BeginPosting && m_methodCallState != EMVLumo.MethodCalls.TransactionOnGoing && !startTimeOut.HasTimedOut())
                             {
                                 if (!bpCreated)
                                 {
                                     m_TxtLogger.Log(TxtLogger.LogLevel.Debug, TxtLogger.LogType.FILE, "Lumo current methodcall " + m_methodCallState + ", waiting for TransactionOnGoing");
                                     bpCreated = true;
                                 }
+                                Application.DoEvents();
                                 Thread.Sleep(50);
                                 m_methodCallState = m_Lumo.GetLastMethodCall();
                             }
@@ -233,6 +235,7 @@ namespace fi.zenleren
                     }
                     else
                     {
+                        m_RFPNumber = "";
                         m_LastResult = "Failed to connect oscar";
                         m_TxtLogger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.FILE, "Failed to connect oscar");
                     }
@@ -399,6 +402,10 @@ namespace fi.zenleren
                 enc = Encoding.ASCII;
             }
 
+            // A signal left from an earlier request that timed out must not end these waits.
+            m_ConnectedHandle.Reset();
+            m_SendCompleteEvent.Reset();
+            m_GotMessageEvent.Reset();
             m_WS.Connect();
             // Dont know if Environment.TickCount can wrap (rollover) so I want avoid it
             if (timeOut > Environment.TickCount)

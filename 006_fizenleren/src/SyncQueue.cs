@@ -24,11 +24,11 @@ namespace fi.zenleren
 		{
 			string result = "";
 
-			// The count is checked outside the lock, so another thread can empty the queue between
-			// the check and the Dequeue. "" is returned when the queue looks empty.
-			if (m_Queue.Count > 0)
+			// The count is checked inside the lock, so no other thread can empty the queue between
+			// the check and the Dequeue. "" is returned when the queue is empty.
+			lock (queueLock)
 			{
-				lock (queueLock)
+				if (m_Queue.Count > 0)
 				{
 					result = (string)m_Queue.Dequeue();
 				}

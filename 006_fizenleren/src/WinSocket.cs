@@ -55,8 +55,10 @@ namespace fi.zenleren
 			catch(Exception e)
 			{
 				if (OnError != null) OnError(e.ToString());
+				// A listener that failed to bind is closed, and no accept is started on it.
+				_listener.Close();
+				return;
 			}
-			// Runs even when binding failed in the try block above.
 			_listener.BeginAccept(new AsyncCallback(WaitConnections),_listener);
 
 		}
@@ -76,6 +78,8 @@ namespace fi.zenleren
 			}
 			catch (Exception e)
 			{
+				// StopListen closed the listener: no error, and no accept on it.
+				if (e is ObjectDisposedException) return;
 				if (OnError!=null) OnError(e.ToString());
 				
 				try
@@ -101,9 +105,11 @@ namespace fi.zenleren
 		{
 			try
 			{
+				// An earlier client is closed, which ends its receive loop, before the new one
+				// replaces it.
+				if (client != null) client.Close();
 				client=newclient;
-				// Starts the receive loop on the accepted client, which replaces any earlier
-				// client.
+				// Starts the receive loop on the accepted client.
 				client.BeginReceive(data,0,ByteSize,SocketFlags.None,new AsyncCallback(ReceiveData),client);
 				_Status=STATUS_CONNECTED;
 			}
@@ -120,7 +126,8 @@ namespace fi.zenleren
 			{
 				try
 				{
-					client=(Socket)iar.AsyncState;
+					// A receive of a client that has since been replaced ends here.
+					if (iar.AsyncState != client) return;
 					SocketError errorCode=SocketError.Success;
 					if (client.Connected)
 					{
@@ -192,6 +199,7 @@ namespace fi.zenleren
 			catch(Exception e)
 			{
 				if (OnError!=null) OnError(e.ToString());
+				((Socket)iar.AsyncState).Close();
 			}
 		}
 		public void SendData(byte[] buffer)

@@ -764,12 +764,12 @@ namespace fi.zenleren
 				}
 				else if (methodName.Equals("MakeTransaction"))
 				{
+					EMVLumo.TransactionTypes type = (EMVLumo.TransactionTypes)Convert.ToInt32((string)HT["TransactionType"]);
 					bool tempDisconnect = m_Disconnect;
 					m_Disconnect = false;
 					m_Server.KeepSocketOpen = true;
-					string type = (string)HT["TransactionType"];
 					m_InSyncTransaction = true;
-					bool result = m_Lumo.MakeTransaction((EMVLumo.TransactionTypes)Convert.ToInt32(type));
+					bool result = m_Lumo.MakeTransaction(type);
 					message.MakeTransaction(result);
 					//Send
 					m_Server.Send(message);
@@ -790,12 +790,12 @@ namespace fi.zenleren
 				}
 				else if (methodName.Equals("MakeMultiCurrencyTransaction"))
 				{
+					EMVLumo.TransactionTypes type = (EMVLumo.TransactionTypes)Convert.ToInt32((string)HT["TransactionType"]);
 					bool tempDisconnect = m_Disconnect;
 					m_Disconnect = false;
 					m_Server.KeepSocketOpen = true;
-					string type = (string)HT["TransactionType"];
 					m_InSyncTransaction = true;
-					bool result = m_Lumo.MakeMultiCurrencyTransaction((EMVLumo.TransactionTypes)Convert.ToInt32(type));
+					bool result = m_Lumo.MakeMultiCurrencyTransaction(type);
 					message.MakeMultiCurrencyTransaction(result);
 					//Send
 					m_Server.Send(message);

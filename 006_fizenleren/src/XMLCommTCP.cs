@@ -47,6 +47,8 @@ namespace fi.zenleren {
         private SyncQueue m_SendQueue = new SyncQueue();
         private byte[] m_Buffer = new byte[m_BufferSize];
         private string m_StringBuffer = "";
+        private Decoder m_Decoder = Encoding.UTF8.GetDecoder();
+        private char[] m_CharBuffer = new char[m_BufferSize];
         
         private object m_ConnectionLock = new object();
         
@@ -67,6 +69,7 @@ namespace fi.zenleren {
             catch (System.Exception e) {
                 OnErrors("XMLCommTCP", e.Message);
                 m_TxtLogger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.ErrorLog, "Exception on  XMLCommTCP initialization: " + e.Message);
+                m_Running = false;
             }
         }
 
@@ -278,11 +281,12 @@ namespace fi.zenleren {
                     if (bytesRead < 1) {
                         m_Receiving = false;
                         m_Connected = false;
+                        socket.Close();
                         return;
                     }
 
                     m_Receiving = true;
-                    m_StringBuffer += System.Text.Encoding.UTF8.GetString(m_Buffer, 0, bytesRead);
+                    m_StringBuffer += new string(m_CharBuffer, 0, m_Decoder.GetChars(m_Buffer, 0, bytesRead, m_CharBuffer, 0));
 
                     while (m_StringBuffer.IndexOf('\0') != -1) {
                         int pos = m_StringBuffer.IndexOf('\0');

@@ -110,6 +110,8 @@ namespace LumoTests
         public string Printed { get { return Get("printed"); } }
         /// <summary>Milliseconds the terminal waits for the card in a transaction (default 300): long enough lets a test cancel.</summary>
         public int CardDelayMs { set { Set("carddelay", value.ToString()); } }
+        /// <summary>Milliseconds until the loyalty card of a ReadBonusInformation is read (default 0).</summary>
+        public int BonusDelayMs { set { Set("bonusdelay", value.ToString()); } }
         /// <summary>Host commands the terminal received, in order (SagemCommands names).</summary>
         public string[] Requests { get { return Get("requests").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries); } }
         /// <summary>Sends the start-up sequence now (ContinueStartUp, as after a reboot).</summary>
