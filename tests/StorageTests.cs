@@ -53,6 +53,13 @@ namespace LumoTests
         }
 
         [Fact]
+        public void ScriptAndVacuumRunOnANewStorage()
+        {
+            Assert.True(new DataStorage(m_Folder).RunScript("CREATE TABLE Extra (Id INTEGER)"));
+            Assert.True(new DataStorage(m_Folder).VacuumDB());
+        }
+
+        [Fact]
         public void LoggerWritesOnlyLevelsThatAreOn()
         {
             TxtLogger.LogLevel was = TxtLoggerSettings.LogLevel;

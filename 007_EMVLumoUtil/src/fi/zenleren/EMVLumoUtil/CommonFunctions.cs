@@ -333,9 +333,16 @@ namespace fi.zenleren.EMVLumoUtil
                     if (BitString.EndsWith("11111")) TagLength += 2;
                     BitString = BerTLVData.Substring(Position + TagLength, 2);
                     BitString = ConvertHexToBitString(BitString);
-                    if (BitString.StartsWith("1")) DataLength += 2;
+                    // In the long form the low seven bits of the first length byte count the
+                    // length bytes that follow, e.g. "8180" means 128 bytes.
+                    int LengthStart = Position + TagLength;
+                    if (BitString.StartsWith("1"))
+                    {
+                        DataLength += Convert.ToInt32(BitString.Substring(1), 2) * 2;
+                        LengthStart += 2;
+                    }
                     // The length counts bytes, so it is doubled to count hex characters.
-                    DataValue = Convert.ToInt32(BerTLVData.Substring(Position + TagLength, DataLength), 16) * 2;
+                    DataValue = Convert.ToInt32(BerTLVData.Substring(LengthStart, Position + TagLength + DataLength - LengthStart), 16) * 2;
                     BerTLVTags.Add(BerTLVData.Substring(Position, TagLength), BerTLVData.Substring((Position + TagLength + DataLength), DataValue));
                     Position += (TagLength + DataLength + DataValue);
                 }
@@ -349,7 +356,7 @@ namespace fi.zenleren.EMVLumoUtil
         }
 
         /// <summary>
-        /// Matches the first textual occurrence of TagID at any character position and returns null
+        /// Matches TagID only where an item starts, entering constructed items, and returns null
         /// when it is absent, e.g. ("5A", "5A0412345678") gives "12345678".
         /// </summary>
         public static string BerTLVTag(string TagID, string Data)
@@ -359,17 +366,32 @@ namespace fi.zenleren.EMVLumoUtil
             {
                 if (StringContains(Data, TagID))
                 {
-                    int Position = Data.IndexOf(TagID);
-                    Position += TagID.Length;
+                    // Items are walked from the start, so the same digits inside a value or across
+                    // two bytes are passed over. A constructed item (bit 0x20 of its first tag
+                    // byte) is entered, any other is skipped whole.
+                    int Position = 0;
+                    while (ReturnData == null && Position < Data.Length)
+                    {
+                        string TagBits = ConvertHexToBitString(Data.Substring(Position, 2));
+                        int TagLength = TagBits.EndsWith("11111") ? 4 : 2;
+                        bool Found = Data.Substring(Position, TagLength) == TagID;
+                        Position += TagLength;
 
-                    string BitString = Data.Substring(Position, 2);
-                    BitString = ConvertHexToBitString(BitString);
-                    // When the first length byte has its top bit set it is skipped, and the next
-                    // byte alone gives the length, e.g. "8105" means 5 bytes.
-                    if (BitString.StartsWith("1")) Position += 2;
-                    int	DataValue = 0;
-                    DataValue = Convert.ToInt32(Data.Substring(Position, 2), 16) * 2;
-                    ReturnData = Data.Substring(Position + 2, DataValue);
+                        string BitString = Data.Substring(Position, 2);
+                        BitString = ConvertHexToBitString(BitString);
+                        // When the first length byte has its top bit set it is skipped, and its low
+                        // seven bits count the length bytes that follow, e.g. "8105" means 5 bytes.
+                        int LengthDigits = 2;
+                        if (BitString.StartsWith("1"))
+                        {
+                            Position += 2;
+                            LengthDigits = Convert.ToInt32(BitString.Substring(1), 2) * 2;
+                        }
+                        int	DataValue = 0;
+                        DataValue = Convert.ToInt32(Data.Substring(Position, LengthDigits), 16) * 2;
+                        if (Found) ReturnData = Data.Substring(Position + LengthDigits, DataValue);
+                        else Position += LengthDigits + (TagBits.Substring(2, 1) == "1" ? 0 : DataValue);
+                    }
                 }
             }
             catch (Exception exc)
@@ -389,12 +411,12 @@ namespace fi.zenleren.EMVLumoUtil
         {
             SortedList FieldVal = new SortedList();
 
-            // If the first bit of the first bitmap digit is set, the bitmap is taken as 16 hex
-            // characters, otherwise as 32. Field data starts right after the 4-character message
-            // type and the bitmap.
+            // If the first bit of the first bitmap digit is set, a secondary bitmap follows and
+            // the bitmap is taken as 32 hex characters, otherwise as 16. Field data starts right
+            // after the 4-character message type and the bitmap.
             string BitString = ConvertHexToBitString(Message.Substring(4, 1));
-            int Offset = 16;
-            if (BitString.Substring(0, 1) != "1") Offset = 32;
+            int Offset = 32;
+            if (BitString.Substring(0, 1) != "1") Offset = 16;
 
             SortedList PList = PresentFields(Message, Offset);
 
@@ -478,12 +500,12 @@ namespace fi.zenleren.EMVLumoUtil
 
             string MessageType = Message.Substring(0, 4);
             // Each hex digit expands to four bits. Bit i (counted from 1) set gives the key
-            // message type + "BIT" + i with value i. Keys sort as strings, so "BIT10" comes before
-            // "BIT2".
+            // message type + "BIT" + i in three digits with value i, so "BIT002" sorts before
+            // "BIT010" and the fields come in bit order.
             string BitString = ConvertHexToBitString(Message.Substring(4, 1));
             int MaxBytes = BitMapLength;
-            // When the first bit is clear, 32 digits are read whatever BitMapLength says.
-            if (BitString.Substring(0, 1) != "1") MaxBytes = 32;
+            // When the first bit is clear, only the 16 digits of the primary bitmap are read.
+            if (BitString.Substring(0, 1) != "1") MaxBytes = 16;
 
             string FixedBitString = string.Empty;
             for (int n = 0; n < MaxBytes; n++)
@@ -495,7 +517,7 @@ namespace fi.zenleren.EMVLumoUtil
             for (int i = 0; i < FixedBitString.Length; i++)
             {
                 if (FixedBitString.Substring(i, 1) == "1")
-                    fields.Add(MessageType + "BIT" + (i + 1).ToString(), i + 1);
+                    fields.Add(MessageType + "BIT" + (i + 1).ToString("000"), i + 1);
             }
 
             return fields;

@@ -108,8 +108,15 @@ namespace fi.zenleren.EMVLumoUtil
                 FileStream hashFile = new FileStream(SourceFile, FileMode.Open,
                                     FileAccess.Read, FileShare.ReadWrite);
 
-                    byte[] bufTargetHash = md5hasher.ComputeHash(hashFile);
-                    hashFile.Close();
+                    byte[] bufTargetHash;
+                    try
+                    {
+                        bufTargetHash = md5hasher.ComputeHash(hashFile);
+                    }
+                    finally
+                    {
+                        hashFile.Close();
+                    }
 
                 retVal = ByteArrayToString(bufTargetHash);
 

@@ -206,8 +206,14 @@ namespace fi.zenleren.EMVLumoUtil
 			// The caller passes a date-stamped prefix, so each day appends to its own file,
 			// relative to the current directory. Append creates the file if it is missing.
 			FileStream logFile = new FileStream( appdir + "SERIAL.LOG", FileMode.Append, FileAccess.Write);
-			logFile.Write( data, 0, data.Length);
-			logFile.Close();
+			try
+			{
+				logFile.Write( data, 0, data.Length);
+			}
+			finally
+			{
+				logFile.Close();
+			}
 		}
 
         /// <summary>
@@ -251,14 +257,14 @@ namespace fi.zenleren.EMVLumoUtil
 				// everything after first 32-bit key fuck up the data
 				fuckUpArray(first, ref newData, 4, (newData.Length-4));
 
+                //log it always to ELDServer's SQLite file, first, so a failing daily file cannot skip it
+                ds.PassSerialData(newData);
+
                 //log it to serial.log if opened running
                 if (m_DebugOn == true)
                 {
                     WriteNewLog(DateTime.Now.ToString("SERIAL-yyyy_MM_dd"), ref newData);
                 }
-
-                //log it always to ELDServer's SQLite file
-                ds.PassSerialData(newData);
             } 
 			catch(Exception e) 
 			{

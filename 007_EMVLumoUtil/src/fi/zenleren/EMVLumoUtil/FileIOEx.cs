@@ -31,11 +31,17 @@ namespace fi.zenleren.EMVLumoUtil
         {
             try
             {
-                // OpenWrite does not truncate, so an existing longer file keeps its bytes past
-                // bytes.Length.
-                FileStream fs = File.OpenWrite(path);
-                fs.Write(bytes, 0, bytes.Length);
-                fs.Close();
+                // Create truncates an existing file, so nothing of a longer one is left past
+                // bytes.Length. The stream is closed even when the write fails.
+                FileStream fs = File.Create(path);
+                try
+                {
+                    fs.Write(bytes, 0, bytes.Length);
+                }
+                finally
+                {
+                    fs.Close();
+                }
                 fs = null;
             }
             catch (Exception exc)

@@ -80,9 +80,8 @@ namespace fi.zenleren.EMVLumoUtil
                     }
                     text1 = text1 + "\", BlockID is \"" + data3;
                     loopidx += 2;
-                    // The status byte is unsigned, so it can only hold 0..255 and the negative
-                    // status names are never produced here.
-                    status = data[loopidx];
+                    // The status byte is signed, so 0xFF..0xFC give the negative status names.
+                    status = (sbyte)data[loopidx];
                     text1 = text1 + ", Status is \"" + ce(status);
                     loopidx += 1;
                     if (BitConverter.IsLittleEndian)
@@ -187,7 +186,7 @@ namespace fi.zenleren.EMVLumoUtil
                     }
                     txtFrame = txtFrame + "\", BlockID is \"" + data3;
                     loopidx += 2;
-                    status = data[loopidx];
+                    status = (sbyte)data[loopidx];
                     txtFrame = txtFrame + ", Status is \"" + ce(status);
                     loopidx += 1;
                     if (BitConverter.IsLittleEndian)
@@ -499,7 +498,7 @@ namespace fi.zenleren.EMVLumoUtil
                                 break;
                             case 1:
                                 uint num4;
-                                // Types 1 and 2 always read 4 bytes, whatever the declared length.
+                                // Type 1 reads 4 bytes and type 2 reads 2, whatever the declared length.
                                 if (BitConverter.IsLittleEndian)
                                 {
                                     var array = new byte[4];
@@ -516,19 +515,17 @@ namespace fi.zenleren.EMVLumoUtil
                                 text1 += num4;
                                 break;
                             case 2:
-                                uint num5;
+                                ushort num5;
                                 if (BitConverter.IsLittleEndian)
                                 {
-                                    var array = new byte[4];
-                                    array[0] = data[value + 3];
-                                    array[1] = data[value + 2];
-                                    array[2] = data[value + 1];
-                                    array[3] = data[value];
-                                    num5 = BitConverter.ToUInt32(array, 0);
+                                    var array = new byte[2];
+                                    array[0] = data[value + 1];
+                                    array[1] = data[value];
+                                    num5 = BitConverter.ToUInt16(array, 0);
                                 }
                                 else
                                 {
-                                    num5 = BitConverter.ToUInt32(data, value);
+                                    num5 = BitConverter.ToUInt16(data, value);
                                 }
                                 if (num5 == 0)
                                 {

@@ -20,14 +20,14 @@ namespace fi.zenleren.EMVLumoUtil
 
         public void SetMilliSeconds(int milliseconds)
         {
-            // TickCount wraps about every 24.9 days, so a deadline that crosses the wrap can
-            // report a timeout early or late.
+            // TickCount wraps about every 24.9 days; the deadline wraps with it, and HasTimedOut
+            // compares by difference, so a deadline across the wrap still holds.
             _TimeOut = (Environment.TickCount + milliseconds);
         }
 
         public bool HasTimedOut()
         {
-            if (_TimeOut <= Environment.TickCount)
+            if (Environment.TickCount - _TimeOut >= 0)
             {
                 return true;
             }

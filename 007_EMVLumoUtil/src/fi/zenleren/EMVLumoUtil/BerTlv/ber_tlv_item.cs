@@ -8,7 +8,7 @@ public class ber_tlv_item
 	public uint tag;
 	public ber_tlv_item child;
 	/// <summary>
-	/// Null when the length is zero or after the value was parsed into child.
+	/// Empty when the length is zero, and null after the value was parsed into child.
 	/// </summary>
 	public byte[] data;
 	public ber_tlv_item next;

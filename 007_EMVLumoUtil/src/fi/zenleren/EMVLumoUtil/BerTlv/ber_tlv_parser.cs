@@ -77,9 +77,12 @@ public class ber_tlv_parser
 
 			current_item.tag = buffer[offset];
 
-			// Bit 0x80 marks another tag byte. Bytes are appended big-endian, so 9F 02 gives tag
-			// 0x9F02; more than four bytes overflow the uint.
-			while( (buffer[offset]&0x80) == 0x80 ) {
+			// The low five bits all set in the first tag byte, and bit 0x80 in each later one, mark
+			// another tag byte. Bytes are appended big-endian, so 9F 02 gives tag 0x9F02 and 82
+			// stays one byte; more than four bytes overflow the uint.
+			int more_mask = 0x1F;
+			while( (buffer[offset]&more_mask) == more_mask ) {
+				more_mask = 0x80;
 				offset++;
 				if(offset >= length) {
 					ReportError("Ber TLV", "Tag exceeds buffer length");
@@ -122,11 +125,13 @@ public class ber_tlv_parser
 				return null;
 			}
 
-			// Zero-length items keep data null.
+			// Zero-length items get empty data.
 			if(current_item_length > 0) {
 				current_item.data = new byte[current_item_length];
 				Array.Copy(buffer,offset,current_item.data,0,current_item_length);
 				offset+=current_item_length;
+			} else {
+				current_item.data = new byte[0];
 			}
 
 			item = current_item;

@@ -454,13 +454,15 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 if (sDumpFile != string.Empty)
                 {
                     // Errors are appended as ASCII, one line each, so non-ASCII characters become
-                    // '?'. The stream is not closed if Write throws.
-                    var stream = new FileStream(string.Concat(sDumpFile, @"\MESSAGELOG.txt"), FileMode.Append,
-                        FileAccess.Write);
-                    var s = string.Concat(className, "::", functionName, " => ", errorMessage, "\r\n");
-                    var bytes = Encoding.ASCII.GetBytes(s);
-                    stream.Write(bytes, 0, bytes.Length);
-                    stream.Close();
+                    // '?'. The stream is closed even if Write throws.
+                    using (var stream = new FileStream(string.Concat(sDumpFile, @"\MESSAGELOG.txt"), FileMode.Append,
+                        FileAccess.Write))
+                    {
+                        var s = string.Concat(className, "::", functionName, " => ", errorMessage, "\r\n");
+                        var bytes = Encoding.ASCII.GetBytes(s);
+                        stream.Write(bytes, 0, bytes.Length);
+                        stream.Close();
+                    }
                 }
             }
             catch (Exception exception)
@@ -492,12 +494,14 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         }
 
         /// <summary>
-        /// Unlike BeginBulkMode, this does not check that the store exists, so calling it first
-        /// throws a NullReferenceException.
+        /// Ends bulk mode on the store; before any call has made the store there is nothing to end.
         /// </summary>
         public void EndBulkMode()
         {
-            storage.EndBulkMode();
+            if (storage != null)
+            {
+                storage.EndBulkMode();
+            }
         }
 
         public void BeginSQLTransaction()
@@ -632,20 +636,25 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         }
 
         /// <summary>
-        /// Vacuums only the main database when it is SQLite. The error database is reached only
-        /// when the main store type is not SQLite.
+        /// Makes the stores if needed and vacuums each SQLite one, the main and the error
+        /// database; true when all of them were vacuumed.
         /// </summary>
         public bool VacuumDB()
         {
             try
             {
-                if (StorageType == StorageTypes.SQLite)
+                if (EnsureStorage())
                 {
-                    return storage.VacuumDB();
-                }
-                if (StorageTypeError == StorageTypes.SQLite)
-                {
-                    return errorStorage.VacuumDB();
+                    var vacuumed = true;
+                    if (StorageType == StorageTypes.SQLite)
+                    {
+                        vacuumed = storage.VacuumDB();
+                    }
+                    if (StorageTypeError == StorageTypes.SQLite)
+                    {
+                        vacuumed = errorStorage.VacuumDB() && vacuumed;
+                    }
+                    return vacuumed;
                 }
             }
             catch (Exception exception)
@@ -659,7 +668,7 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         {
             try
             {
-                if (StorageType == StorageTypes.SQLite)
+                if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
                 {
                     return storage.RunScript(script);
                 }
@@ -675,7 +684,7 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         {
             try
             {
-                if (StorageType == StorageTypes.SQLite)
+                if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
                 {
                     return storage.RunScript(scripts);
                 }
