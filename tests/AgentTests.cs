@@ -30,7 +30,7 @@ namespace LumoTests
             try { Directory.Delete(m_Folder, true); } catch (Exception) { }
         }
 
-        /// <summary>A free port below 32768: the agent reads ports with Convert.ToInt16.</summary>
+        /// <summary>A free port below the ephemeral ports (32768 up) that connections draw from.</summary>
         private static int FreePort()
         {
             var random = new Random();
@@ -87,6 +87,7 @@ namespace LumoTests
             var saved = new LumoBase();
             saved.Init(m_Folder, false, 0);
             saved.TCPCommType = "DOPAYCOMM WITH RFP";
+            saved.ServerPort = 40000;
             saved.ServerPortDoPay = 2024;
             saved.WatchdogPort = 4545;
             saved.AutoWatchdogConnect = true;
@@ -97,8 +98,8 @@ namespace LumoTests
             var loaded = new LumoBase();
             loaded.Init(m_Folder, false, 0);
             loaded.Start();
-            Assert.Equal(new object[] { "DOPAYCOMM WITH RFP", 2024, 4545, true, true, "sv" },
-                new object[] { loaded.TCPCommType, loaded.ServerPortDoPay, loaded.WatchdogPort, loaded.AutoWatchdogConnect, loaded.VikingTerminal, loaded.APILanguage });
+            Assert.Equal(new object[] { "DOPAYCOMM WITH RFP", 40000, 2024, 4545, true, true, "sv" },
+                new object[] { loaded.TCPCommType, loaded.ServerPort, loaded.ServerPortDoPay, loaded.WatchdogPort, loaded.AutoWatchdogConnect, loaded.VikingTerminal, loaded.APILanguage });
         }
 
         [Fact]

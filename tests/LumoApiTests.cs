@@ -12,35 +12,64 @@ namespace LumoTests
     /// <summary>A POS's purchase through LumoAPI against the headless agent's XMLCOMM port.</summary>
     public class LumoApiTests
     {
+        /// <summary>Starts the headless XMLCOMM agent on the terminal and returns a LumoAPI initialized on it.</summary>
+        private static LumoAPI.LumoAPI Start(TerminalStandIn terminal, string folder, out Process agent)
+        {
+            // The port is taken below the ephemeral ports (32768 up) that connections draw from.
+            int port = 20000;
+            for (var r = new Random(); ; )
+                try { port = 20000 + r.Next(12000); var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); break; }
+                catch (SocketException) { }
+            agent = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe")
+                + "\" -DATAPATH:" + folder + " -NOGUI -TCPTYPE:XMLCOMM -TCPPORT:" + port + " -COMPORT:" + terminal.PortName + " -COMTYPE:30") { UseShellExecute = false });
+            LumoAPI.LumoAPI api;
+            for (int i = 0; !(api = new LumoAPI.LumoAPI()).Initialize("127.0.0.1", port, false); i++)
+            {
+                Assert.True(i < 300, "the agent does not listen");
+                Thread.Sleep(100);
+            }
+            return api;
+        }
+
         [Fact]
         public void PurchaseThroughTheAgent()
         {
             string folder = Path.Combine(Path.GetTempPath(), "lumoapi-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            // -TCPPORT is read as a short, so the port is taken below 32768.
-            int port = 20000;
-            for (var r = new Random(); ; )
-                try { port = 20000 + r.Next(12000); var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); break; }
-                catch (SocketException) { }
+            Process agent = null;
             using (var terminal = new TerminalStandIn())
-            using (var agent = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe")
-                + "\" -DATAPATH:" + folder + " -NOGUI -TCPTYPE:XMLCOMM -TCPPORT:" + port + " -COMPORT:" + terminal.PortName + " -COMTYPE:30") { UseShellExecute = false }))
             {
                 try
                 {
-                    // A failed Initialize leaves its LumoAPI waiting on a stale close, so each try takes a new one.
-                    LumoAPI.LumoAPI api;
-                    for (int i = 0; !(api = new LumoAPI.LumoAPI()).Initialize("127.0.0.1", port, false); i++)
-                    {
-                        Assert.True(i < 300, "the agent does not listen");
-                        Thread.Sleep(100);
-                    }
+                    LumoAPI.LumoAPI api = Start(terminal, folder, out agent);
                     var amounts = new List<int>();
                     var finished = new ManualResetEvent(false);
-                    api.OnTransactionStateChanged += (type, sum, archiveID, result, input, tvr, tsi, state, an, id, country, sync) => { lock (amounts) amounts.Add(sum); };
+                    // Events are handled one at a time, in the order they came.
+                    int running = 0, overlaps = 0;
+                    Action<Action> one = body => { if (Interlocked.Increment(ref running) > 1) Interlocked.Increment(ref overlaps); Thread.Sleep(20); body(); Interlocked.Decrement(ref running); };
+                    api.OnStatusUpdateReceived += (code, info) => one(() => { });
+                    api.OnTransactionStateChanged += (type, sum, archiveID, result, input, tvr, tsi, state, an, id, country, sync) => one(() => { lock (amounts) amounts.Add(sum); });
                     api.OnBypassPINRequest += (ref bool accepted) => accepted = true;
-                    api.OnTransactionFinished += (status, result, an) => finished.Set();
+                    api.OnTransactionFinished += (status, result, an) => one(() => finished.Set());
                     Assert.True(api.Connect());
+                    // Replies over 1 KB come whole when a read ends inside a two-byte character.
+                    foreach (string id in new[] { new string('ä', 600), "x" + new string('ä', 600) })
+                    {
+                        api.ArchiveID = id;
+                        Assert.Equal(id, api.ArchiveID);
+                    }
+                    // Two threads reading at once each get their own property's value.
+                    for (int i = 0; i < 20; i++)
+                    {
+                        api.Amount = 1000 + i;
+                        api.ArchiveID = "R" + i;
+                        int amount = 0;
+                        var reader = new Thread(() => amount = api.Amount);
+                        reader.Start();
+                        Assert.Equal("R" + i, api.ArchiveID);
+                        reader.Join();
+                        Assert.Equal(1000 + i, amount);
+                    }
                     terminal.Ask(TerminalStandIn.Question.PinBypass);
                     api.Amount = 1250;
                     Assert.Equal(1250, api.Amount);
@@ -51,12 +80,50 @@ namespace LumoTests
                     Assert.Contains(TerminalStandIn.ReceiptHeader, api.ReceiptMerchant);
                     Assert.Contains("12,50 " + TerminalStandIn.Currency, api.ReceiptCustomer);
                     lock (amounts) Assert.Contains(1250, amounts);
+                    Assert.Equal(0, overlaps);
                     Assert.Equal("1", terminal.Answer(TerminalStandIn.Question.PinBypass));
+                    // The batch runs with the method asked for (the terminal prints its number).
+                    string transmission = null;
+                    var printed = new ManualResetEvent(false);
+                    api.OnPrintTransmissionReceipt += receipt => { transmission = receipt; printed.Set(); };
+                    Assert.True(api.SendTransactionsBatch((LumoAPI.TransactionBatchMethods)1));
+                    Assert.True(printed.WaitOne(30000), "no transmission receipt");
+                    Assert.Contains("TRANSMISSION 1", transmission);
                     api.Disconnect();
                 }
                 finally
                 {
-                    if (!agent.HasExited) agent.Kill();
+                    if (agent != null && !agent.HasExited) agent.Kill();
+                    try { Directory.Delete(folder, true); } catch (IOException) { }
+                }
+            }
+        }
+
+        [Fact]
+        public void MethodCallEndsWhenTheAgentGoesAway()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lumoapi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Process agent = null;
+            using (var terminal = new TerminalStandIn())
+            {
+                try
+                {
+                    LumoAPI.LumoAPI api = Start(terminal, folder, out agent);
+                    Assert.True(api.Connect());
+                    terminal.CardDelayMs = 120000;
+                    api.Amount = 1250;
+                    Exception error = null;
+                    var call = new Thread(() => { try { api.MakeTransaction(LumoAPI.TransactionTypes.Purchase); } catch (Exception e) { error = e; } }) { IsBackground = true };
+                    call.Start();
+                    Thread.Sleep(3000);
+                    agent.Kill();
+                    Assert.True(call.Join(30000), "MakeTransaction still waits for its reply");
+                    Assert.NotNull(error);
+                }
+                finally
+                {
+                    if (agent != null && !agent.HasExited) agent.Kill();
                     try { Directory.Delete(folder, true); } catch (IOException) { }
                 }
             }

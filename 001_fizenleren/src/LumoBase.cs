@@ -406,6 +406,7 @@ namespace fi.zenleren
 					{
 					}
 				}
+				rk.Close();
 			}
 			catch (Exception ex)
 			{
@@ -478,17 +479,17 @@ namespace fi.zenleren
 					m_Autostart = System.Convert.ToBoolean(strAutostart);
 					m_StartInTray = System.Convert.ToBoolean(strStartInTray);
 					
-					// Convert.ToInt16 throws on non-numeric text or values outside -32768..32767.
-					// The catch below then logs it, and every assignment after the failing one is
-					// skipped, including the comm port, VikingTerminal and the Run key check.
-					m_ServerPort = System.Convert.ToInt16(strServerPort);
-					m_ServerPortDoPay = System.Convert.ToInt16(strServerPortDoPay);
-					m_ServerPortRFP = System.Convert.ToInt16(strServerPortRFP);
+					// Convert.ToInt32 throws on non-numeric text. The catch below then logs it, and
+					// every assignment after the failing one is skipped, including the comm port,
+					// VikingTerminal and the Run key check.
+					m_ServerPort = System.Convert.ToInt32(strServerPort);
+					m_ServerPortDoPay = System.Convert.ToInt32(strServerPortDoPay);
+					m_ServerPortRFP = System.Convert.ToInt32(strServerPortRFP);
 
 					m_AutoCommPort = System.Convert.ToBoolean(strAutoCommPort);
 					m_ShowXMLMessages = System.Convert.ToBoolean(strShowXMLMessages);
 					m_AutoWatchdogConnect = System.Convert.ToBoolean(strAutoWatchdogConnect);
-					m_WatchdogPort = System.Convert.ToInt16(strWatchdogPort);
+					m_WatchdogPort = System.Convert.ToInt32(strWatchdogPort);
 
 					m_IdleAfterBonus = System.Convert.ToBoolean(strIdleAfterBonus);
 
@@ -512,6 +513,7 @@ namespace fi.zenleren
 					// A missing or empty value reads as "", which means no autostart. Any error
 					// here keeps the value loaded above.
 					string val = ((string) rk.GetValue(path, ""));
+					rk.Close();
 					if (val != "")
 					{
 						m_Autostart = true;
@@ -533,14 +535,15 @@ namespace fi.zenleren
 		
 		/// <summary>
 		/// Returns "" when the path is null, empty or has invalid characters, after storing and
-		/// printing the error.
+		/// printing the error, and "" without an error for a root, which has no parent.
 		/// </summary>
 		public string GetParent(string path)
 		{
 			try
 			{
 				DirectoryInfo dirInfo = Directory.GetParent(path);
-				return dirInfo.FullName;
+				if (dirInfo != null)
+					return dirInfo.FullName;
 			}
 			catch (ArgumentNullException ArgNullEx)
 			{

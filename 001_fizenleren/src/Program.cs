@@ -77,7 +77,7 @@ namespace fi.zenleren
 					{
 						try
 						{
-							// Convert.ToInt16 limits numeric options to -32768..32767. Anything
+							// Convert.ToInt16 limits this option to -32768..32767. Anything
 							// else throws and ends as an invalid parameter below.
 							LogLevel = System.Convert.ToInt16(Argument.Substring("-LOGLEVEL:".Length, Argument.Length - "-LOGLEVEL:".Length));
 	                        continue;
@@ -178,7 +178,7 @@ namespace fi.zenleren
 								{
 									// Sets only the XMLCOMM port. The DoPay and RFP ports come
 									// from defaults or stored settings.
-									TCPPort = System.Convert.ToInt16(Argument.Substring("-TCPPORT:".Length, Argument.Length - "-TCPPORT:".Length));
+									TCPPort = System.Convert.ToInt32(Argument.Substring("-TCPPORT:".Length, Argument.Length - "-TCPPORT:".Length));
 									continue;
 								}
 								catch (Exception E)

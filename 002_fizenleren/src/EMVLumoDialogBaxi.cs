@@ -221,9 +221,10 @@ namespace fi.zenleren
             
             try
             {
-                // Each call adds the handler to dlg again, so repeated transactions on one
-                // instance raise dlg errors once per earlier call. The handler set at this moment
-                // is copied, so subscribers added later are not forwarded.
+                // The handler set is removed before it is added, so repeated transactions on one
+                // instance with the same subscribers raise dlg errors once. It is copied at this
+                // moment, so subscribers added later are not forwarded.
+                dlg.HasErrorMessage -= HasErrorMessageEventHandler;
                 dlg.HasErrorMessage += HasErrorMessageEventHandler;
 
                 //Localize Dialog

@@ -8,8 +8,8 @@ namespace LumoAPI
 {
     /// <summary>
     /// COM-visible facade over the terminal service; events reach COM clients through
-    /// ILumoAPIEvents. Every property read and method call waits on one shared reply signal, so
-    /// only one request at a time can be waiting for its answer.
+    /// ILumoAPIEvents. Every property read and method call waits on the signal of its own reply
+    /// name, so a reply wakes only a request that asked for it.
     /// </summary>
     [Guid("C2D10EE1-A63D-3A3F-87DE-9EC93FBFF0C6")]
     [ClassInterface(ClassInterfaceType.None)]
@@ -735,14 +735,18 @@ namespace LumoAPI
         }
 
         /// <summary>
-        /// Signalled by every property reply and method reply. As an AutoResetEvent it releases
-        /// exactly one waiter and then resets itself, so each reply wakes one GetProperty or
-        /// CallMethod.
+        /// One signal per reply name (GetAmount, MakeTransaction, ...), set by that reply. As an
+        /// AutoResetEvent each releases exactly one waiter and then resets itself, so each reply
+        /// wakes one GetProperty or CallMethod that asked for it.
         /// </summary>
-        private AutoResetEvent _messageReceived = new AutoResetEvent(false);
+        private Dictionary<string, AutoResetEvent> _replyReceived = new Dictionary<string, AutoResetEvent>();
+        /// <summary>
+        /// Why a reply's value could not be read, by reply name; its waiter throws it.
+        /// </summary>
+        private Dictionary<string, string> _replyErrors = new Dictionary<string, string>();
         /// <summary>
         /// Milliseconds; 10000 is 10 seconds. GetProperty and Disconnect use this limit. CallMethod
-        /// waits without a limit.
+        /// waits without a limit while the connection is open.
         /// </summary>
         private int _messageTimeout = 10000;
         /// <summary>
@@ -1042,6 +1046,8 @@ namespace LumoAPI
             bool ret = false;
             if (_connection != null)
             {
+                // A close that came before this call (a timeout close) must not count as this one.
+                _connectionClosed.Reset();
                 if (_connection.SendMessage(XmlFormatter.GetMethodMessage(LumoMethod.Disconnect, null)))
                 {
                     // Succeeds only if the service closes the socket, which raises
@@ -1229,8 +1235,9 @@ namespace LumoAPI
         /// <returns>False, if transmission not allowed</returns>
         public bool SendTransactionsBatch(TransactionBatchMethods BatchMethod)
         {
-            // Only the method name is sent; the message carries no parameters.
-            CallMethod(LumoMethod.SendTransactionsBatch, null);
+            Dictionary<LumoParameter, string> methodParams = new Dictionary<LumoParameter, string> {
+                { LumoParameter.BatchMethod, ((int)BatchMethod).ToString() } };
+            CallMethod(LumoMethod.SendTransactionsBatch, methodParams);
             return _sendTransactionsBatchResult;
         }
 
@@ -1256,7 +1263,8 @@ namespace LumoAPI
         private void _connection_MessageReceived(string message)
         {
             // Any exception while parsing or handling is swallowed. The rest of the message is
-            // then skipped, and no waiter is signalled for it.
+            // then skipped; a reply's waiter is woken with the error.
+            string name = null;
             try
             {
                 XmlDocument doc = new XmlDocument();
@@ -1271,6 +1279,7 @@ namespace LumoAPI
                     // document order.
                     foreach (XmlNode childNode in node.ChildNodes)
                     {
+                        name = childNode.Name;
                         Logger.Instance.WriteLog("Message received: " + childNode.Name);
 
                         // Handle events.
@@ -1359,200 +1368,200 @@ namespace LumoAPI
 
                             // The field is written before Set, so the woken getter reads the new
                             // value.
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.AmountOther)
                         {
                             _amountOther = Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.ArchiveID)
                         {
                             _archiveID = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.CardEntryMode)
                         {
                             _cardEntryMode = (CardEntryModes)Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.FailureInfo)
                         {
                             _failureInfo = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.MerchantInformationOnReceipt)
                         {
                             _merchantInformationOnReceipt = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.OnlineAvailable)
                         {
                             _onlineAvailable = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.ReceiptCustomer)
                         {
                             _receiptCustomer = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.ReceiptGeneral)
                         {
                             _receiptGeneral = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.ReceiptMerchant)
                         {
                             _receiptMerchant = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.ReceiptTransmission)
                         {
                             _receiptTransmission = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.TransactionReceiverAN)
                         {
                             _transactionReceiverAN = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.TransactionResult)
                         {
                             _transactionResult = Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.TransactionType)
                         {
                             _transactionType = (TransactionTypes)Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.BonusTransactionType)
                         {
                             _bonusTransactionType = (TransactionTypes)Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.CheckIdentity)
                         {
                             _checkIdentity = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.CheckReceiptSignature)
                         {
                             _checkReceiptSignature = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.PAN)
                         {
                             _PAN = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.Track2Data)
                         {
                             _track2Data = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.DebitPurchaseOnly)
                         {
                             _debitPurchaseOnly = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.IssuerCountryCode)
                         {
                             _issuerCountryCode = Int32.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == "Get" + LumoProperty.DeviceInfo)
                         {
                             _deviceInfo = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         // Handle method results.
                         else if (childNode.Name == LumoMethod.ReadBonusInformation.ToString())
                         {
                             _readBonusInformationResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.CancelReadBonusInformation.ToString())
                         {
                             _cancelReadBonusInformationResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.ReadMagStripe.ToString())
                         {
                             _readMagStripeResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.CancelReadMagStripe.ToString())
                         {
                             _cancelReadMagStripeResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.MakeTransaction.ToString())
                         {
                             _makeTransactionResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.CancelTransaction.ToString())
                         {
                             _cancelTransactionResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.CreateBonusTransaction.ToString())
                         {
                             _createBonusTransactionResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.PrepareTransaction.ToString())
                         {
                             _prepareTransactionResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.SendTransactionsBatch.ToString())
                         {
                             _sendTransactionsBatchResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.PrintMerchantInfo.ToString())
                         {
                             _printMerchantInfoResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.PrintPreviousReceipt.ToString())
                         {
                             _printPreviousReceiptResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.GetPreviousReceipts.ToString())
                         {
@@ -1560,24 +1569,82 @@ namespace LumoAPI
                             // is stored as received.
                             _getPreviousReceiptsResult = GetParameterValue(LumoParameter.Result, childNode);
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.GetTransactionReceipt.ToString())
                         {
                             _getTransactionReceiptResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                         else if (childNode.Name == LumoMethod.StartTransaction.ToString())
                         {
                             _startTransactionResult = Boolean.Parse(GetParameterValue(LumoParameter.Result, childNode));
 
-                            _messageReceived.Set();
+                            ReplySignal(childNode.Name).Set();
                         }
                     }
                 }
             }
-            catch (Exception ) { }
+            catch (Exception exc)
+            {
+                if (name != null)
+                {
+                    lock (_replyErrors)
+                    {
+                        _replyErrors[name] = exc.Message;
+                    }
+                    ReplySignal(name).Set();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The signal of the reply with this name, made on first use.
+        /// </summary>
+        private AutoResetEvent ReplySignal(string name)
+        {
+            lock (_replyReceived)
+            {
+                if (!_replyReceived.ContainsKey(name))
+                {
+                    _replyReceived.Add(name, new AutoResetEvent(false));
+                }
+                return _replyReceived[name];
+            }
+        }
+
+        /// <summary>
+        /// Clears what an earlier reply of this name left (one that came after its request timed
+        /// out) before a new request for it is sent, and returns the reply's signal.
+        /// </summary>
+        private AutoResetEvent ExpectReply(string name)
+        {
+            lock (_replyErrors)
+            {
+                _replyErrors.Remove(name);
+            }
+            AutoResetEvent signal = ReplySignal(name);
+            signal.Reset();
+            return signal;
+        }
+
+        /// <summary>
+        /// Throws when the awaited reply came but its value could not be read.
+        /// </summary>
+        private void CheckReply(string name)
+        {
+            string error;
+            lock (_replyErrors)
+            {
+                if (!_replyErrors.TryGetValue(name, out error))
+                {
+                    return;
+                }
+                _replyErrors.Remove(name);
+            }
+            Logger.Instance.WriteLog("Invalid response from Lumo: " + error);
+            throw new Exception("Invalid response from Lumo: " + error);
         }
 
         /// <summary>
@@ -1586,7 +1653,7 @@ namespace LumoAPI
         private void _connection_ConnectionClosed()
         {
             // Wakes a pending Disconnect. A close that happens without a Disconnect leaves the
-            // event set for the next one.
+            // event set until the next Disconnect clears it.
             _connectionClosed.Set();
 
             Logger.Instance.WriteLog("Connection closed.");
@@ -2350,7 +2417,7 @@ namespace LumoAPI
         }
 
         /// <summary>
-        /// Sends a Get request and blocks until any reply signals _messageReceived. The cached
+        /// Sends a Get request and blocks until its reply signals _replyReceived. The cached
         /// field is filled by _connection_MessageReceived. Throws if not initialized, not
         /// connected, or on a 10-second timeout.
         /// </summary>
@@ -2361,6 +2428,7 @@ namespace LumoAPI
             if (_connection != null)
             {
                 string getMessage = XmlFormatter.GetGetPropertyMessage(property);
+                AutoResetEvent reply = ExpectReply("Get" + property);
 
                 // In auto-connect mode the socket is (re)opened before every request. Otherwise
                 // the existing socket is used as it is.
@@ -2370,12 +2438,13 @@ namespace LumoAPI
                     {
                         Logger.Instance.WriteLog("Message send: " + getMessage);
 
-                        bool messageReceived = _messageReceived.WaitOne(_messageTimeout);
+                        bool messageReceived = reply.WaitOne(_messageTimeout);
                         if (!messageReceived)
                         {
                             Logger.Instance.WriteLog("Timeout expired while waiting response from Lumo!");
                             throw new Exception("Timeout expired while waiting response from Lumo!");
                         }
+                        CheckReply("Get" + property);
                     }
                     else
                     {
@@ -2435,7 +2504,7 @@ namespace LumoAPI
 
         /// <summary>
         /// Sends a method call and waits for the reply that stores the result field. Unlike
-        /// GetProperty, this wait has no timeout.
+        /// GetProperty, this wait has no timeout while the connection stays open.
         /// </summary>
         private void CallMethod(LumoMethod method, Dictionary<LumoParameter, string> parameters)
         {
@@ -2460,6 +2529,7 @@ namespace LumoAPI
             if (_connection != null)
             {
                 string methodMessage = XmlFormatter.GetMethodMessage(method, parameters);
+                AutoResetEvent reply = ExpectReply(method.ToString());
 
                 if (_socketAutoConnect == false || _connection.Connect())
                 {
@@ -2467,9 +2537,18 @@ namespace LumoAPI
                     {
                         Logger.Instance.WriteLog("Message send: " + method);
 
-                        // Released by whichever reply next signals _messageReceived. Until then
-                        // the calling thread stays blocked.
-                        _messageReceived.WaitOne();
+                        // Released by this method's reply. A transaction can take minutes, so
+                        // the wait goes on while the connection is open; once it has closed and no
+                        // reply came within _messageTimeout, none will come.
+                        while (!reply.WaitOne(_messageTimeout))
+                        {
+                            if (!_connection.Connected)
+                            {
+                                Logger.Instance.WriteLog("Connection to Lumo closed while waiting response!");
+                                throw new Exception("Connection to Lumo closed while waiting response!");
+                            }
+                        }
+                        CheckReply(method.ToString());
                     }
                     else
                     {

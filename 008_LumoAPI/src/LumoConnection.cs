@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Runtime.Remoting.Messaging;
 using System.Text;
 
 namespace LumoAPI
@@ -17,6 +19,10 @@ namespace LumoAPI
         private NetworkStream _networkStream;
         private byte[] _buffer = new byte[1024];
         private string _message = "";
+        // Keeps the start of a multi-byte character that a read cut off until the next read ends it.
+        private Decoder _decoder = Encoding.UTF8.GetDecoder();
+        // Messages not yet handled, in arrival order; the first one is being handled.
+        private Queue<string> _pending = new Queue<string>();
         private bool _connected = false;
 
         private object _connectionLock = new Object();
@@ -31,6 +37,14 @@ namespace LumoAPI
         {
             this._hostname = hostname;
             this._port = port;
+        }
+
+        /// <summary>
+        /// False from a close until Connect opens the link again.
+        /// </summary>
+        public bool Connected
+        {
+            get { return _connected; }
         }
 
         public bool Connect()
@@ -96,17 +110,17 @@ namespace LumoAPI
             {
                 lock (_connectionLock)
                 {
-                    if (_networkStream != null)
+                    if (_networkStream != null && result.AsyncState == _networkStream)
                     {
-                        // The null check stops a late callback from using a stream that Dispose
-                        // has already cleared.
+                        // The checks stop a late callback from using a stream that Dispose has
+                        // already cleared, or the stream of a newer connection.
                         var readCount = _networkStream.EndRead(result);
                         //Get actual message content, so remove null characters from the buffer contents.
                         if (readCount > 0)
                         {
-                            var messageContent = new byte[readCount];
-                            Array.Copy(_buffer, messageContent, readCount);
-                            _message = _message + Encoding.UTF8.GetString(messageContent);
+                            var messageContent = new char[_decoder.GetCharCount(_buffer, 0, readCount)];
+                            _decoder.GetChars(_buffer, 0, readCount, messageContent, 0);
+                            _message = _message + new string(messageContent);
 
                             // A single read can hold several messages or only part of one. Each
                             // pass of this loop takes out one null-terminated message, and any
@@ -125,7 +139,16 @@ namespace LumoAPI
                                 }
 
                                 if (MessageReceived != null)
-                                    MessageReceived.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, null);
+                                {
+                                    // Messages are handled one at a time in arrival order: the
+                                    // next one starts when OnMessageHandled ends the one before.
+                                    lock (_pending)
+                                    {
+                                        _pending.Enqueue(_message.Substring(0, _message.IndexOf("\0")));
+                                        if (_pending.Count == 1)
+                                            MessageReceived.BeginInvoke(_pending.Peek(), OnMessageHandled, null);
+                                    }
+                                }
 
                                 _message = _message.Substring(_message.IndexOf("\0") + 1);
                             }
@@ -150,7 +173,24 @@ namespace LumoAPI
 
         private void OnMessageHandled(IAsyncResult result)
         {
-            MessageReceived.EndInvoke(result);
+            try
+            {
+                // Ends the call on the delegate that began it, which stays valid after an
+                // unsubscribe; a handler's exception ends here rather than the process.
+                ((MessageReceivedEventHandler)((AsyncResult)result).AsyncDelegate).EndInvoke(result);
+            }
+            catch (Exception exc)
+            {
+                Logger.Instance.WriteLog("Exception in message handler: " + exc.Message);
+            }
+            lock (_pending)
+            {
+                _pending.Dequeue();
+                if (MessageReceived == null)
+                    _pending.Clear();
+                else if (_pending.Count > 0)
+                    MessageReceived.BeginInvoke(_pending.Peek(), OnMessageHandled, null);
+            }
         }
 
         /// <summary>

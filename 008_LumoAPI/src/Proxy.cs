@@ -392,6 +392,7 @@ namespace LumoAPI
         BonusValidity,
         GetReceiptInfo,
         Message,
-        TerminalState
+        TerminalState,
+        BatchMethod
     }
 }
