@@ -2419,7 +2419,7 @@ namespace LumoAPI
         /// <summary>
         /// Sends a Get request and blocks until its reply signals _replyReceived. The cached
         /// field is filled by _connection_MessageReceived. Throws if not initialized, not
-        /// connected, or on a 10-second timeout.
+        /// connected, on a 10-second timeout, or when the reply's value cannot be read.
         /// </summary>
         private void GetProperty(LumoProperty property)
         {
