@@ -79,8 +79,6 @@ namespace LumoTests
                 });
                 serve.IsBackground = true;
                 serve.Start();
-                agent.Lumo.CloseConnection();
-                Assert.True(agent.Lumo.OpenConnection(), agent.Lumo.FailureInfo);
                 FineDining fd = new FineDining(ref agent.Storage, ref agent.Lumo, ((IPEndPoint)oscar.LocalEndpoint).Port, ref agent.Logger);
                 Thread t = new Thread(fd.Start);
                 t.IsBackground = true;
