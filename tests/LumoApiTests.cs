@@ -44,13 +44,11 @@ namespace LumoTests
                     LumoAPI.LumoAPI api = Start(terminal, folder, out agent);
                     var amounts = new List<int>();
                     var finished = new ManualResetEvent(false);
-                    // Events are handled one at a time, in the order they came.
-                    int running = 0, overlaps = 0;
-                    Action<Action> one = body => { if (Interlocked.Increment(ref running) > 1) Interlocked.Increment(ref overlaps); Thread.Sleep(20); body(); Interlocked.Decrement(ref running); };
-                    api.OnStatusUpdateReceived += (code, info) => one(() => { });
-                    api.OnTransactionStateChanged += (type, sum, archiveID, result, input, tvr, tsi, state, an, id, country, sync) => one(() => { lock (amounts) amounts.Add(sum); });
+                    api.OnTransactionStateChanged += (type, sum, archiveID, result, input, tvr, tsi, state, an, id, country, sync) => { lock (amounts) amounts.Add(sum); };
                     api.OnBypassPINRequest += (ref bool accepted) => accepted = true;
-                    api.OnTransactionFinished += (status, result, an) => one(() => finished.Set());
+                    // A handler may read the receipt: its reply is handled while the handler waits.
+                    string customer = null;
+                    api.OnTransactionFinished += (status, result, an) => { customer = api.ReceiptCustomer; finished.Set(); };
                     Assert.True(api.Connect());
                     // Replies over 1 KB come whole when a read ends inside a two-byte character.
                     foreach (string id in new[] { new string('ä', 600), "x" + new string('ä', 600) })
@@ -78,9 +76,8 @@ namespace LumoTests
                     Assert.True(finished.WaitOne(60000), "no TransactionFinished");
                     Assert.Equal((int)fi.zenleren.EMVLumoAPI.AuthorizationResults.OnlineAuthorized, api.TransactionResult);
                     Assert.Contains(TerminalStandIn.ReceiptHeader, api.ReceiptMerchant);
-                    Assert.Contains("12,50 " + TerminalStandIn.Currency, api.ReceiptCustomer);
+                    Assert.Contains("12,50 " + TerminalStandIn.Currency, customer);
                     lock (amounts) Assert.Contains(1250, amounts);
-                    Assert.Equal(0, overlaps);
                     Assert.Equal("1", terminal.Answer(TerminalStandIn.Question.PinBypass));
                     // The batch runs with the method asked for (the terminal prints its number).
                     string transmission = null;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Runtime.Remoting.Messaging;
 using System.Text;
@@ -21,8 +20,6 @@ namespace LumoAPI
         private string _message = "";
         // Keeps the start of a multi-byte character that a read cut off until the next read ends it.
         private Decoder _decoder = Encoding.UTF8.GetDecoder();
-        // Messages not yet handled, in arrival order; the first one is being handled.
-        private Queue<string> _pending = new Queue<string>();
         private bool _connected = false;
 
         private object _connectionLock = new Object();
@@ -139,16 +136,7 @@ namespace LumoAPI
                                 }
 
                                 if (MessageReceived != null)
-                                {
-                                    // Messages are handled one at a time in arrival order: the
-                                    // next one starts when OnMessageHandled ends the one before.
-                                    lock (_pending)
-                                    {
-                                        _pending.Enqueue(_message.Substring(0, _message.IndexOf("\0")));
-                                        if (_pending.Count == 1)
-                                            MessageReceived.BeginInvoke(_pending.Peek(), OnMessageHandled, null);
-                                    }
-                                }
+                                    MessageReceived.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, null);
 
                                 _message = _message.Substring(_message.IndexOf("\0") + 1);
                             }
@@ -182,14 +170,6 @@ namespace LumoAPI
             catch (Exception exc)
             {
                 Logger.Instance.WriteLog("Exception in message handler: " + exc.Message);
-            }
-            lock (_pending)
-            {
-                _pending.Dequeue();
-                if (MessageReceived == null)
-                    _pending.Clear();
-                else if (_pending.Count > 0)
-                    MessageReceived.BeginInvoke(_pending.Peek(), OnMessageHandled, null);
             }
         }
 
