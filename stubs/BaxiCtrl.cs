@@ -1,5 +1,5 @@
 // Stand-in for baxi_dotnet, the vendor's .NET library for the port of a Baxi payment terminal, which
-// no registry serves. Compiled into EMVLumo.dll; the Baxi part of TransactionDialog (002) calls it.
+// no registry serves. Compiled into EMVLumo.dll; the Baxi part of TransactionDialog (TransactionDialogBaxi.cs) calls it.
 // It simulates the terminal behind the port: Open starts it (ready after StartUpMs), Close stops it,
 // a software update keeps it busy (not ready) for UpdateMs and then restarts it. One BaxiCtrl at a
 // time can hold the port. After Dispose every call throws ObjectDisposedException.

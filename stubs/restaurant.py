@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the restaurant system (the "Oscar" of 006's FineDining.cs), the local system that
+"""Stand-in for the restaurant system (the "Oscar" of FineDining.cs), the local system that
 holds the open bills of a pay-at-table terminal.
 
 FineDining connects to it on 127.0.0.1:<RFP port> and sends <GetRFP TerminalId="serial">bill</GetRFP>

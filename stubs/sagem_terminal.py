@@ -1,12 +1,12 @@
 #!/usr/bin/env python3
-"""Stands in for the Sagem payment terminal on its serial line (004's Sagem.cs talks to it).
+"""Stands in for the Sagem payment terminal on its serial line (Sagem.cs talks to it).
 
 Usage: sagem_terminal.py <info file> <payment host port> [--no-startup]
 It opens a pty pair and writes two lines to <info file>: the pty path (give it to SerialPort) and
 its control port. When the agent opens the pty (seen as a termios change) it sends the start-up.
 Frames: 'S' 'W' 0x02, length (4, BE), payload, CRC-16/CCITT-FALSE (2, BE); payload = command (2, BE),
 command id (2), transaction id (2), status (1), TLV length (4, BE), TLVs tag (4, BE) length (4, BE)
-value. Command numbers and request tags follow 004's SagemMessage.cs. A purchase is authorized
+value. Command numbers and request tags follow SagemMessage.cs. A purchase is authorized
 online: a framed HTTP request to 127.0.0.1:<payment host port> through the agent.
 
 Control channel: TCP on 127.0.0.1:<control port>, one command per line, one reply line per command

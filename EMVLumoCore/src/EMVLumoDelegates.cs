@@ -2,7 +2,7 @@ using System.Collections;
 
 namespace fi.zenleren.EMVLumoEvents
 {
-    // The events of EMVLumo. The handlers of 003 and 006 fix the signatures.
+    // The events of EMVLumo. The handlers of EMVLumoAx and the TCP APIs fix the signatures.
     public delegate void StatusUpdateEventHandler(int StatusCode, string StatusInfo);
     public delegate void TransactionStateEventHandler(int TransactionType, int Sum, string ArchiveID, int Result, int InputType, string TVR, string TSI, byte State, string TransactionReceiverAN, bool CheckIdentity, int IssuerCountryCode, string TransactionSyncID);
     public delegate void TransactionFinishedHandler(byte StatusCode, int Result, string TransactionReceiverAN);

@@ -342,7 +342,7 @@ namespace fi.zenleren.EMVLumoEvents
 
         /// <summary>
         /// Reads a DoDisplay XML text (Clear, Active and RowText items of Row, Inverse, Alignment and
-        /// Text) into 007's DoDisplay. Null, with the error told, when the text is not such XML.
+        /// Text) into DoDisplay. Null, with the error told, when the text is not such XML.
         /// </summary>
         private EMVLumoUtil.DoDisplay ParseDisplayXml(string XMLText)
         {
