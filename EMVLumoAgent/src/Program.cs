@@ -18,7 +18,7 @@ namespace fi.zenleren
 			Boolean StartInTray = false;
 			Boolean HTTPProxyAuthentication = false;
             String CurrentPath = "";
-			Boolean CommAvailable = false;
+			Boolean StartTCP = false;
 			
 			Boolean AutoCommPort = false;
 			String CommPort = "";
@@ -34,7 +34,7 @@ namespace fi.zenleren
 			String DataPath = "";
             
             int LogLevel = 0;
-			Boolean SetCurrentPath = false;
+			Boolean DontLoadDBConfiguration = false;
 			// Command line parameters
 			if (args.Length > 0)
 			{
@@ -42,14 +42,13 @@ namespace fi.zenleren
 				{
 					// Prefixes are matched ignoring case, and the value keeps its case. The Run
 					// entry written by LumoBase passes only this option, and it continues before
-					// SetCurrentPath is set, so an autostarted agent still loads stored settings.
+					// DontLoadDBConfiguration is set, so an autostarted agent still loads stored settings.
 					if (Argument.Length >= "-CURRPATH:".Length && Argument.ToUpper().Substring(0, "-CURRPATH:".Length).Equals("-CURRPATH:"))
 					{
 						try
 						{
-							// 10 is the prefix length. An empty value leaves the current directory
-							// unchanged.
-							CurrentPath = Argument.Substring(10, Argument.Length - "-CURRPATH:".Length);
+							// An empty value leaves the current directory unchanged.
+							CurrentPath = Argument.Substring("-CURRPATH:".Length, Argument.Length - "-CURRPATH:".Length);
 							if (CurrentPath != null && CurrentPath != "")
 							{
 								System.IO.Directory.SetCurrentDirectory(CurrentPath);
@@ -101,7 +100,7 @@ namespace fi.zenleren
 					}
                 	// Any option from here on, even -TRAY or -NOTEST, reaches Init as
                 	// DontLoadDBConfiguration, so stored settings are not read.
-                	SetCurrentPath = true;
+                	DontLoadDBConfiguration = true;
 					if (Argument.ToUpper().Equals("-NOTEST"))
 					{
 						ShowTestUI = false;
@@ -152,7 +151,7 @@ namespace fi.zenleren
 						}
 						if (Argument.ToUpper().Equals("-TCP"))
 						{
-							CommAvailable = true;
+							StartTCP = true;
 						}
 						else if (Argument.ToUpper().Equals("-HTTPPROXY"))
 						{
@@ -216,7 +215,7 @@ namespace fi.zenleren
 				LumoBase EMV = new LumoBase();
 	            // Must come before the setters below, because HTTPProxyAuthentication keeps its
 	            // value only when Lumo exists.
-	            EMV.Init(DataPath, SetCurrentPath, LogLevel);
+	            EMV.Init(DataPath, DontLoadDBConfiguration, LogLevel);
 				EMV.ShowTestUI = ShowTestUI;
 				EMV.StartInTray = StartInTray;
 				if (AutoCommPort == true)
@@ -236,7 +235,7 @@ namespace fi.zenleren
 				}
 
 				EMV.HTTPProxyAuthentication = HTTPProxyAuthentication;
-				EMV.StartTCP = CommAvailable;
+				EMV.StartTCP = StartTCP;
 				EMV.TCPCommType = TCPCommType;
 				EMV.DataStoragePath = DataPath;
 				EMV.ServerPort = TCPPort;
