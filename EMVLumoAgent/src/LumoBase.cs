@@ -422,7 +422,7 @@ namespace fi.zenleren
         {
 			// Each string starts from the current field, so converting it back gives the same
 			// value whenever storage is skipped or leaves it unchanged.
-			string strValue = this.m_HTTPProxyAuthentication.ToString();
+			string strHTTPProxyAuthentication = this.m_HTTPProxyAuthentication.ToString();
 			string strMenuDisabled = this.m_MenuDisabled.ToString();
 			string strStartTCP = this.m_StartTCP.ToString();
 			string strAutostart = this.m_Autostart.ToString();
@@ -446,7 +446,7 @@ namespace fi.zenleren
 			{
 				m_Storage.GetSettingString("EMVLumoAgent_StartTCP", ref strStartTCP);
 				m_Storage.GetSettingString("EMVLumoAgent_MenuDisabled", ref strMenuDisabled);
-				m_Storage.GetSettingString("EMVLumoAgent_HTTPProxyAuthentication", ref strValue);
+				m_Storage.GetSettingString("EMVLumoAgent_HTTPProxyAuthentication", ref strHTTPProxyAuthentication);
 				m_Storage.GetSettingString("EMVLumoAgent_CommType", ref m_CommType);
 				m_Storage.GetSettingString("EMVLumoAgent_CommunicationPortName", ref m_CommPortName);
 				m_Storage.GetSettingString("EMVLumoAgent_TerminalDeviceType", ref m_DeviceType);
@@ -470,7 +470,7 @@ namespace fi.zenleren
 				{
 					this.m_MenuDisabled = System.Convert.ToBoolean(strMenuDisabled);
 
-					this.m_HTTPProxyAuthentication = System.Convert.ToBoolean(strValue);
+					this.m_HTTPProxyAuthentication = System.Convert.ToBoolean(strHTTPProxyAuthentication);
 					Lumo.HTTPProxyAuthentication = m_HTTPProxyAuthentication;
 
 					Lumo.MenuState = m_MenuDisabled;
@@ -604,15 +604,15 @@ namespace fi.zenleren
                 // Check device data for merchantId
                 String deviceInfoXml = Lumo.DeviceInfo;
                 // Terminal is provided merchant id, use that
-                int uniqueSetupIndex = deviceInfoXml.IndexOf("<Merchant>") + "<Merchant>".Length;
-				if (uniqueSetupIndex > 0)
+                int merchantStart = deviceInfoXml.IndexOf("<Merchant>") + "<Merchant>".Length;
+				if (merchantStart > 0)
 				{
-					int LastPartValuesUniqueSetupIndex = deviceInfoXml.IndexOf("</Merchant>");
-					if (LastPartValuesUniqueSetupIndex > uniqueSetupIndex)
+					int merchantEnd = deviceInfoXml.IndexOf("</Merchant>");
+					if (merchantEnd > merchantStart)
 					{
 						// Example: "<Merchant>123</Merchant>" gives start 10 and end 13, so
 						// Substring(10, 3) is "123".
-						merchantId = deviceInfoXml.Substring(uniqueSetupIndex, LastPartValuesUniqueSetupIndex-uniqueSetupIndex);
+						merchantId = deviceInfoXml.Substring(merchantStart, merchantEnd-merchantStart);
 					}
 				}
             }
