@@ -56,11 +56,10 @@ namespace fi.zenleren
 		/// </summary>
 		public static string ToShortPathName(string longName)
 		{
-			uint returnLength;
 			uint bufSize = 256;
 			System.Text.StringBuilder buf = new System.Text.StringBuilder((int)bufSize);
  
-			returnLength = GetShortPathName(longName, buf, bufSize);
+			GetShortPathName(longName, buf, bufSize);
 			return buf.ToString();
 		}
 		#endregion
@@ -110,7 +109,7 @@ namespace fi.zenleren
         
         public String DataStoragePath
         {
-            get { return m_DataStoragePath; ; }
+            get { return m_DataStoragePath; }
             set { m_DataStoragePath = value; }
         }
         
@@ -509,7 +508,6 @@ namespace fi.zenleren
 					string basePath = System.IO.Directory.GetCurrentDirectory();
 					string path = LumoBase.ToShortPathName(basePath);
 					Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-					Process thisProc = Process.GetCurrentProcess();
 					// A missing or empty value reads as "", which means no autostart. Any error
 					// here keeps the value loaded above.
 					string val = ((string) rk.GetValue(path, ""));
