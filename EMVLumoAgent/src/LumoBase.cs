@@ -340,33 +340,33 @@ namespace fi.zenleren
 		/// </summary>
 		void SetLogLevelFromCommandLineParam(int LogLevel)
 		{
-			int newLogLevel = 0;
+			TxtLogger.LogLevel newLogLevel = 0;
 			if (LogLevel >= 1000)
 			{
 				LogLevel = LogLevel % 1000;
 			}
 			if (LogLevel >= 100)
 			{
-				newLogLevel = newLogLevel | 2;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Error;
 				LogLevel = LogLevel % 100;
 			}
 			if (LogLevel >= 10)
 			{
-				newLogLevel = newLogLevel | 1;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Warning;
 				LogLevel = LogLevel % 10;
 			}
 			if ((LogLevel & 1) == 1)
 			{
-				newLogLevel = newLogLevel | 8;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Info;
 				LogLevel = LogLevel - 1;
 			}
 			if ((LogLevel & 2) == 2)
 			{
-				newLogLevel = newLogLevel | 4;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Debug;
 				LogLevel = LogLevel - 2;
 			}
 			
-			TxtLoggerSettings.LogLevel = (TxtLogger.LogLevel) newLogLevel;
+			TxtLoggerSettings.LogLevel = newLogLevel;
 		}
         
         private void SetRegAutoStart(Boolean value)
