@@ -31,7 +31,7 @@ namespace fi.zenleren
 		private string m_WatchdogBuffer = "";
 
 		/// <summary>
-		/// When the terminal last reported idle (state 4); until then, when the window started.
+		/// When the terminal last reported IDLE; until then, when the window started.
 		/// </summary>
 		private DateTime m_LastIdle = DateTime.Now;
 
@@ -86,9 +86,9 @@ namespace fi.zenleren
 		private ToolStripMenuItem mnuRestore;
 		private ToolStripMenuItem mnuExit;
 
-		public fMain(ref LumoBase Lumo)
+		public fMain(ref LumoBase lumoBase)
 		{
-			EMV = Lumo;
+			EMV = lumoBase;
 			InitializeComponent();
 		}
 
@@ -333,7 +333,7 @@ namespace fi.zenleren
 
 		private void TerminalStateChanged(int TerminalState)
 		{
-			if (TerminalState == 4)
+			if (TerminalState == (int)EMVLumo.TerminalStatuses.IDLE)
 			{
 				m_LastIdle = DateTime.Now;
 			}
