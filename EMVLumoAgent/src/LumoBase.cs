@@ -56,11 +56,10 @@ namespace fi.zenleren
 		/// </summary>
 		public static string ToShortPathName(string longName)
 		{
-			uint returnLength;
 			uint bufSize = 256;
 			System.Text.StringBuilder buf = new System.Text.StringBuilder((int)bufSize);
  
-			returnLength = GetShortPathName(longName, buf, bufSize);
+			GetShortPathName(longName, buf, bufSize);
 			return buf.ToString();
 		}
 		#endregion
@@ -110,7 +109,7 @@ namespace fi.zenleren
         
         public String DataStoragePath
         {
-            get { return m_DataStoragePath; ; }
+            get { return m_DataStoragePath; }
             set { m_DataStoragePath = value; }
         }
         
@@ -341,33 +340,33 @@ namespace fi.zenleren
 		/// </summary>
 		void SetLogLevelFromCommandLineParam(int LogLevel)
 		{
-			int newLogLevel = 0;
+			TxtLogger.LogLevel newLogLevel = 0;
 			if (LogLevel >= 1000)
 			{
 				LogLevel = LogLevel % 1000;
 			}
 			if (LogLevel >= 100)
 			{
-				newLogLevel = newLogLevel | 2;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Error;
 				LogLevel = LogLevel % 100;
 			}
 			if (LogLevel >= 10)
 			{
-				newLogLevel = newLogLevel | 1;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Warning;
 				LogLevel = LogLevel % 10;
 			}
 			if ((LogLevel & 1) == 1)
 			{
-				newLogLevel = newLogLevel | 8;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Info;
 				LogLevel = LogLevel - 1;
 			}
 			if ((LogLevel & 2) == 2)
 			{
-				newLogLevel = newLogLevel | 4;
+				newLogLevel = newLogLevel | TxtLogger.LogLevel.Debug;
 				LogLevel = LogLevel - 2;
 			}
 			
-			TxtLoggerSettings.LogLevel = (TxtLogger.LogLevel) newLogLevel;
+			TxtLoggerSettings.LogLevel = newLogLevel;
 		}
         
         private void SetRegAutoStart(Boolean value)
@@ -422,7 +421,7 @@ namespace fi.zenleren
         {
 			// Each string starts from the current field, so converting it back gives the same
 			// value whenever storage is skipped or leaves it unchanged.
-			string strValue = this.m_HTTPProxyAuthentication.ToString();
+			string strHTTPProxyAuthentication = this.m_HTTPProxyAuthentication.ToString();
 			string strMenuDisabled = this.m_MenuDisabled.ToString();
 			string strStartTCP = this.m_StartTCP.ToString();
 			string strAutostart = this.m_Autostart.ToString();
@@ -446,7 +445,7 @@ namespace fi.zenleren
 			{
 				m_Storage.GetSettingString("EMVLumoAgent_StartTCP", ref strStartTCP);
 				m_Storage.GetSettingString("EMVLumoAgent_MenuDisabled", ref strMenuDisabled);
-				m_Storage.GetSettingString("EMVLumoAgent_HTTPProxyAuthentication", ref strValue);
+				m_Storage.GetSettingString("EMVLumoAgent_HTTPProxyAuthentication", ref strHTTPProxyAuthentication);
 				m_Storage.GetSettingString("EMVLumoAgent_CommType", ref m_CommType);
 				m_Storage.GetSettingString("EMVLumoAgent_CommunicationPortName", ref m_CommPortName);
 				m_Storage.GetSettingString("EMVLumoAgent_TerminalDeviceType", ref m_DeviceType);
@@ -470,7 +469,7 @@ namespace fi.zenleren
 				{
 					this.m_MenuDisabled = System.Convert.ToBoolean(strMenuDisabled);
 
-					this.m_HTTPProxyAuthentication = System.Convert.ToBoolean(strValue);
+					this.m_HTTPProxyAuthentication = System.Convert.ToBoolean(strHTTPProxyAuthentication);
 					Lumo.HTTPProxyAuthentication = m_HTTPProxyAuthentication;
 
 					Lumo.MenuState = m_MenuDisabled;
@@ -509,7 +508,6 @@ namespace fi.zenleren
 					string basePath = System.IO.Directory.GetCurrentDirectory();
 					string path = LumoBase.ToShortPathName(basePath);
 					Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-					Process thisProc = Process.GetCurrentProcess();
 					// A missing or empty value reads as "", which means no autostart. Any error
 					// here keeps the value loaded above.
 					string val = ((string) rk.GetValue(path, ""));
@@ -604,15 +602,15 @@ namespace fi.zenleren
                 // Check device data for merchantId
                 String deviceInfoXml = Lumo.DeviceInfo;
                 // Terminal is provided merchant id, use that
-                int uniqueSetupIndex = deviceInfoXml.IndexOf("<Merchant>") + "<Merchant>".Length;
-				if (uniqueSetupIndex > 0)
+                int merchantStart = deviceInfoXml.IndexOf("<Merchant>") + "<Merchant>".Length;
+				if (merchantStart > 0)
 				{
-					int LastPartValuesUniqueSetupIndex = deviceInfoXml.IndexOf("</Merchant>");
-					if (LastPartValuesUniqueSetupIndex > uniqueSetupIndex)
+					int merchantEnd = deviceInfoXml.IndexOf("</Merchant>");
+					if (merchantEnd > merchantStart)
 					{
 						// Example: "<Merchant>123</Merchant>" gives start 10 and end 13, so
 						// Substring(10, 3) is "123".
-						merchantId = deviceInfoXml.Substring(uniqueSetupIndex, LastPartValuesUniqueSetupIndex-uniqueSetupIndex);
+						merchantId = deviceInfoXml.Substring(merchantStart, merchantEnd-merchantStart);
 					}
 				}
             }
