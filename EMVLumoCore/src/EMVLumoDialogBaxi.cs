@@ -123,16 +123,13 @@ namespace fi.zenleren
         /// </summary>
         public bool OpenBaxiPort()
         {
-            bool result = false;
-
             try
             {
                 if (dlg == null)
                 {
                     dlg = new TransactionDialog();
                 }
-                result = dlg.OpenBaxiPort();
-                return result;
+                return dlg.OpenBaxiPort();
             }
             catch (Exception e)
             {
