@@ -208,7 +208,7 @@ namespace fi.zenleren
         /// error is logged and reported, the dialog stops being topmost, and the exception is
         /// rethrown. dlg must exist, since this method never recreates it.
         /// </summary>
-        public bool TransactionDialog(ref Terminal m_Device, Terminal.TransactionTypes PaymentType, int Amount,
+        public bool TransactionDialog(ref Terminal terminal, Terminal.TransactionTypes PaymentType, int Amount,
         string ArchiveID, int AmountOther,
         bool Bonus, bool ManualInput, string UILanguageID,
         bool DebitPurchaseOnly, ref Hashtable TransactionHT,
@@ -225,7 +225,7 @@ namespace fi.zenleren
                 dlg.HasErrorMessage += HasErrorMessageEventHandler;
 
                 //Localize Dialog
-                dlg.TransactionDialogSetLanguage(ref m_Device, UILanguageID);
+                dlg.TransactionDialogSetLanguage(ref terminal, UILanguageID);
 
                 //Load Dialogtexts for specific transaction
                 dlg.NormalTransaction(PaymentType, Amount, AmountOther);
