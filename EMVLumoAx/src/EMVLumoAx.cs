@@ -1388,14 +1388,12 @@ namespace fi.zenleren
 		}
 		public bool ReadMagStipe()
 		{
-			// The result is round-tripped through a string using VB conversions. "False" or "True"
-			// parses back to the same bool, so false is returned when initialisation fails.
-			string tValue = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(false);
+			bool functionReturnValue = false;
 			if ((InitLumoComponent()))
 			{
-				tValue = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(m_Lumo.ReadMagStripe());
+				functionReturnValue = m_Lumo.ReadMagStripe();
 			}
-			return Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(tValue);
+			return functionReturnValue;
 		}
 		private void BypassPINRequest(ref bool BypassAccepted)
 		{
