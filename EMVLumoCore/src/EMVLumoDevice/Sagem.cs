@@ -596,21 +596,21 @@ namespace fi.zenleren.EMVLumoDevice
         public void PortListener()
         {
             Boolean Found = false;
-            int ba1 = 0;
+            int available = 0;
 
             while (m_ListeningEnabled)
             {
                 try
                 {
-                    ba1 = BytesAvailable();
+                    available = BytesAvailable();
                 }
                 catch (System.Exception ex)
                 {
                     OnErrors("PortListener", ex.Message);
-                    ba1 = 0;
+                    available = 0;
                     CommClosed();
                 }
-                if ( (ba1 > 0) && (ReadAck() == false) )
+                if ( (available > 0) && (ReadAck() == false) )
                 {
                     SagemResponse SagemRsp;
                     Found = GetSagemResponse(out SagemRsp);
@@ -1126,12 +1126,12 @@ namespace fi.zenleren.EMVLumoDevice
                     {
                         if (Data.Length == m_SendArrays[i].Length)
                         {
-                            int i2 = 0;
-                            for (; i2 < Data.Length; i2++)
+                            int j = 0;
+                            for (; j < Data.Length; j++)
                             {
-                                if (Data[i2] != m_SendArrays[i][i2]) { break; }
+                                if (Data[j] != m_SendArrays[i][j]) { break; }
                             }
-                            if (i2 == Data.Length)
+                            if (j == Data.Length)
                             { sameFound = true; OnErrors("SendDataToPort", "duplicate send request, skipped"); break; }
                         }
                     }
@@ -1440,7 +1440,7 @@ namespace fi.zenleren.EMVLumoDevice
                 case SagemMessage.SagemCommands.SendingTransmissionData:
                     // The progress code is the last byte of the first status tag. Codes 0x00 and
                     // 0xF0 also move the terminal state, and the others are status text only.
-                    int transmissionResult = ParseSendindTransmissionData(responseMsg.CommandData);
+                    int transmissionResult = ParseSendingTransmissionData(responseMsg.CommandData);
                     switch (transmissionResult)
                     {
                         case 0x00:
@@ -1589,12 +1589,12 @@ namespace fi.zenleren.EMVLumoDevice
                     ParseFleetcardPinVerification(responseMsg.CommandData);
                     break;
                 default:
-                    string swhole = System.BitConverter.ToString(responseMsg.SerialFrame);
-                    swhole += responseMsg.CommandType.ToString();
-                    swhole += System.BitConverter.ToString(responseMsg.CommandID);
-                    swhole += System.BitConverter.ToString(responseMsg.TransactionID);
-                    swhole += responseMsg.CommandStatus.ToString();
-                    StatusUpdateReceived((int)StatusCode.MsgOtherUnknownAction, "CMD Other type of action: " + swhole);
+                    string frameInfo = System.BitConverter.ToString(responseMsg.SerialFrame);
+                    frameInfo += responseMsg.CommandType.ToString();
+                    frameInfo += System.BitConverter.ToString(responseMsg.CommandID);
+                    frameInfo += System.BitConverter.ToString(responseMsg.TransactionID);
+                    frameInfo += responseMsg.CommandStatus.ToString();
+                    StatusUpdateReceived((int)StatusCode.MsgOtherUnknownAction, "CMD Other type of action: " + frameInfo);
                     break;
             }
             return Parsed;
@@ -2596,7 +2596,7 @@ namespace fi.zenleren.EMVLumoDevice
         /// <summary>
         /// Returns the last byte of the first tag 0 or 7 found, or -1 when neither tag is present.
         /// </summary>
-        private int ParseSendindTransmissionData(byte[] Data)
+        private int ParseSendingTransmissionData(byte[] Data)
         {
             Hashtable dtags = CommonFunctions.TLVTags(Data);
             foreach (DictionaryEntry entry in dtags)
@@ -2912,12 +2912,12 @@ namespace fi.zenleren.EMVLumoDevice
             Int32 length = 0;
             Int32 pos = 0;
             Array.Copy(Data, pos, bytedatalen, 0, 4);
-            byte[] Data3 = new byte[4];
-            Data3[0] = Data[pos + 7];
-            Data3[1] = Data[pos + 6];
-            Data3[2] = Data[pos + 5];
-            Data3[3] = Data[pos + 4];
-            length = BitConverter.ToInt32(Data3, 0);
+            byte[] lengthBytes = new byte[4];
+            lengthBytes[0] = Data[pos + 7];
+            lengthBytes[1] = Data[pos + 6];
+            lengthBytes[2] = Data[pos + 5];
+            lengthBytes[3] = Data[pos + 4];
+            length = BitConverter.ToInt32(lengthBytes, 0);
             bytedata = new byte[length];
             Array.Copy(Data, 8, bytedata, 0, length);
             PrintTransmissionReceipt(bytedata);
@@ -3180,7 +3180,7 @@ namespace fi.zenleren.EMVLumoDevice
             Body = "";
             UseSSL = false;
             Hashtable tags = CommonFunctions.TLVTags(Data);
-            System.Text.ASCIIEncoding o = new System.Text.ASCIIEncoding();
+            System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
             foreach (DictionaryEntry tag in tags)
             {
                 string key = tag.Key.ToString();
@@ -3188,7 +3188,7 @@ namespace fi.zenleren.EMVLumoDevice
                 switch (key)
                 {
                     case "00-00-00-00":
-                        Host = o.GetString(valueField, 0, valueField.Length);
+                        Host = ascii.GetString(valueField, 0, valueField.Length);
                         Ret = true;
                         break;
                     case "00-00-00-01":
@@ -3198,7 +3198,7 @@ namespace fi.zenleren.EMVLumoDevice
                         UseSSL = (BitConverter.ToInt32(new byte[] { valueField[3], valueField[2], valueField[1], valueField[0] }, 0) == 0);
                         break;
                     case "00-00-00-03":
-                        Body = o.GetString(valueField, 0, valueField.Length);
+                        Body = ascii.GetString(valueField, 0, valueField.Length);
                         break;
                     default:
                         break;
@@ -3507,7 +3507,7 @@ namespace fi.zenleren.EMVLumoDevice
                 }
             }
 
-            byte[] hresp = null;
+            byte[] body = null;
             ParseSerialNbrFromHTTPRequest(RequestBody);
             string reqtype = "POST";
             if (RequestBody.StartsWith("GET"))
@@ -3519,7 +3519,7 @@ namespace fi.zenleren.EMVLumoDevice
 
             string uri = null;
             string[] requestInfo = { "", "", "", "" };
-            int requestBodyLenght = 0;
+            int requestBodyLength = 0;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             byte[] data = null;
 
@@ -3540,7 +3540,7 @@ namespace fi.zenleren.EMVLumoDevice
                     string rq = RequestBody.Substring(0, amountOfHeaderLength);
                     requestInfo = CommonFunctions.StringSplit(rq, new char[] { '\r', '\n' });
                     uri = RequestBody.Substring((amountOfHeaderLength + 4));
-                    requestBodyLenght = uri.Length;
+                    requestBodyLength = uri.Length;
                     data = encoding.GetBytes(uri);
                     // The URI is the first header line with its last 9 characters removed, plus
                     // "?". The form body after the blank line is sent as the request body.
@@ -3595,7 +3595,7 @@ namespace fi.zenleren.EMVLumoDevice
                 if (reqtype == "POST")
                 {
                     request.ContentType = "application/x-www-form-urlencoded";
-                    request.ContentLength = requestBodyLenght;
+                    request.ContentLength = requestBodyLength;
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(data, 0, data.Length);
@@ -3604,7 +3604,7 @@ namespace fi.zenleren.EMVLumoDevice
                 }
                 response = (HttpWebResponse)request.GetResponse();
                 string headerForm = "";
-                byte[] responseSignature = new byte[1];
+                byte[] reply = new byte[1];
                 // A status other than 200 returns the initial 1-byte array, not an HTTP reply.
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -3631,7 +3631,7 @@ namespace fi.zenleren.EMVLumoDevice
                             count = strdata.Read(buf, 0, buf.Length);
                             memoryStream.Write(buf, 0, count);
                         } while (count != 0);
-                        hresp = memoryStream.ToArray();
+                        body = memoryStream.ToArray();
                     }
                     // Header text ends with a blank line. Without Content-Length, one CRLF is
                     // removed so the added header still ends with exactly one blank line.
@@ -3639,14 +3639,14 @@ namespace fi.zenleren.EMVLumoDevice
                     {
                         int amountLenChar = headerForm.Length - 2;
                         headerForm = headerForm.Substring(0, amountLenChar);
-                        headerForm = headerForm + "Content-Length: " + hresp.Length + "\r\n\r\n";
+                        headerForm = headerForm + "Content-Length: " + body.Length + "\r\n\r\n";
                     }
-                    byte[] headerName = iso.GetBytes(headerForm);
-                    ArrayEx.Resize<byte>(ref responseSignature, hresp.Length + headerName.Length);
-                    System.Array.Copy(headerName, responseSignature, headerName.Length);
-                    System.Array.Copy(hresp, 0, responseSignature, headerName.Length, hresp.Length);
+                    byte[] headerBytes = iso.GetBytes(headerForm);
+                    ArrayEx.Resize<byte>(ref reply, body.Length + headerBytes.Length);
+                    System.Array.Copy(headerBytes, reply, headerBytes.Length);
+                    System.Array.Copy(body, 0, reply, headerBytes.Length, body.Length);
                 }
-                return responseSignature;
+                return reply;
             }
             catch (System.Exception Ex)
             {
@@ -3722,7 +3722,7 @@ namespace fi.zenleren.EMVLumoDevice
             Boolean NewMessage = false;
             Boolean retval = false;
             SagemRsp = new SagemResponse();
-            int badCRCretryCnt = 0;
+            int headerErrors = 0;
             int rxBufAmount = 0;
 
             if (BytesAvailable() == 0)
@@ -3767,10 +3767,10 @@ namespace fi.zenleren.EMVLumoDevice
                                     // that the rest of the available bytes are scanned for the
                                     // next 'S', so one garbage burst does not flood the error
                                     // handler.
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in header 1st byte:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
 
                                         while (BytesAvailable() > 0)
                                         {
@@ -3797,10 +3797,10 @@ namespace fi.zenleren.EMVLumoDevice
                                 }
                                 else
                                 {
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in header 2nd byte:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
                                     }
                                     m_rxIndex = 0;
                                 }
@@ -3814,10 +3814,10 @@ namespace fi.zenleren.EMVLumoDevice
                                 }
                                 else
                                 {
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in version:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
                                     }
                                     m_rxIndex = 0;
                                 }
@@ -3847,7 +3847,7 @@ namespace fi.zenleren.EMVLumoDevice
                         }
                         if (NewMessage)
                         {
-                            badCRCretryCnt = 0;
+                            headerErrors = 0;
                             // The length is sent most significant byte first. On little-endian
                             // hosts the bytes are reversed before conversion, e.g. 00 00 04 10
                             // gives 1040.
