@@ -571,9 +571,9 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 OnErrors("TerminalStateChanged", "OnTerminalStateChanged: No handler for event");
             }
-            // Terminal state 4 starts a new transmission result set, so the SendTransmissionHT
+            // The idle state starts a new transmission result set, so the SendTransmissionHT
             // results come from the latest transmission only.
-            if (Status == 4)
+            if (Status == (int)TerminalStates.IdleState)
             {
                 m_SendTransmissionHT = new Hashtable();
             }
@@ -2046,12 +2046,12 @@ namespace fi.zenleren.EMVLumoDevice
                             break;
                         case "00-00-00-09":
                             {
-                                TxtLoggerSettings.LogRollingDayCount = (int)Convert.ToInt16(value);
+                                TxtLoggerSettings.LogRollingDayCount = Convert.ToInt16(value);
                             }
                             break;
                         case "00-00-00-0A":
                             {
-                                m_QuasiCashTerminal = Convert.ToBoolean((int)valueField[3]);
+                                m_QuasiCashTerminal = Convert.ToBoolean(valueField[3]);
                             }
                             break;
                         default:
@@ -2766,7 +2766,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-09": // new-transaction-check-identity: yes/no
                         data = (byte[])entry.Value;
-                        if (data[3] == (byte)1)
+                        if (data[3] == 1)
                         {
                             if (!m_CheckIdentity)
                             {
@@ -2780,7 +2780,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-0B":
                         data = (byte[])entry.Value;
-                        if (data[3] != (byte)1)
+                        if (data[3] != 1)
                         {
                             break;
                         }
@@ -2788,7 +2788,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-0C":
                         data = (byte[])entry.Value;
-                        if (data[3] != (byte)1)
+                        if (data[3] != 1)
                         {
                             break;
                         }
@@ -3609,7 +3609,7 @@ namespace fi.zenleren.EMVLumoDevice
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     short ret = Convert.ToInt16(response.StatusCode);
-                    headerForm = "HTTP/" + response.ProtocolVersion.ToString() + " " + ((short)ret).ToString() + " ";
+                    headerForm = "HTTP/" + response.ProtocolVersion.ToString() + " " + ret.ToString() + " ";
                     headerForm += response.StatusDescription + "\r\n";
                     headerForm += response.Headers.ToString();
                     Encoding iso;
@@ -4036,7 +4036,7 @@ namespace fi.zenleren.EMVLumoDevice
                         }
                     }
                     m_rxIndex = 0;
-                    ushort serialCrcFromDevice = (ushort) 0;
+                    ushort serialCrcFromDevice = 0;
 
                     // The device sends the CRC high byte first. The two bytes are swapped on
                     // little-endian hosts to match crcCalc.
@@ -4049,7 +4049,7 @@ namespace fi.zenleren.EMVLumoDevice
                         serialCrcFromDevice = BitConverter.ToUInt16(crc, 0);
                     }
 
-                    if (Convert.ToUInt16(crcCalc) != serialCrcFromDevice)
+                    if (crcCalc != serialCrcFromDevice)
                     {
                         OnErrors("GetSagemResponse(F)", "bad CRC");
                         StatusUpdateReceived((int)StatusCode.SerialCRCError, "Rx BAD CRC ");
