@@ -1384,8 +1384,7 @@ namespace fi.zenleren.EMVLumoDevice
                 case SagemMessage.SagemCommands.CardVisualIdentification:
                     StatusUpdateReceived((int)StatusCode.MsgVisualCardIdentificationcommand, "CMD CARD_VISUAL_IDENTIFICATION");
                     Boolean checkCardState = false;
-                    string cardName = "";
-                    cardName = ParseVisualCardName(responseMsg.CommandData);
+                    string cardName = ParseVisualCardName(responseMsg.CommandData);
                     VisualIdentification(cardName, ref checkCardState);
                     ParseAndReplyVisualIdentificationResult(checkCardState);
                     break;
@@ -2968,8 +2967,7 @@ namespace fi.zenleren.EMVLumoDevice
         /// </summary>
         private string LineLengthCheck(string string1, string string2, int lineLength)
         {
-            string returnstr = "";
-            returnstr = string1 + string2;
+            string returnstr = string1 + string2;
             if (returnstr.Length > lineLength)
             {
                 returnstr = string1 + "\r\n" + string2;
@@ -4381,35 +4379,27 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean SendTransactions(Int32 BatchMethod)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.SendTransactions, BatchMethod);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean SagemFleetcardPinVerification(Int32 Amount, Int32 PinTries, string CardName, Int32 Language, Int32 Timeout, Int32 Result)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitPinVerificationMessageStructure(Amount, PinTries, CardName, Language, Timeout, Result);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ReadBonusInformation(Boolean Cancel, Boolean ManualInput, ref ChangeableTexts ct)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.ReadBonusInformation, Cancel, ManualInput, ref ct);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ReadMagneticStripe(Boolean Cancel, Boolean ManualInput, ref ChangeableTexts ct)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.RequestMagStripe, Cancel, ManualInput, ref ct);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ContinueStartUp()
         {
@@ -4454,19 +4444,15 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean EnableDisableMenu(Boolean value)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.EnableDisableMenu, value);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean DoDisplay(ref EMVLumoUtil.DoDisplay dp)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoDisplay, dp.ClearScreen, dp.Active, dp.GetRows());
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean RestartTerminal()
         {
@@ -4474,11 +4460,9 @@ namespace fi.zenleren.EMVLumoDevice
         }
         private Boolean GetXInput(SagemMessage.SagemCommands cmd, Int32 Line1, Int32 Line2, Int32 Line3, Int32 NextScreen, Int32 InputTimeout, Boolean Active)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(cmd, Line1, Line2, Line3, NextScreen, InputTimeout, Active);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean GetNumberInput(Int32 Line1, Int32 Line2, Int32 Line3, Int32 NextScreen, Int32 InputTimeout, Boolean Active)
         {
@@ -4490,54 +4474,42 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean DoPrint(string Text)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoPrint, Text); 
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean DoDisplayMenu(string Title, Int32 Timeout, string ItemList)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoDisplayMenu, Title, Timeout, ItemList);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean GetButton(Int32 Timeout)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.GetButton, Timeout);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean SetDefaultLanguage(string Language)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.SetDefaultLanguage, Language);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         private Boolean InitAndSendSagemCommand(SagemMessage.SagemCommands Cmd)
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(Cmd);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
         /// <summary>
         /// Queues the forwarded HTTP reply in the same command the device used for the request.
         /// </summary>
         public Boolean SendFramedHttpResponse(byte[] httpResponse)
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.Framed_HTTP_Request, httpResponse);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
         /// <summary>
         /// A keep-alive is the HTTP command with a boolean argument and no body. Identical
@@ -4545,11 +4517,9 @@ namespace fi.zenleren.EMVLumoDevice
         /// </summary>
         public Boolean SendFramedHttpResponseKeepAlive()
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.Framed_HTTP_Request, true);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
 
         public void ClearTransactionData() {
