@@ -52,11 +52,11 @@ namespace fi.zenleren.EMVLumoDevice
         {
             try
             {
-                SelectQuery s = new SelectQuery("Win32_PnPEntity");
+                SelectQuery query = new SelectQuery("Win32_PnPEntity");
                 string comPort;
                 string devId;
-                using (ManagementObjectSearcher myDevice = new ManagementObjectSearcher(s))
-                using (ManagementObjectCollection found = myDevice.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection found = searcher.Get())
                 foreach (ManagementObject obj in found)
                 {
                     // An entity without a Name reads as "" and matches neither text.

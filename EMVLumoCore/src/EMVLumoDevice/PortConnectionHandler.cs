@@ -126,27 +126,27 @@ namespace fi.zenleren.EMVLumoDevice
             try
             {
                 ManagementBaseObject mbo = null;
-                string str = "";
+                string deviceId = "";
                 string portName = "";
-                // Only the last embedded object is kept. If there is none, str stays "", the
+                // Only the last embedded object is kept. If there is none, deviceId stays "", the
                 // lookup gives null and nothing is raised.
                 foreach (PropertyData pd in e.NewEvent.Properties)
                 {
                     if (pd.Value is ManagementBaseObject)
                     {
-                        ManagementBaseObject via = (ManagementBaseObject)pd.Value;
-                        PropertyData prop = via.Properties["Dependent"];
+                        ManagementBaseObject controllerDevice = (ManagementBaseObject)pd.Value;
+                        PropertyData prop = controllerDevice.Properties["Dependent"];
                         // A value like ...:Win32_PnPEntity.DeviceID="USB\\VID_1234" yields
                         // USB\VID_1234 once the quotes are trimmed and the doubled backslashes are
                         // collapsed.
                         string[] parts = prop.Value.ToString().Split('=');
                         string[] parts2 = parts[0].Split(':');
                         string className = parts2[1];
-                        str = parts[1].Trim('\"').Replace(@"\\", @"\");
+                        deviceId = parts[1].Trim('\"').Replace(@"\\", @"\");
                     }
                 }
                 mbo = e.NewEvent;
-                portName = (string)(m_ComPortList.CheckDevice(str));
+                portName = m_ComPortList.CheckDevice(deviceId);
                 if (portName != null)
                 {
                     // The comparison ignores case. "N/A" entries match any PortName.

@@ -51,7 +51,7 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 return m_CommandType;
             }
-        } // Type
+        } // CommandType
 
         public byte[] CommandID
         {
@@ -63,7 +63,7 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 m_CommandID = value;
             }
-        } // ID
+        } // CommandID
 
         public byte[] TransactionID
         {
@@ -87,7 +87,7 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 m_CmdStatus = value;
             }
-        } // Status
+        } // CommandStatus
 
         public byte[] CommandData
         {
