@@ -2906,20 +2906,20 @@ namespace fi.zenleren.EMVLumoDevice
         private Boolean ParseTransmissionReceipt(byte[] Data)
         {
             Boolean Ret = false;
-            byte[] bytedata = null;
-            byte[] bytedatalen = new byte[4];
+            byte[] receipt = null;
+            byte[] tag = new byte[4];
             Int32 length = 0;
             Int32 pos = 0;
-            Array.Copy(Data, pos, bytedatalen, 0, 4);
+            Array.Copy(Data, pos, tag, 0, 4);
             byte[] lengthBytes = new byte[4];
             lengthBytes[0] = Data[pos + 7];
             lengthBytes[1] = Data[pos + 6];
             lengthBytes[2] = Data[pos + 5];
             lengthBytes[3] = Data[pos + 4];
             length = BitConverter.ToInt32(lengthBytes, 0);
-            bytedata = new byte[length];
-            Array.Copy(Data, 8, bytedata, 0, length);
-            PrintTransmissionReceipt(bytedata);
+            receipt = new byte[length];
+            Array.Copy(Data, 8, receipt, 0, length);
+            PrintTransmissionReceipt(receipt);
             return Ret;
         }
         /// <summary>
@@ -3528,16 +3528,15 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 if (reqtype == "GET")
                 {
-                    string raw = RequestBody; 
                     // A GET keeps the request line and drops its last 13 characters.
-                    uri = raw.Substring(0, raw.Length - 13);
+                    uri = RequestBody.Substring(0, RequestBody.Length - 13);
                 }
                 else
                 {
-                    int amountOfHeaderLength = RequestBody.IndexOf("\r\n\r\n");
-                    string rq = RequestBody.Substring(0, amountOfHeaderLength);
-                    requestInfo = CommonFunctions.StringSplit(rq, new char[] { '\r', '\n' });
-                    uri = RequestBody.Substring((amountOfHeaderLength + 4));
+                    int headerLength = RequestBody.IndexOf("\r\n\r\n");
+                    string headers = RequestBody.Substring(0, headerLength);
+                    requestInfo = CommonFunctions.StringSplit(headers, new char[] { '\r', '\n' });
+                    uri = RequestBody.Substring((headerLength + 4));
                     requestBodyLength = uri.Length;
                     data = encoding.GetBytes(uri);
                     // The URI is the first header line with its last 9 characters removed, plus
@@ -3635,8 +3634,8 @@ namespace fi.zenleren.EMVLumoDevice
                     // removed so the added header still ends with exactly one blank line.
                     if (!CommonFunctions.StringContains(headerForm, "Content-Length:"))
                     {
-                        int amountLenChar = headerForm.Length - 2;
-                        headerForm = headerForm.Substring(0, amountLenChar);
+                        int trimmedLength = headerForm.Length - 2;
+                        headerForm = headerForm.Substring(0, trimmedLength);
                         headerForm = headerForm + "Content-Length: " + body.Length + "\r\n\r\n";
                     }
                     byte[] headerBytes = iso.GetBytes(headerForm);
