@@ -571,9 +571,9 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 OnErrors("TerminalStateChanged", "OnTerminalStateChanged: No handler for event");
             }
-            // Terminal state 4 starts a new transmission result set, so the SendTransmissionHT
+            // The idle state starts a new transmission result set, so the SendTransmissionHT
             // results come from the latest transmission only.
-            if (Status == 4)
+            if (Status == (int)TerminalStates.IdleState)
             {
                 m_SendTransmissionHT = new Hashtable();
             }
@@ -596,21 +596,21 @@ namespace fi.zenleren.EMVLumoDevice
         public void PortListener()
         {
             Boolean Found = false;
-            int ba1 = 0;
+            int available = 0;
 
             while (m_ListeningEnabled)
             {
                 try
                 {
-                    ba1 = BytesAvailable();
+                    available = BytesAvailable();
                 }
                 catch (System.Exception ex)
                 {
                     OnErrors("PortListener", ex.Message);
-                    ba1 = 0;
+                    available = 0;
                     CommClosed();
                 }
-                if ( (ba1 > 0) && (ReadAck() == false) )
+                if ( (available > 0) && (ReadAck() == false) )
                 {
                     SagemResponse SagemRsp;
                     Found = GetSagemResponse(out SagemRsp);
@@ -1126,12 +1126,12 @@ namespace fi.zenleren.EMVLumoDevice
                     {
                         if (Data.Length == m_SendArrays[i].Length)
                         {
-                            int i2 = 0;
-                            for (; i2 < Data.Length; i2++)
+                            int j = 0;
+                            for (; j < Data.Length; j++)
                             {
-                                if (Data[i2] != m_SendArrays[i][i2]) { break; }
+                                if (Data[j] != m_SendArrays[i][j]) { break; }
                             }
-                            if (i2 == Data.Length)
+                            if (j == Data.Length)
                             { sameFound = true; OnErrors("SendDataToPort", "duplicate send request, skipped"); break; }
                         }
                     }
@@ -1384,8 +1384,7 @@ namespace fi.zenleren.EMVLumoDevice
                 case SagemMessage.SagemCommands.CardVisualIdentification:
                     StatusUpdateReceived((int)StatusCode.MsgVisualCardIdentificationcommand, "CMD CARD_VISUAL_IDENTIFICATION");
                     Boolean checkCardState = false;
-                    string cardName = "";
-                    cardName = ParseVisualCardName(responseMsg.CommandData);
+                    string cardName = ParseVisualCardName(responseMsg.CommandData);
                     VisualIdentification(cardName, ref checkCardState);
                     ParseAndReplyVisualIdentificationResult(checkCardState);
                     break;
@@ -1440,7 +1439,7 @@ namespace fi.zenleren.EMVLumoDevice
                 case SagemMessage.SagemCommands.SendingTransmissionData:
                     // The progress code is the last byte of the first status tag. Codes 0x00 and
                     // 0xF0 also move the terminal state, and the others are status text only.
-                    int transmissionResult = ParseSendindTransmissionData(responseMsg.CommandData);
+                    int transmissionResult = ParseSendingTransmissionData(responseMsg.CommandData);
                     switch (transmissionResult)
                     {
                         case 0x00:
@@ -1589,12 +1588,12 @@ namespace fi.zenleren.EMVLumoDevice
                     ParseFleetcardPinVerification(responseMsg.CommandData);
                     break;
                 default:
-                    string swhole = System.BitConverter.ToString(responseMsg.SerialFrame);
-                    swhole += responseMsg.CommandType.ToString();
-                    swhole += System.BitConverter.ToString(responseMsg.CommandID);
-                    swhole += System.BitConverter.ToString(responseMsg.TransactionID);
-                    swhole += responseMsg.CommandStatus.ToString();
-                    StatusUpdateReceived((int)StatusCode.MsgOtherUnknownAction, "CMD Other type of action: " + swhole);
+                    string frameInfo = System.BitConverter.ToString(responseMsg.SerialFrame);
+                    frameInfo += responseMsg.CommandType.ToString();
+                    frameInfo += System.BitConverter.ToString(responseMsg.CommandID);
+                    frameInfo += System.BitConverter.ToString(responseMsg.TransactionID);
+                    frameInfo += responseMsg.CommandStatus.ToString();
+                    StatusUpdateReceived((int)StatusCode.MsgOtherUnknownAction, "CMD Other type of action: " + frameInfo);
                     break;
             }
             return Parsed;
@@ -2046,12 +2045,12 @@ namespace fi.zenleren.EMVLumoDevice
                             break;
                         case "00-00-00-09":
                             {
-                                TxtLoggerSettings.LogRollingDayCount = (int)Convert.ToInt16(value);
+                                TxtLoggerSettings.LogRollingDayCount = Convert.ToInt16(value);
                             }
                             break;
                         case "00-00-00-0A":
                             {
-                                m_QuasiCashTerminal = Convert.ToBoolean((int)valueField[3]);
+                                m_QuasiCashTerminal = Convert.ToBoolean(valueField[3]);
                             }
                             break;
                         default:
@@ -2596,7 +2595,7 @@ namespace fi.zenleren.EMVLumoDevice
         /// <summary>
         /// Returns the last byte of the first tag 0 or 7 found, or -1 when neither tag is present.
         /// </summary>
-        private int ParseSendindTransmissionData(byte[] Data)
+        private int ParseSendingTransmissionData(byte[] Data)
         {
             Hashtable dtags = CommonFunctions.TLVTags(Data);
             foreach (DictionaryEntry entry in dtags)
@@ -2766,7 +2765,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-09": // new-transaction-check-identity: yes/no
                         data = (byte[])entry.Value;
-                        if (data[3] == (byte)1)
+                        if (data[3] == 1)
                         {
                             if (!m_CheckIdentity)
                             {
@@ -2780,7 +2779,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-0B":
                         data = (byte[])entry.Value;
-                        if (data[3] != (byte)1)
+                        if (data[3] != 1)
                         {
                             break;
                         }
@@ -2788,7 +2787,7 @@ namespace fi.zenleren.EMVLumoDevice
                         break;
                     case "00-00-00-0C":
                         data = (byte[])entry.Value;
-                        if (data[3] != (byte)1)
+                        if (data[3] != 1)
                         {
                             break;
                         }
@@ -2907,20 +2906,20 @@ namespace fi.zenleren.EMVLumoDevice
         private Boolean ParseTransmissionReceipt(byte[] Data)
         {
             Boolean Ret = false;
-            byte[] bytedata = null;
-            byte[] bytedatalen = new byte[4];
+            byte[] receipt = null;
+            byte[] tag = new byte[4];
             Int32 length = 0;
             Int32 pos = 0;
-            Array.Copy(Data, pos, bytedatalen, 0, 4);
-            byte[] Data3 = new byte[4];
-            Data3[0] = Data[pos + 7];
-            Data3[1] = Data[pos + 6];
-            Data3[2] = Data[pos + 5];
-            Data3[3] = Data[pos + 4];
-            length = BitConverter.ToInt32(Data3, 0);
-            bytedata = new byte[length];
-            Array.Copy(Data, 8, bytedata, 0, length);
-            PrintTransmissionReceipt(bytedata);
+            Array.Copy(Data, pos, tag, 0, 4);
+            byte[] lengthBytes = new byte[4];
+            lengthBytes[0] = Data[pos + 7];
+            lengthBytes[1] = Data[pos + 6];
+            lengthBytes[2] = Data[pos + 5];
+            lengthBytes[3] = Data[pos + 4];
+            length = BitConverter.ToInt32(lengthBytes, 0);
+            receipt = new byte[length];
+            Array.Copy(Data, 8, receipt, 0, length);
+            PrintTransmissionReceipt(receipt);
             return Ret;
         }
         /// <summary>
@@ -2968,8 +2967,7 @@ namespace fi.zenleren.EMVLumoDevice
         /// </summary>
         private string LineLengthCheck(string string1, string string2, int lineLength)
         {
-            string returnstr = "";
-            returnstr = string1 + string2;
+            string returnstr = string1 + string2;
             if (returnstr.Length > lineLength)
             {
                 returnstr = string1 + "\r\n" + string2;
@@ -3180,7 +3178,7 @@ namespace fi.zenleren.EMVLumoDevice
             Body = "";
             UseSSL = false;
             Hashtable tags = CommonFunctions.TLVTags(Data);
-            System.Text.ASCIIEncoding o = new System.Text.ASCIIEncoding();
+            System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
             foreach (DictionaryEntry tag in tags)
             {
                 string key = tag.Key.ToString();
@@ -3188,7 +3186,7 @@ namespace fi.zenleren.EMVLumoDevice
                 switch (key)
                 {
                     case "00-00-00-00":
-                        Host = o.GetString(valueField, 0, valueField.Length);
+                        Host = ascii.GetString(valueField, 0, valueField.Length);
                         Ret = true;
                         break;
                     case "00-00-00-01":
@@ -3198,7 +3196,7 @@ namespace fi.zenleren.EMVLumoDevice
                         UseSSL = (BitConverter.ToInt32(new byte[] { valueField[3], valueField[2], valueField[1], valueField[0] }, 0) == 0);
                         break;
                     case "00-00-00-03":
-                        Body = o.GetString(valueField, 0, valueField.Length);
+                        Body = ascii.GetString(valueField, 0, valueField.Length);
                         break;
                     default:
                         break;
@@ -3507,7 +3505,7 @@ namespace fi.zenleren.EMVLumoDevice
                 }
             }
 
-            byte[] hresp = null;
+            byte[] body = null;
             ParseSerialNbrFromHTTPRequest(RequestBody);
             string reqtype = "POST";
             if (RequestBody.StartsWith("GET"))
@@ -3519,7 +3517,7 @@ namespace fi.zenleren.EMVLumoDevice
 
             string uri = null;
             string[] requestInfo = { "", "", "", "" };
-            int requestBodyLenght = 0;
+            int requestBodyLength = 0;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             byte[] data = null;
 
@@ -3530,17 +3528,16 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 if (reqtype == "GET")
                 {
-                    string raw = RequestBody; 
                     // A GET keeps the request line and drops its last 13 characters.
-                    uri = raw.Substring(0, raw.Length - 13);
+                    uri = RequestBody.Substring(0, RequestBody.Length - 13);
                 }
                 else
                 {
-                    int amountOfHeaderLength = RequestBody.IndexOf("\r\n\r\n");
-                    string rq = RequestBody.Substring(0, amountOfHeaderLength);
-                    requestInfo = CommonFunctions.StringSplit(rq, new char[] { '\r', '\n' });
-                    uri = RequestBody.Substring((amountOfHeaderLength + 4));
-                    requestBodyLenght = uri.Length;
+                    int headerLength = RequestBody.IndexOf("\r\n\r\n");
+                    string headers = RequestBody.Substring(0, headerLength);
+                    requestInfo = CommonFunctions.StringSplit(headers, new char[] { '\r', '\n' });
+                    uri = RequestBody.Substring((headerLength + 4));
+                    requestBodyLength = uri.Length;
                     data = encoding.GetBytes(uri);
                     // The URI is the first header line with its last 9 characters removed, plus
                     // "?". The form body after the blank line is sent as the request body.
@@ -3595,7 +3592,7 @@ namespace fi.zenleren.EMVLumoDevice
                 if (reqtype == "POST")
                 {
                     request.ContentType = "application/x-www-form-urlencoded";
-                    request.ContentLength = requestBodyLenght;
+                    request.ContentLength = requestBodyLength;
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(data, 0, data.Length);
@@ -3604,12 +3601,12 @@ namespace fi.zenleren.EMVLumoDevice
                 }
                 response = (HttpWebResponse)request.GetResponse();
                 string headerForm = "";
-                byte[] responseSignature = new byte[1];
+                byte[] reply = new byte[1];
                 // A status other than 200 returns the initial 1-byte array, not an HTTP reply.
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     short ret = Convert.ToInt16(response.StatusCode);
-                    headerForm = "HTTP/" + response.ProtocolVersion.ToString() + " " + ((short)ret).ToString() + " ";
+                    headerForm = "HTTP/" + response.ProtocolVersion.ToString() + " " + ret.ToString() + " ";
                     headerForm += response.StatusDescription + "\r\n";
                     headerForm += response.Headers.ToString();
                     Encoding iso;
@@ -3631,22 +3628,22 @@ namespace fi.zenleren.EMVLumoDevice
                             count = strdata.Read(buf, 0, buf.Length);
                             memoryStream.Write(buf, 0, count);
                         } while (count != 0);
-                        hresp = memoryStream.ToArray();
+                        body = memoryStream.ToArray();
                     }
                     // Header text ends with a blank line. Without Content-Length, one CRLF is
                     // removed so the added header still ends with exactly one blank line.
                     if (!CommonFunctions.StringContains(headerForm, "Content-Length:"))
                     {
-                        int amountLenChar = headerForm.Length - 2;
-                        headerForm = headerForm.Substring(0, amountLenChar);
-                        headerForm = headerForm + "Content-Length: " + hresp.Length + "\r\n\r\n";
+                        int trimmedLength = headerForm.Length - 2;
+                        headerForm = headerForm.Substring(0, trimmedLength);
+                        headerForm = headerForm + "Content-Length: " + body.Length + "\r\n\r\n";
                     }
-                    byte[] headerName = iso.GetBytes(headerForm);
-                    ArrayEx.Resize<byte>(ref responseSignature, hresp.Length + headerName.Length);
-                    System.Array.Copy(headerName, responseSignature, headerName.Length);
-                    System.Array.Copy(hresp, 0, responseSignature, headerName.Length, hresp.Length);
+                    byte[] headerBytes = iso.GetBytes(headerForm);
+                    ArrayEx.Resize<byte>(ref reply, body.Length + headerBytes.Length);
+                    System.Array.Copy(headerBytes, reply, headerBytes.Length);
+                    System.Array.Copy(body, 0, reply, headerBytes.Length, body.Length);
                 }
-                return responseSignature;
+                return reply;
             }
             catch (System.Exception Ex)
             {
@@ -3722,7 +3719,7 @@ namespace fi.zenleren.EMVLumoDevice
             Boolean NewMessage = false;
             Boolean retval = false;
             SagemRsp = new SagemResponse();
-            int badCRCretryCnt = 0;
+            int headerErrors = 0;
             int rxBufAmount = 0;
 
             if (BytesAvailable() == 0)
@@ -3767,10 +3764,10 @@ namespace fi.zenleren.EMVLumoDevice
                                     // that the rest of the available bytes are scanned for the
                                     // next 'S', so one garbage burst does not flood the error
                                     // handler.
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in header 1st byte:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
 
                                         while (BytesAvailable() > 0)
                                         {
@@ -3797,10 +3794,10 @@ namespace fi.zenleren.EMVLumoDevice
                                 }
                                 else
                                 {
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in header 2nd byte:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
                                     }
                                     m_rxIndex = 0;
                                 }
@@ -3814,10 +3811,10 @@ namespace fi.zenleren.EMVLumoDevice
                                 }
                                 else
                                 {
-                                    if (badCRCretryCnt == 0)
+                                    if (headerErrors == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in version:" + _oneByte[0]);
-                                        badCRCretryCnt = 1;
+                                        headerErrors = 1;
                                     }
                                     m_rxIndex = 0;
                                 }
@@ -3847,7 +3844,7 @@ namespace fi.zenleren.EMVLumoDevice
                         }
                         if (NewMessage)
                         {
-                            badCRCretryCnt = 0;
+                            headerErrors = 0;
                             // The length is sent most significant byte first. On little-endian
                             // hosts the bytes are reversed before conversion, e.g. 00 00 04 10
                             // gives 1040.
@@ -4036,7 +4033,7 @@ namespace fi.zenleren.EMVLumoDevice
                         }
                     }
                     m_rxIndex = 0;
-                    ushort serialCrcFromDevice = (ushort) 0;
+                    ushort serialCrcFromDevice = 0;
 
                     // The device sends the CRC high byte first. The two bytes are swapped on
                     // little-endian hosts to match crcCalc.
@@ -4049,7 +4046,7 @@ namespace fi.zenleren.EMVLumoDevice
                         serialCrcFromDevice = BitConverter.ToUInt16(crc, 0);
                     }
 
-                    if (Convert.ToUInt16(crcCalc) != serialCrcFromDevice)
+                    if (crcCalc != serialCrcFromDevice)
                     {
                         OnErrors("GetSagemResponse(F)", "bad CRC");
                         StatusUpdateReceived((int)StatusCode.SerialCRCError, "Rx BAD CRC ");
@@ -4381,35 +4378,27 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean SendTransactions(Int32 BatchMethod)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.SendTransactions, BatchMethod);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean SagemFleetcardPinVerification(Int32 Amount, Int32 PinTries, string CardName, Int32 Language, Int32 Timeout, Int32 Result)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitPinVerificationMessageStructure(Amount, PinTries, CardName, Language, Timeout, Result);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ReadBonusInformation(Boolean Cancel, Boolean ManualInput, ref ChangeableTexts ct)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.ReadBonusInformation, Cancel, ManualInput, ref ct);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ReadMagneticStripe(Boolean Cancel, Boolean ManualInput, ref ChangeableTexts ct)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.RequestMagStripe, Cancel, ManualInput, ref ct);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean ContinueStartUp()
         {
@@ -4454,19 +4443,15 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean EnableDisableMenu(Boolean value)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.EnableDisableMenu, value);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean DoDisplay(ref EMVLumoUtil.DoDisplay dp)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoDisplay, dp.ClearScreen, dp.Active, dp.GetRows());
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean RestartTerminal()
         {
@@ -4474,11 +4459,9 @@ namespace fi.zenleren.EMVLumoDevice
         }
         private Boolean GetXInput(SagemMessage.SagemCommands cmd, Int32 Line1, Int32 Line2, Int32 Line3, Int32 NextScreen, Int32 InputTimeout, Boolean Active)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(cmd, Line1, Line2, Line3, NextScreen, InputTimeout, Active);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean GetNumberInput(Int32 Line1, Int32 Line2, Int32 Line3, Int32 NextScreen, Int32 InputTimeout, Boolean Active)
         {
@@ -4490,54 +4473,42 @@ namespace fi.zenleren.EMVLumoDevice
         }
         public Boolean DoPrint(string Text)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoPrint, Text); 
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean DoDisplayMenu(string Title, Int32 Timeout, string ItemList)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.DoDisplayMenu, Title, Timeout, ItemList);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean GetButton(Int32 Timeout)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.GetButton, Timeout);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         public Boolean SetDefaultLanguage(string Language)
         {
-            Boolean SendOk = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.SetDefaultLanguage, Language);
-            SendOk = SendCommand(msg);
-            return SendOk;
+            return SendCommand(msg);
         }
         private Boolean InitAndSendSagemCommand(SagemMessage.SagemCommands Cmd)
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(Cmd);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
         /// <summary>
         /// Queues the forwarded HTTP reply in the same command the device used for the request.
         /// </summary>
         public Boolean SendFramedHttpResponse(byte[] httpResponse)
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.Framed_HTTP_Request, httpResponse);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
         /// <summary>
         /// A keep-alive is the HTTP command with a boolean argument and no body. Identical
@@ -4545,11 +4516,9 @@ namespace fi.zenleren.EMVLumoDevice
         /// </summary>
         public Boolean SendFramedHttpResponseKeepAlive()
         {
-            Boolean Ret = false;
             SagemMessage msg = new SagemMessage();
             msg.InitMessageStructure(SagemMessage.SagemCommands.Framed_HTTP_Request, true);
-            Ret = SendCommand(msg);
-            return Ret;
+            return SendCommand(msg);
         }
 
         public void ClearTransactionData() {
