@@ -1542,15 +1542,15 @@ namespace fi.zenleren
 			// 0xFF.
 			m_TransactionResult = StatusCode;
 
-			string result = "";
+			string statusText = "";
 			if (Result == 0)
 			{
-				result = m_Lang.GetTranslation(m_LangID, 
+				statusText = m_Lang.GetTranslation(m_LangID, 
 					"TransactionDialog", "TRANSACTION_ACCEPTED", "Tapahtuma hyväksytty");
 			}
 			else
 			{
-				result = m_Lang.GetTranslation(m_LangID, 
+				statusText = m_Lang.GetTranslation(m_LangID, 
 					"TransactionDialog", "TRANSACTION_DECLINED", "Kortti ei kelpaa");
 				
 				// Get transaction failed reason from terminal and add it to 
@@ -1566,7 +1566,7 @@ namespace fi.zenleren
                 if (failureReasonInfo.Count > 0)
                 {
 					bool hasAuthorizationCode = false;
-					bool hasNoitaKortti = false;
+					bool isInterrupted = false;
 					bool hasOnlineError = false;
 					foreach (DictionaryEntry de in failureReasonInfo)
 					{
@@ -1577,7 +1577,7 @@ namespace fi.zenleren
 						 || (int)de.Value == (int)Terminal.FailureCodes.EMVTAGIN_NOITAKORTTI_RECEIPT
 						 || (int)de.Value == (int)Terminal.FailureCodes.TRANSACTION_INTERRUPTED)
 						{
-							hasNoitaKortti = true;
+							isInterrupted = true;
 						}
 						else if ((int)de.Value == (int)Terminal.FailureCodes.TRANSACTION_ONLINE_ERROR)
 						{
@@ -1589,69 +1589,69 @@ namespace fi.zenleren
 							hasAuthorizationCode = true;
 						}
 					}
-					if (hasNoitaKortti)
+					if (isInterrupted)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"TRANSACTION_STATE_INTERRUPTED", "Tapahtuma keskeytetty");
 					}
 					else if (hasOnlineError)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"AUTHORIZATION_NO_ONLINE_CONNECTION", "Ei yhteyttä varmennuspalveluun");
 					}
 					else if (hasAuthorizationCode)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"COMMON_AUTHORIZATION_DECLINE", "Ei myyntilupaa");
 					}
 					
-					result += "\r\n";
+					statusText += "\r\n";
 					foreach (DictionaryEntry de in failureReasonInfo)
 					{
-						int val = (int)de.Value;
-						string res = "";
+						int code = (int)de.Value;
+						string reasonText = "";
 						// Enum.Parse accepts any numeric string, even an undefined one. IsDefined
 						// decides whether the member name or "Virhe n" is shown.
 						if (Enum.IsDefined(typeof(Terminal.FailureCodes), Convert.ToInt32(de.Value)))
 						{
 							
-							res = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString() + "\r\n";
+							reasonText = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString() + "\r\n";
 						}
 						else
 						{
-							res = "Virhe " + val + "\r\n";
+							reasonText = "Virhe " + code + "\r\n";
 						}
 						
-						string resKey = "";
-						// val is tested twice. The 1–999 range wins over a FailureCodes member
+						string reasonKey = "";
+						// code is tested twice. The 1–999 range wins over a FailureCodes member
 						// with the same value.
-						if (val > 0 && val < 1000)
+						if (code > 0 && code < 1000)
 						{
 							// 1-999 Authorization Response Code (Based on external provider error code, 
 							// hex values of their 3 first characters of error message converted to int).
-							resKey = "AUTHORIZATION_RESPONSE_" + val;
-							res = "Varmennus vastaus " + val;
+							reasonKey = "AUTHORIZATION_RESPONSE_" + code;
+							reasonText = "Varmennus vastaus " + code;
 						}
 						else if (Enum.IsDefined(typeof(Terminal.FailureCodes), Convert.ToInt32(de.Value)))
 						{
-							resKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString();
-							res = resKey;
+							reasonKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString();
+							reasonText = reasonKey;
 						}
 						else
 						{
-							resKey = val.ToString();
-							res = "Virhe " + resKey;
+							reasonKey = code.ToString();
+							reasonText = "Virhe " + reasonKey;
 						}
 							
 						if (m_Lang != null)
 						{
 							// The language ID is lower-cased here only. Other lookups pass it as
 							// given.
-							result = result + m_Lang.GetTranslation(m_LangID.ToLower(), "TransactionDialog", resKey, res) + "\r\n";
+							statusText = statusText + m_Lang.GetTranslation(m_LangID.ToLower(), "TransactionDialog", reasonKey, reasonText) + "\r\n";
 						}
 						else
 						{
-							result += res;
+							statusText += reasonText;
 						}
 					}
 				}
@@ -1665,7 +1665,7 @@ namespace fi.zenleren
                     + Convert.ToString(StatusCode, 16) + " and result " +
                     Result + " and SettlementID: " +
                     TransactionReceiverAN);
-                setStatusLabel(result);
+                setStatusLabel(statusText);
             }
             catch (Exception ex)
             {
@@ -1748,16 +1748,16 @@ namespace fi.zenleren
 		private void setInfoMode(bool ShowStatus)
 		{
 			Font normalFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Regular);
-			Font highlightFontFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Bold);
+			Font highlightFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Bold);
 
 			if (ShowStatus)
 			{
 				btnLog.Font = normalFont;
-				btnStatus.Font = highlightFontFont;
+				btnStatus.Font = highlightFont;
 			}
 			else
 			{
-				btnLog.Font = highlightFontFont;
+				btnLog.Font = highlightFont;
 				btnStatus.Font = normalFont;				
 			}
 			
@@ -1945,11 +1945,11 @@ namespace fi.zenleren
 
                     // Disable cancel button to prevent multiple cancels
                     btnCancel.Enabled = false;
-					string textSchema = m_Lang.GetTranslation(m_LangID, 
+					string status = m_Lang.GetTranslation(m_LangID, 
 						"TransactionDialog", "FormCancellingTransaction", "Keskeytetään tapahtumaa!");
 					
-					addStatusBoxText(textSchema + " /" + term.State.ToString());
-					setStatusLabel(textSchema);
+					addStatusBoxText(status + " /" + term.State.ToString());
+					setStatusLabel(status);
 					
 					CancelTransaction();
                 }
