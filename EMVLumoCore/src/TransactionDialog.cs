@@ -606,7 +606,7 @@ namespace fi.zenleren
 		private delegate void SetYesNoButtonsCallback();
 		private delegate void CheckIdentityCallback();
 		private delegate void ManualAuthorizationCallback();
-		private delegate void ManualAuthorizationCallback2();
+		private delegate void ManualAuthorizationDoneCallback();
 		private delegate void SetControlBoxCallback(bool Enabled);
 		private delegate void SetReaderButtonsCallback(bool disable);
 		private delegate void CloseWindowCallback();
@@ -1149,7 +1149,7 @@ namespace fi.zenleren
                 "TransactionDialog", "MANUAL_AUTH_CALL", "Soittovarmennus"));
 
             // The notification label grows upward by this amount.
-            // ManualAuthorizationCallbackFunction2 subtracts the same amount, so the two calls
+            // ManualAuthorizationDoneCallbackFunction subtracts the same amount, so the two calls
             // must always come in pairs or the label drifts.
             m_NotificationResize = notificationLabel.Top - pnlStatus.Top - statusLabel.Top;
 			notificationLabel.Height += m_NotificationResize;
@@ -1177,7 +1177,7 @@ namespace fi.zenleren
 		/// <summary>
 		/// Change UI back to original.
 		/// </summary>
-		private void ManualAuthorizationCallbackFunction2()
+		private void ManualAuthorizationDoneCallbackFunction()
 		{
 			if (pnlAmount.Visible)
 				ToggleVirtualKeyboard();
@@ -1217,7 +1217,7 @@ namespace fi.zenleren
             // saved values.
             if (pnlAmount.Visible)
             ToggleVirtualKeyboard();
-            ManualAuthorizationCallback2 d2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
+            ManualAuthorizationDoneCallback d2 = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
             this.Invoke(d2);
             // The payment is started only after this, so it uses the reference the operator typed.
             m_ArchiveID = m_AuthorizationCode;
@@ -1274,7 +1274,7 @@ namespace fi.zenleren
 			// Invoke is synchronous, so the layout change is done before the notification text is
 			// set.
 			this.Invoke(d);
-			ManualAuthorizationCallback2 d2;
+			ManualAuthorizationDoneCallback d2;
 
 			setNotificationLabel(MANUAL_AUTH_CALL_NUMBER + PhoneNumber + "\n"
 				+ MANUAL_AUTH_MERCHANT_ID + MerchantID + "\n"
@@ -1283,7 +1283,7 @@ namespace fi.zenleren
 				+ MANUAL_AUTH_CODE);
 			
 			waitForInput();
-			d2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
+			d2 = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
 			// This must finish before m_AuthorizationCode is read below, because the callback
 			// copies it from codeBox.
 			this.Invoke(d2);
