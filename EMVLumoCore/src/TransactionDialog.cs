@@ -175,7 +175,7 @@ namespace fi.zenleren
         /// <summary>
         /// Thread that runs the payment process.
         /// </summary>
-        private System.Threading.Thread m_Action;
+        private System.Threading.Thread m_PaymentThread;
 
         // Escape keypress trap
         private bool m_EscPressed;
@@ -517,18 +517,18 @@ namespace fi.zenleren
 		private void RestartPayment()
 		{
             this.Cursor = Cursors.WaitCursor;
-            if (m_Action != null)
+            if (m_PaymentThread != null)
             {
                 // Abort raises ThreadAbortException inside Pay. Its catch block still runs
                 // (OnErrors, a failure code, term_TransactionFinished) before the abort completes.
-                m_Action.Abort();
+                m_PaymentThread.Abort();
             }
-            m_Action = new Thread(new ThreadStart(this.Pay));
+            m_PaymentThread = new Thread(new ThreadStart(this.Pay));
 
             // As a background thread it does not keep the process alive after the forms close.
-            m_Action.IsBackground = true;
+            m_PaymentThread.IsBackground = true;
             
-            m_Action.Start();
+            m_PaymentThread.Start();
             // Reader buttons stay disabled until the terminal reports a card-entry state.
             SetReaderButtons(false);
             
@@ -1729,11 +1729,11 @@ namespace fi.zenleren
 			m_EndOfTransaction = false;
 			InitPaymentEvents();
 			
-			m_Action = new Thread(new ThreadStart(this.Pay));
+			m_PaymentThread = new Thread(new ThreadStart(this.Pay));
 
-            m_Action.IsBackground = true;
+            m_PaymentThread.IsBackground = true;
 
-            m_Action.Start();
+            m_PaymentThread.Start();
 		}
 		
 		private void btnStatus_Click(object sender, System.EventArgs e)
@@ -1960,52 +1960,52 @@ namespace fi.zenleren
 		{
 			// All digit buttons share this logic. The digit comes from Tag, not from the handler
 			// name.
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn2_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt3_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt4_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt5_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt6_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn7_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn8_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn9_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn0_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btnClear_Click(object sender, EventArgs e)
@@ -2018,7 +2018,7 @@ namespace fi.zenleren
 		/// <summary>
 		/// Keypad buttons append the digit stored in their Tag.
 		/// </summary>
-		private void setAmount(string value)
+		private void appendDigit(string value)
 		{
 			codeBox.Text += value;
 		}
