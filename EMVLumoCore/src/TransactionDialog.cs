@@ -322,8 +322,7 @@ namespace fi.zenleren
 
 		private void setInitialLayout()
 		{
-            Font f = new Font(lblInfo.Font.Name, 14f, lblInfo.Font.Style);
-            lblInfo.Font = f;
+            lblInfo.Font = new Font(lblInfo.Font.Name, 14f, lblInfo.Font.Style);
 
             btnCancel.Visible = true;
             
@@ -389,11 +388,9 @@ namespace fi.zenleren
             }
             
 
-            Font f2 = new Font(lblReaderMode.Font.FontFamily, 11f, lblReaderMode.Font.Style);
-            lblReaderMode.Font = f2;
+            lblReaderMode.Font = new Font(lblReaderMode.Font.FontFamily, 11f, lblReaderMode.Font.Style);
 
-			Padding padding = new Padding(0, 1, 0, 0);
-			notificationLabel.Padding = padding;
+			notificationLabel.Padding = new Padding(0, 1, 0, 0);
 
 			setInfoMode(true);
 			if (m_PaymentType == Terminal.TransactionTypes.CANCEL_REFUND)
@@ -1311,8 +1308,7 @@ namespace fi.zenleren
             noButton.Visible = true;
             btnKeyb.Visible = true;
 
-			string OK = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
-			noButton.Text = OK;
+			noButton.Text = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
 			Application.DoEvents();
 			noButton.Focus();
 		}
@@ -1898,9 +1894,8 @@ namespace fi.zenleren
 		{
 			if (e.KeyCode == Keys.Return)
 			{
-				string originalCode = codeBox.Text;
 				// Enter on blank input is ignored, so the prompt stays open.
-				if (originalCode.Trim() != "")
+				if (codeBox.Text.Trim() != "")
 				{
 					m_WaitForInput = false;
 				}
