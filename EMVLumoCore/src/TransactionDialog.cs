@@ -440,7 +440,7 @@ namespace fi.zenleren
 		/// </summary>
 		/// <param name="myObject"></param>
 		/// <param name="myEventArgs"></param>
-		private void EventChangeWindowTimer(System.Object myObject, System.EventArgs myEventArgs)
+		private void EventChangeWindowTimerProcessor(System.Object myObject, System.EventArgs myEventArgs)
 		{
             // -1 means no transaction state event has arrived since the payment was started. After
             // EVENTCHANGETICKS (20000 ms) with no event, the start is treated as failed.
@@ -541,8 +541,8 @@ namespace fi.zenleren
 				    m_EventChangeWindowTimer.Stop();
 				// Removing before adding keeps exactly one Tick handler across repeated restarts.
 				// Removing a handler that is not subscribed does nothing.
-				m_EventChangeWindowTimer.Tick -= new EventHandler(EventChangeWindowTimer);
-				m_EventChangeWindowTimer.Tick += new EventHandler(EventChangeWindowTimer);
+				m_EventChangeWindowTimer.Tick -= new EventHandler(EventChangeWindowTimerProcessor);
+				m_EventChangeWindowTimer.Tick += new EventHandler(EventChangeWindowTimerProcessor);
 				m_EventChangeWindowTimer.Interval = EVENTCHANGETICKS;
                 m_EventChangeWindowTimer.Start();
 			}
@@ -605,7 +605,7 @@ namespace fi.zenleren
 		private delegate void ManualAuthorizationCallback();
 		private delegate void ManualAuthorizationDoneCallback();
 		private delegate void SetControlBoxCallback(bool Enabled);
-		private delegate void SetReaderButtonsCallback(bool disable);
+		private delegate void SetReaderButtonsCallback(bool enable);
 		private delegate void CloseWindowCallback();
 
 		private delegate void hideElementsCallback();
