@@ -232,7 +232,7 @@ namespace fi.zenleren
 		}
 		
         /// <summary>
-        /// Construct a new failed reason. Key = Index, Value = Failure reason as string.
+        /// Failure reasons found by the dialog itself. Key = Index, Value = Terminal.FailureCodes.
         /// </summary>
         private Hashtable m_FailureReason = new Hashtable();
         
@@ -856,7 +856,7 @@ namespace fi.zenleren
 
 		#region OnTerminalStateChanged
 		/// <summary>
-		/// TransactionStateChangedEvent.
+		/// Terminal state changed event.
 		/// </summary>
 		/// <param name="State"></param>
 		private void term_OnTerminalStateChanged(Terminal.TerminalState State)
@@ -1738,7 +1738,7 @@ namespace fi.zenleren
 		}
 		
 		/// <summary>
-		/// Highlight selection (c1).
+		/// Highlight selection.
 		/// </summary>
 		/// <param name="ShowStatus">Highlight log or status field respectively.</param>
 		private void setInfoMode(bool ShowStatus)
