@@ -175,7 +175,7 @@ namespace fi.zenleren
         /// <summary>
         /// Thread that runs the payment process.
         /// </summary>
-        private System.Threading.Thread m_Action;
+        private System.Threading.Thread m_PaymentThread;
 
         // Escape keypress trap
         private bool m_EscPressed;
@@ -232,7 +232,7 @@ namespace fi.zenleren
 		}
 		
         /// <summary>
-        /// Construct a new failed reason. Key = Index, Value = Failure reason as string.
+        /// Failure reasons found by the dialog itself. Key = Index, Value = Terminal.FailureCodes.
         /// </summary>
         private Hashtable m_FailureReason = new Hashtable();
         
@@ -322,8 +322,7 @@ namespace fi.zenleren
 
 		private void setInitialLayout()
 		{
-            Font f = new Font(lblInfo.Font.Name, 14f, lblInfo.Font.Style);
-            lblInfo.Font = f;
+            lblInfo.Font = new Font(lblInfo.Font.Name, 14f, lblInfo.Font.Style);
 
             btnCancel.Visible = true;
             
@@ -389,11 +388,9 @@ namespace fi.zenleren
             }
             
 
-            Font f2 = new Font(lblReaderMode.Font.FontFamily, 11f, lblReaderMode.Font.Style);
-            lblReaderMode.Font = f2;
+            lblReaderMode.Font = new Font(lblReaderMode.Font.FontFamily, 11f, lblReaderMode.Font.Style);
 
-			Padding padding = new Padding(0, 1, 0, 0);
-			notificationLabel.Padding = padding;
+			notificationLabel.Padding = new Padding(0, 1, 0, 0);
 
 			setInfoMode(true);
 			if (m_PaymentType == Terminal.TransactionTypes.CANCEL_REFUND)
@@ -443,7 +440,7 @@ namespace fi.zenleren
 		/// </summary>
 		/// <param name="myObject"></param>
 		/// <param name="myEventArgs"></param>
-		private void EventChangeWindowTimer(System.Object myObject, System.EventArgs myEventArgs)
+		private void EventChangeWindowTimerProcessor(System.Object myObject, System.EventArgs myEventArgs)
 		{
             // -1 means no transaction state event has arrived since the payment was started. After
             // EVENTCHANGETICKS (20000 ms) with no event, the start is treated as failed.
@@ -517,18 +514,18 @@ namespace fi.zenleren
 		private void RestartPayment()
 		{
             this.Cursor = Cursors.WaitCursor;
-            if (m_Action != null)
+            if (m_PaymentThread != null)
             {
                 // Abort raises ThreadAbortException inside Pay. Its catch block still runs
                 // (OnErrors, a failure code, term_TransactionFinished) before the abort completes.
-                m_Action.Abort();
+                m_PaymentThread.Abort();
             }
-            m_Action = new Thread(new ThreadStart(this.Pay));
+            m_PaymentThread = new Thread(new ThreadStart(this.Pay));
 
             // As a background thread it does not keep the process alive after the forms close.
-            m_Action.IsBackground = true;
+            m_PaymentThread.IsBackground = true;
             
-            m_Action.Start();
+            m_PaymentThread.Start();
             // Reader buttons stay disabled until the terminal reports a card-entry state.
             SetReaderButtons(false);
             
@@ -544,8 +541,8 @@ namespace fi.zenleren
 				    m_EventChangeWindowTimer.Stop();
 				// Removing before adding keeps exactly one Tick handler across repeated restarts.
 				// Removing a handler that is not subscribed does nothing.
-				m_EventChangeWindowTimer.Tick -= new EventHandler(EventChangeWindowTimer);
-				m_EventChangeWindowTimer.Tick += new EventHandler(EventChangeWindowTimer);
+				m_EventChangeWindowTimer.Tick -= new EventHandler(EventChangeWindowTimerProcessor);
+				m_EventChangeWindowTimer.Tick += new EventHandler(EventChangeWindowTimerProcessor);
 				m_EventChangeWindowTimer.Interval = EVENTCHANGETICKS;
                 m_EventChangeWindowTimer.Start();
 			}
@@ -606,9 +603,9 @@ namespace fi.zenleren
 		private delegate void SetYesNoButtonsCallback();
 		private delegate void CheckIdentityCallback();
 		private delegate void ManualAuthorizationCallback();
-		private delegate void ManualAuthorizationCallback2();
+		private delegate void ManualAuthorizationDoneCallback();
 		private delegate void SetControlBoxCallback(bool Enabled);
-		private delegate void SetReaderButtonsCallback(bool disable);
+		private delegate void SetReaderButtonsCallback(bool enable);
 		private delegate void CloseWindowCallback();
 
 		private delegate void hideElementsCallback();
@@ -859,7 +856,7 @@ namespace fi.zenleren
 
 		#region OnTerminalStateChanged
 		/// <summary>
-		/// TransactionStateChangedEvent.
+		/// Terminal state changed event.
 		/// </summary>
 		/// <param name="State"></param>
 		private void term_OnTerminalStateChanged(Terminal.TerminalState State)
@@ -1149,7 +1146,7 @@ namespace fi.zenleren
                 "TransactionDialog", "MANUAL_AUTH_CALL", "Soittovarmennus"));
 
             // The notification label grows upward by this amount.
-            // ManualAuthorizationCallbackFunction2 subtracts the same amount, so the two calls
+            // ManualAuthorizationDoneCallbackFunction subtracts the same amount, so the two calls
             // must always come in pairs or the label drifts.
             m_NotificationResize = notificationLabel.Top - pnlStatus.Top - statusLabel.Top;
 			notificationLabel.Height += m_NotificationResize;
@@ -1177,7 +1174,7 @@ namespace fi.zenleren
 		/// <summary>
 		/// Change UI back to original.
 		/// </summary>
-		private void ManualAuthorizationCallbackFunction2()
+		private void ManualAuthorizationDoneCallbackFunction()
 		{
 			if (pnlAmount.Visible)
 				ToggleVirtualKeyboard();
@@ -1217,7 +1214,7 @@ namespace fi.zenleren
             // saved values.
             if (pnlAmount.Visible)
             ToggleVirtualKeyboard();
-            ManualAuthorizationCallback2 d2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
+            ManualAuthorizationDoneCallback d2 = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
             this.Invoke(d2);
             // The payment is started only after this, so it uses the reference the operator typed.
             m_ArchiveID = m_AuthorizationCode;
@@ -1274,7 +1271,7 @@ namespace fi.zenleren
 			// Invoke is synchronous, so the layout change is done before the notification text is
 			// set.
 			this.Invoke(d);
-			ManualAuthorizationCallback2 d2;
+			ManualAuthorizationDoneCallback d2;
 
 			setNotificationLabel(MANUAL_AUTH_CALL_NUMBER + PhoneNumber + "\n"
 				+ MANUAL_AUTH_MERCHANT_ID + MerchantID + "\n"
@@ -1283,7 +1280,7 @@ namespace fi.zenleren
 				+ MANUAL_AUTH_CODE);
 			
 			waitForInput();
-			d2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
+			d2 = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
 			// This must finish before m_AuthorizationCode is read below, because the callback
 			// copies it from codeBox.
 			this.Invoke(d2);
@@ -1311,8 +1308,7 @@ namespace fi.zenleren
             noButton.Visible = true;
             btnKeyb.Visible = true;
 
-			string OK = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
-			noButton.Text = OK;
+			noButton.Text = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
 			Application.DoEvents();
 			noButton.Focus();
 		}
@@ -1542,15 +1538,15 @@ namespace fi.zenleren
 			// 0xFF.
 			m_TransactionResult = StatusCode;
 
-			string result = "";
+			string statusText = "";
 			if (Result == 0)
 			{
-				result = m_Lang.GetTranslation(m_LangID, 
+				statusText = m_Lang.GetTranslation(m_LangID, 
 					"TransactionDialog", "TRANSACTION_ACCEPTED", "Tapahtuma hyväksytty");
 			}
 			else
 			{
-				result = m_Lang.GetTranslation(m_LangID, 
+				statusText = m_Lang.GetTranslation(m_LangID, 
 					"TransactionDialog", "TRANSACTION_DECLINED", "Kortti ei kelpaa");
 				
 				// Get transaction failed reason from terminal and add it to 
@@ -1566,7 +1562,7 @@ namespace fi.zenleren
                 if (failureReasonInfo.Count > 0)
                 {
 					bool hasAuthorizationCode = false;
-					bool hasNoitaKortti = false;
+					bool isInterrupted = false;
 					bool hasOnlineError = false;
 					foreach (DictionaryEntry de in failureReasonInfo)
 					{
@@ -1577,7 +1573,7 @@ namespace fi.zenleren
 						 || (int)de.Value == (int)Terminal.FailureCodes.EMVTAGIN_NOITAKORTTI_RECEIPT
 						 || (int)de.Value == (int)Terminal.FailureCodes.TRANSACTION_INTERRUPTED)
 						{
-							hasNoitaKortti = true;
+							isInterrupted = true;
 						}
 						else if ((int)de.Value == (int)Terminal.FailureCodes.TRANSACTION_ONLINE_ERROR)
 						{
@@ -1589,69 +1585,69 @@ namespace fi.zenleren
 							hasAuthorizationCode = true;
 						}
 					}
-					if (hasNoitaKortti)
+					if (isInterrupted)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"TRANSACTION_STATE_INTERRUPTED", "Tapahtuma keskeytetty");
 					}
 					else if (hasOnlineError)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"AUTHORIZATION_NO_ONLINE_CONNECTION", "Ei yhteyttä varmennuspalveluun");
 					}
 					else if (hasAuthorizationCode)
 					{
-						result = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
+						statusText = m_Lang.GetTranslation(m_LangID, "TransactionDialog", 
 							"COMMON_AUTHORIZATION_DECLINE", "Ei myyntilupaa");
 					}
 					
-					result += "\r\n";
+					statusText += "\r\n";
 					foreach (DictionaryEntry de in failureReasonInfo)
 					{
-						int val = (int)de.Value;
-						string res = "";
+						int code = (int)de.Value;
+						string reasonText = "";
 						// Enum.Parse accepts any numeric string, even an undefined one. IsDefined
 						// decides whether the member name or "Virhe n" is shown.
 						if (Enum.IsDefined(typeof(Terminal.FailureCodes), Convert.ToInt32(de.Value)))
 						{
 							
-							res = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString() + "\r\n";
+							reasonText = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString() + "\r\n";
 						}
 						else
 						{
-							res = "Virhe " + val + "\r\n";
+							reasonText = "Virhe " + code + "\r\n";
 						}
 						
-						string resKey = "";
-						// val is tested twice. The 1–999 range wins over a FailureCodes member
+						string reasonKey = "";
+						// code is tested twice. The 1–999 range wins over a FailureCodes member
 						// with the same value.
-						if (val > 0 && val < 1000)
+						if (code > 0 && code < 1000)
 						{
 							// 1-999 Authorization Response Code (Based on external provider error code, 
 							// hex values of their 3 first characters of error message converted to int).
-							resKey = "AUTHORIZATION_RESPONSE_" + val;
-							res = "Varmennus vastaus " + val;
+							reasonKey = "AUTHORIZATION_RESPONSE_" + code;
+							reasonText = "Varmennus vastaus " + code;
 						}
 						else if (Enum.IsDefined(typeof(Terminal.FailureCodes), Convert.ToInt32(de.Value)))
 						{
-							resKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString();
-							res = resKey;
+							reasonKey = ((Terminal.FailureCodes)Enum.Parse(typeof(Terminal.FailureCodes), de.Value.ToString(), true)).ToString();
+							reasonText = reasonKey;
 						}
 						else
 						{
-							resKey = val.ToString();
-							res = "Virhe " + resKey;
+							reasonKey = code.ToString();
+							reasonText = "Virhe " + reasonKey;
 						}
 							
 						if (m_Lang != null)
 						{
 							// The language ID is lower-cased here only. Other lookups pass it as
 							// given.
-							result = result + m_Lang.GetTranslation(m_LangID.ToLower(), "TransactionDialog", resKey, res) + "\r\n";
+							statusText = statusText + m_Lang.GetTranslation(m_LangID.ToLower(), "TransactionDialog", reasonKey, reasonText) + "\r\n";
 						}
 						else
 						{
-							result += res;
+							statusText += reasonText;
 						}
 					}
 				}
@@ -1665,7 +1661,7 @@ namespace fi.zenleren
                     + Convert.ToString(StatusCode, 16) + " and result " +
                     Result + " and SettlementID: " +
                     TransactionReceiverAN);
-                setStatusLabel(result);
+                setStatusLabel(statusText);
             }
             catch (Exception ex)
             {
@@ -1729,11 +1725,11 @@ namespace fi.zenleren
 			m_EndOfTransaction = false;
 			InitPaymentEvents();
 			
-			m_Action = new Thread(new ThreadStart(this.Pay));
+			m_PaymentThread = new Thread(new ThreadStart(this.Pay));
 
-            m_Action.IsBackground = true;
+            m_PaymentThread.IsBackground = true;
 
-            m_Action.Start();
+            m_PaymentThread.Start();
 		}
 		
 		private void btnStatus_Click(object sender, System.EventArgs e)
@@ -1742,22 +1738,22 @@ namespace fi.zenleren
 		}
 		
 		/// <summary>
-		/// Highlight selection (c1).
+		/// Highlight selection.
 		/// </summary>
 		/// <param name="ShowStatus">Highlight log or status field respectively.</param>
 		private void setInfoMode(bool ShowStatus)
 		{
 			Font normalFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Regular);
-			Font highlightFontFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Bold);
+			Font highlightFont = new Font(btnLog.Font.Name, btnLog.Font.Size, FontStyle.Bold);
 
 			if (ShowStatus)
 			{
 				btnLog.Font = normalFont;
-				btnStatus.Font = highlightFontFont;
+				btnStatus.Font = highlightFont;
 			}
 			else
 			{
-				btnLog.Font = highlightFontFont;
+				btnLog.Font = highlightFont;
 				btnStatus.Font = normalFont;				
 			}
 			
@@ -1898,9 +1894,8 @@ namespace fi.zenleren
 		{
 			if (e.KeyCode == Keys.Return)
 			{
-				string originalCode = codeBox.Text;
 				// Enter on blank input is ignored, so the prompt stays open.
-				if (originalCode.Trim() != "")
+				if (codeBox.Text.Trim() != "")
 				{
 					m_WaitForInput = false;
 				}
@@ -1945,11 +1940,11 @@ namespace fi.zenleren
 
                     // Disable cancel button to prevent multiple cancels
                     btnCancel.Enabled = false;
-					string textSchema = m_Lang.GetTranslation(m_LangID, 
+					string status = m_Lang.GetTranslation(m_LangID, 
 						"TransactionDialog", "FormCancellingTransaction", "Keskeytetään tapahtumaa!");
 					
-					addStatusBoxText(textSchema + " /" + term.State.ToString());
-					setStatusLabel(textSchema);
+					addStatusBoxText(status + " /" + term.State.ToString());
+					setStatusLabel(status);
 					
 					CancelTransaction();
                 }
@@ -1960,52 +1955,52 @@ namespace fi.zenleren
 		{
 			// All digit buttons share this logic. The digit comes from Tag, not from the handler
 			// name.
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn2_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt3_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt4_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt5_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void bnt6_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn7_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn8_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn9_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btn0_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			appendDigit(((Button)sender).Tag.ToString());
 		}
 
 		private void btnClear_Click(object sender, EventArgs e)
@@ -2018,7 +2013,7 @@ namespace fi.zenleren
 		/// <summary>
 		/// Keypad buttons append the digit stored in their Tag.
 		/// </summary>
-		private void setAmount(string value)
+		private void appendDigit(string value)
 		{
 			codeBox.Text += value;
 		}
