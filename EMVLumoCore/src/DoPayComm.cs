@@ -53,7 +53,7 @@ namespace fi.zenleren
         private BonusInformation m_BonusInformation = null;
         private DoPayCommTCP m_Server;
         private bool m_Running = true;
-        private bool m_PingSta = false;
+        private bool m_PingActive = false;
         private EMVLumo m_Lumo = null;
         string m_ComPortName = "COM9";
         EMVLumo.TerminalDeviceTypes m_DeviceType = EMVLumo.TerminalDeviceTypes.DC_E280_GRPS;
@@ -93,9 +93,9 @@ namespace fi.zenleren
             m_TxtLogger = txtLogger;
             m_IdleAfterBonus = IdleAfterBonus;
 
-            string TempFix_IssuerCode_Temp = "";
-            stor.GetSettingString("TemporaryFix_IssuerCode", ref TempFix_IssuerCode_Temp);
-            if (TempFix_IssuerCode_Temp == "1")
+            string issuerCodeFix = "";
+            stor.GetSettingString("TemporaryFix_IssuerCode", ref issuerCodeFix);
+            if (issuerCodeFix == "1")
             {
                 TempFix_IssuerCode = true;
             }
@@ -148,12 +148,12 @@ namespace fi.zenleren
             string failureReason = "Unknown failure";
             string archiveID = "";
             bool transactionOK = false;
-            string Temp = "";
+            string tagValue = "";
 
             m_Lumo.DoPayInUse = true;
             if (data.Substring(0, 1).Equals(Convert.ToString('\0')))
             {
-                if (m_PingSta == false)
+                if (m_PingActive == false)
                 {
                     m_Server.Send("\0");
                 }
@@ -164,7 +164,7 @@ namespace fi.zenleren
             }
             else if (data.Substring(0, 1).Equals(Convert.ToString('\x01')))
             {
-                if (m_PingSta == false)
+                if (m_PingActive == false)
                 {
                     m_Server.Send("Reply Listen\0");
                 }
@@ -196,10 +196,10 @@ namespace fi.zenleren
 
                 string stripeData = XML("Stripe", data);
 
-                Temp = XML("SetAmount", data);
-                if (Temp != "") 
+                tagValue = XML("SetAmount", data);
+                if (tagValue != "") 
                 {
-                    m_Lumo.Amount = Convert.ToInt32(Temp);
+                    m_Lumo.Amount = Convert.ToInt32(tagValue);
                 }
                 else 
                 { 
@@ -209,10 +209,10 @@ namespace fi.zenleren
                 archiveID = XML("SetArchieve", data);
                 m_Lumo.ArchiveID = archiveID;
 
-                Temp = XML("DebitPurchaseOnly", data);
-                if (Temp != "")
+                tagValue = XML("DebitPurchaseOnly", data);
+                if (tagValue != "")
                 {
-                    m_Lumo.DebitPurchaseOnly = Convert.ToBoolean(Temp);
+                    m_Lumo.DebitPurchaseOnly = Convert.ToBoolean(tagValue);
                 }
                 else
                 {
@@ -220,12 +220,12 @@ namespace fi.zenleren
                 }
                 
 
-                m_PingSta = true;
+                m_PingActive = true;
                 EMVLumo.TransactionTypes transType = EMVLumo.TransactionTypes.PURCHASE;
 
-                Temp = XML("DoPay", data);
+                tagValue = XML("DoPay", data);
                 int TransactionType;
-                if (Temp != "") { TransactionType = Convert.ToInt32(Temp); }
+                if (tagValue != "") { TransactionType = Convert.ToInt32(tagValue); }
                 else { TransactionType = 0; }
                 switch (TransactionType)
                 {
@@ -281,7 +281,7 @@ namespace fi.zenleren
 
                         if (transactionOK)
                         {
-                            TimeOuts TO = new TimeOuts(30000);
+                            TimeOuts timeout = new TimeOuts(30000);
 
                             while (true)
                             {
@@ -326,7 +326,7 @@ namespace fi.zenleren
                                     }
                                     break;
                                 }
-                                else if (TO.HasTimedOut())
+                                else if (timeout.HasTimedOut())
                                 {
                                     returnData += "<DoPay>False</DoPay><GetInfo>Batch lock timeout</GetInfo>";
                                     break;
@@ -374,17 +374,17 @@ namespace fi.zenleren
                 {
                     if (stripeData != "")
                     {
-                        Track2 T2 = new Track2();
-                        if (T2.Parse(stripeData))
+                        Track2 track2 = new Track2();
+                        if (track2.Parse(stripeData))
                         {
                             m_BonusInformation = new BonusInformation();
                             m_BonusInformation.BonusType = 0;
                             m_BonusInformation.CustomerSegment = "";
-                            m_BonusInformation.PAN = T2.PAN;
-                            m_BonusInformation.Validity = T2.Validity;
+                            m_BonusInformation.PAN = track2.PAN;
+                            m_BonusInformation.Validity = track2.Validity;
 
-                            T2.Dispose();
-                            T2 = null;
+                            track2.Dispose();
+                            track2 = null;
                         }
                     }
 
@@ -417,10 +417,10 @@ namespace fi.zenleren
                 else
                 {
                     // Multicurrency
-                    AddAmount AA = XMLCurrency("AddAmount", "CurrencyCode", data);
-                    AddAmount TA = XMLCurrency("SetAmount", "CurrencyCode", data);
+                    AddAmount addAmount = XMLCurrency("AddAmount", "CurrencyCode", data);
+                    AddAmount setAmount = XMLCurrency("SetAmount", "CurrencyCode", data);
 
-                    if (TA == null && AA == null && !m_Lumo.QuasiCashTerminal)
+                    if (setAmount == null && addAmount == null && !m_Lumo.QuasiCashTerminal)
                     {
                         // Normal transaction
                         transactionOK = m_Lumo.MakeTransaction(transType);
@@ -431,33 +431,33 @@ namespace fi.zenleren
                         try
                         {
                             quasiCash = true;
-                            Hashtable MCT = new Hashtable();
+                            Hashtable amounts = new Hashtable();
                             
-                            if (TA == null)
+                            if (setAmount == null)
                             {
-                                if (m_Lumo.QuasiCashTerminal && AA != null)
+                                if (m_Lumo.QuasiCashTerminal && addAmount != null)
                                 {
-                                    MCT.Add(AA.CurrencyCode, AA.Amount);
+                                    amounts.Add(addAmount.CurrencyCode, addAmount.Amount);
                                 }
                                 else
                                 {
-                                    MCT.Add("EUR", m_Lumo.Amount);
-                                    if (AA != null)
+                                    amounts.Add("EUR", m_Lumo.Amount);
+                                    if (addAmount != null)
                                     {
-                                        MCT.Add(AA.CurrencyCode, AA.Amount);
+                                        amounts.Add(addAmount.CurrencyCode, addAmount.Amount);
                                     }
                                 }
                             }
                             else
                             {
-                                MCT.Add(TA.CurrencyCode, TA.Amount);
-                                if (AA != null)
+                                amounts.Add(setAmount.CurrencyCode, setAmount.Amount);
+                                if (addAmount != null)
                                 {
-                                    MCT.Add(AA.CurrencyCode, AA.Amount);
+                                    amounts.Add(addAmount.CurrencyCode, addAmount.Amount);
                                 }
                             }
                             
-                            m_Lumo.MultiCurrencyAmount = MCT;
+                            m_Lumo.MultiCurrencyAmount = amounts;
                             m_Lumo.MultiCurrencyAmountOther = null;
 
                             transactionOK = m_Lumo.MakeMultiCurrencyTransaction(transType);
@@ -489,8 +489,8 @@ namespace fi.zenleren
                         {
                             returnData += "<GetInfo>" + m_BonusInformation.SettlementInfo + "</GetInfo>";
                         }
-                        Temp = XML("ReturnMembershipType", data);
-                        if (Temp == "1") 
+                        tagValue = XML("ReturnMembershipType", data);
+                        if (tagValue == "1") 
                         {
                             returnData += "<GetOption><LoyaltyAccount>" + 
                                 m_BonusInformation.PAN + "/" + 
@@ -579,7 +579,7 @@ namespace fi.zenleren
 
         private bool WaitForReceipt()
         {
-            TimeOuts TO = new TimeOuts(5000);
+            TimeOuts timeout = new TimeOuts(5000);
 
             bool Customer = false;
 
@@ -593,9 +593,9 @@ namespace fi.zenleren
                 else if (m_Lumo.ReceiptMerchant.Length != 0 && !Customer)
                 {
                     Customer = true;
-                    TO.SetMilliSeconds(2000);
+                    timeout.SetMilliSeconds(2000);
                 }
-                else if (TO.HasTimedOut())
+                else if (timeout.HasTimedOut())
                 {
                     break;
                 }
@@ -673,11 +673,11 @@ namespace fi.zenleren
 
                 if (Start > tagClose || tagClose == -1) { return null; }
 
-                int Start2 = data.ToUpper().IndexOf('=', Start);
+                int equalsPos = data.ToUpper().IndexOf('=', Start);
 
-                if (Start2 > tagClose || Start2 == -1) { return null; }
+                if (equalsPos > tagClose || equalsPos == -1) { return null; }
 
-                string Currency = (data.Substring(Start2 + 1, tagClose - Start2 - 1)).Trim('\"',' ');
+                string Currency = (data.Substring(equalsPos + 1, tagClose - equalsPos - 1)).Trim('\"',' ');
                 string Amount = data.Substring(tagClose + 1, TagEnd - tagClose - 1);
 
                 if (Amount != "")
@@ -685,10 +685,10 @@ namespace fi.zenleren
                     int intAmount = Convert.ToInt32(Amount);
                     if (intAmount != 0)
                     {
-                        AddAmount AA = new AddAmount();
-                        AA.CurrencyCode = Currency;
-                        AA.Amount = intAmount;
-                        return AA;
+                        AddAmount result = new AddAmount();
+                        result.CurrencyCode = Currency;
+                        result.Amount = intAmount;
+                        return result;
                     }
                 }
             }
