@@ -57,7 +57,6 @@ namespace fi.zenleren
 		public string MessageLumoAgentState(int LumoAgentState)
 		{
 			XMLCommMessage message = new XMLCommMessage();
-			Process currentProcess = Process.GetCurrentProcess();
 			message.StatusUpdate(LumoAgentState, "LumoAgentState");
 			return message.ToString();
 		}
@@ -461,7 +460,7 @@ namespace fi.zenleren
 			if (MethodMatch && m_Disconnect)
 			{
 				// Wait until the customer or merchant receipt has been sent, then disconnect
-				TimeOuts t = new TimeOuts(2 * 1000);
+				TimeOuts timeout = new TimeOuts(2 * 1000);
 				while (m_ResendCustomerReceipt || m_ResendMerchantReceipt)  
 				{
 					if (m_ResendCustomerReceipt)
@@ -486,7 +485,7 @@ namespace fi.zenleren
 						}
 					}
 					System.Threading.Thread.Sleep(50);
-					if (t.HasTimedOut())
+					if (timeout.HasTimedOut())
 						break;
 				}
 
@@ -927,8 +926,8 @@ namespace fi.zenleren
 				}
 				else if (methodName.Equals("EnableDisableMenu"))
 				{
-					string method = (string)HT["Disable"];
-					bool result = m_Lumo.EnableDisableMenu(Convert.ToBoolean(method));
+					string disable = (string)HT["Disable"];
+					bool result = m_Lumo.EnableDisableMenu(Convert.ToBoolean(disable));
 					message.EnableDisableMenu(result);
 					//Send
 					m_Server.Send(message);
@@ -947,36 +946,36 @@ namespace fi.zenleren
 				}
 				else if (methodName.Equals("DoDisplay"))
 				{
-					string reply = (string)HT["XMLText"];
-					bool result = m_Lumo.DoDisplay(reply);
+					string xmlText = (string)HT["XMLText"];
+					bool result = m_Lumo.DoDisplay(xmlText);
 					message.DoDisplay(result);
 					//Send
 					m_Server.Send(message);
 				}
 				else if (methodName.Equals("SetDefaultLanguage"))
 				{
-					string reply = (string)HT["Language"];
-					bool result = m_Lumo.SetDefaultLanguage(reply);
+					string language = (string)HT["Language"];
+					bool result = m_Lumo.SetDefaultLanguage(language);
 					message.SetDefaultLanguage(result);
 					//Send
 					m_Server.Send(message);
 				}
 				else if (methodName.Equals("GetPreviousReceipts"))
 				{
-					string reply = "";
+					string archiveID = "";
 					try {
-						reply = (string)HT["ArchiveID"];
+						archiveID = (string)HT["ArchiveID"];
 					}
 					catch (Exception e)
 					{
 						OnErrors("CheckMethods(E)", e.Message);
-						reply = "";
+						archiveID = "";
 					}
-					if (reply == null)
-						reply = "";
+					if (archiveID == null)
+						archiveID = "";
 					string getReceiptInfo = (string)HT["GetReceiptInfo"];
 					bool booleanGetReceiptInfo = Convert.ToBoolean(getReceiptInfo);
-					string result = m_Lumo.GetPreviousReceipts(reply, booleanGetReceiptInfo);
+					string result = m_Lumo.GetPreviousReceipts(archiveID, booleanGetReceiptInfo);
 					message.GetPreviousReceipts(result);
 					//Send
 					m_Server.Send(message);
@@ -1463,7 +1462,7 @@ namespace fi.zenleren
 			message.TerminalStateChanged(TerminalState);
 			//Send
 			m_Server.Send(message);
-			if (m_Disconnect && TerminalState == 4)
+			if (m_Disconnect && TerminalState == (int)EMVLumo.TerminalStatuses.IDLE)
 			{
 				m_Server.KeepSocketOpen = false;
 				m_Server.Disconnect();
