@@ -36,11 +36,11 @@ namespace fi.zenleren {
 
         private DataStorage m_Storage;
         private TxtLogger m_TxtLogger;
-        private TimeOuts m_DCtimeout;
+        private TimeOuts m_DisconnectTimer;
         private TcpListener m_Listener;
         private TcpClient m_Client;
-        private Thread m_Listen = null;
-        private Thread m_IsAlive = null;
+        private Thread m_ListenThread = null;
+        private Thread m_IsAliveThread = null;
 
         static private int m_BufferSize = 2048;
         private SyncQueue m_ReceiveQueue = new SyncQueue();
@@ -62,8 +62,8 @@ namespace fi.zenleren {
                 m_Storage = Storage;
                 m_TxtLogger = txtLogger;
 
-                IPAddress ipAd = IPAddress.Parse(m_HostIP);
-                m_Listener = new TcpListener(ipAd, m_ServerPort);
+                IPAddress address = IPAddress.Parse(m_HostIP);
+                m_Listener = new TcpListener(address, m_ServerPort);
                 m_Listener.Start();
             }
             catch (System.Exception e) {
@@ -86,8 +86,8 @@ namespace fi.zenleren {
         public void Close() {
             m_Running = false;
             try {
-                if (m_Listen != null)
-                    m_Listen.Abort();
+                if (m_ListenThread != null)
+                    m_ListenThread.Abort();
 
                 if (m_Client != null) {
                     m_Client.Close();
@@ -106,20 +106,20 @@ namespace fi.zenleren {
         }
 
         public void Start() {
-            if (m_Listen != null)
-                m_Listen.Abort();
+            if (m_ListenThread != null)
+                m_ListenThread.Abort();
 
-            m_Listen = new Thread(Listen);
-            m_Listen.Name = "XMLCommTCP_Listen";
-            m_Listen.IsBackground = true;
-            m_Listen.Start();
+            m_ListenThread = new Thread(Listen);
+            m_ListenThread.Name = "XMLCommTCP_Listen";
+            m_ListenThread.IsBackground = true;
+            m_ListenThread.Start();
 
-            if (m_IsAlive != null)
-                m_IsAlive.Abort();
-            m_IsAlive = new Thread(IsAlive);
-            m_IsAlive.Name = "XMLCommTCP_IsAlive";
-            m_IsAlive.IsBackground = true;
-            m_IsAlive.Start();
+            if (m_IsAliveThread != null)
+                m_IsAliveThread.Abort();
+            m_IsAliveThread = new Thread(IsAlive);
+            m_IsAliveThread.Name = "XMLCommTCP_IsAlive";
+            m_IsAliveThread.IsBackground = true;
+            m_IsAliveThread.Start();
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace fi.zenleren {
             if (m_KeepSocketOpen)
                 return;
 
-            m_DCtimeout = new TimeOuts(m_DisconnectTimeout);
+            m_DisconnectTimer = new TimeOuts(m_DisconnectTimeout);
             while (m_DisconnectTimeout > 0) {
                 if (m_ReceiveQueue.Count > 0)
                     return;
@@ -186,9 +186,9 @@ namespace fi.zenleren {
                 if (!m_Connected || m_Client == null || m_Client.Client == null || !m_Client.Client.Connected)
                     break;
                 if (m_SendQueue.Count != 0 && m_Connected) {
-                    m_DCtimeout = new TimeOuts(m_DisconnectTimeout);
+                    m_DisconnectTimer = new TimeOuts(m_DisconnectTimeout);
                 } else {
-                    if (m_DCtimeout.HasTimedOut() == true)
+                    if (m_DisconnectTimer.HasTimedOut() == true)
                         break;
                     System.Threading.Thread.Sleep(1);
                 }
@@ -230,14 +230,14 @@ namespace fi.zenleren {
                     return false;
                 
                 str += '\0';
-                byte[] byData = System.Text.Encoding.UTF8.GetBytes(str);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
                 lock (m_ConnectionLock) {
                     if (m_Connected) {
-                        m_Client.Client.Send(byData);
+                        m_Client.Client.Send(bytes);
                     }
                 }
 
-                str = System.Text.Encoding.UTF8.GetString(byData, 0, byData.Length);
+                str = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 m_TxtLogger.Log(TxtLogger.LogLevel.Info, TxtLogger.LogType.ErrorLog, string.Format("Sent: {0}", str));
                 return true;
             }
