@@ -56,12 +56,12 @@ namespace fi.zenleren {
 
                 settings.ValidationEventHandler += EMVValidationEventHandler;
 
-                var st = new MemoryStream();
-                var tst = new UTF8Encoding();
-                st.Write(tst.GetBytes(message), 0, tst.GetByteCount(message));
-                st.Seek(0, SeekOrigin.Begin);
+                var stream = new MemoryStream();
+                var utf8 = new UTF8Encoding();
+                stream.Write(utf8.GetBytes(message), 0, utf8.GetByteCount(message));
+                stream.Seek(0, SeekOrigin.Begin);
 
-                XmlReader reader = XmlReader.Create(st, settings);
+                XmlReader reader = XmlReader.Create(stream, settings);
                 m_XMLDocument = new XmlDocument();
                 m_XMLDocument.Load(reader);
 
@@ -90,18 +90,18 @@ namespace fi.zenleren {
             m_TxtLogger.Log(TxtLogger.LogLevel.Warning, TxtLogger.LogType.ErrorLog, "XML Validation event handler. (" + args.Message + ")");
         }
         
-        private void ProcessChildNodes(XmlNode tempNode, ref Hashtable ht, ref string m_tempTag, ref string m_tempValue) {
-            var nodeList = tempNode.ChildNodes;
+        private void ProcessChildNodes(XmlNode parent, ref Hashtable ht, ref string lastTag, ref string text) {
+            var nodeList = parent.ChildNodes;
             foreach (XmlNode node in nodeList) {
                 if (node.NodeType == XmlNodeType.Element) {
-                    m_tempTag = node.Name;
+                    lastTag = node.Name;
                 }
                 if (node.NodeType == XmlNodeType.Text) {
-                    m_tempValue = node.Value;
-                    ht.Add(m_tempTag, m_tempValue);
+                    text = node.Value;
+                    ht.Add(lastTag, text);
                 }
                 if (node.HasChildNodes) {
-                    ProcessChildNodes(node, ref ht, ref m_tempTag, ref m_tempValue);
+                    ProcessChildNodes(node, ref ht, ref lastTag, ref text);
                 }
             }
         }
@@ -113,12 +113,12 @@ namespace fi.zenleren {
             try {
                 var ht = new Hashtable();
 
-                string m_tempTag = "";
-                string m_tempValue = "";
+                string lastTag = "";
+                string text = "";
 
                 XmlNode node = m_XMLDocument.DocumentElement;
                 ht.Add("MethodName", node.ChildNodes[0].Name);
-                ProcessChildNodes(node, ref ht, ref m_tempTag, ref m_tempValue);
+                ProcessChildNodes(node, ref ht, ref lastTag, ref text);
 
                 return ht;
             }
