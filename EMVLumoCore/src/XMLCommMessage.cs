@@ -900,8 +900,7 @@ namespace fi.zenleren
 			}
 
 			m_writer.WriteEndElement(); // TransactionStateChanged	
-			m_writer 
-				.WriteEndElement();  // EMVLumo
+			m_writer.WriteEndElement();  // EMVLumo
 			m_writer.WriteEndDocument();
 		}
 
@@ -1016,14 +1015,13 @@ namespace fi.zenleren
 			// GetBuffer returns the whole backing array, which is usually larger than the data
 			// written. For example, 180 written bytes can sit in a 256-byte array, so only the
 			// first Length bytes may be decoded.
-			byte[]byte_array = m_stream.GetBuffer();
+			byte[] buffer = m_stream.GetBuffer();
 			// Convert.ToInt32 throws OverflowException above Int32.MaxValue bytes, so a single
 			// message is limited to about 2 GB.
 			Int32 length = Convert.ToInt32(m_stream.Length);
 			// Encoding.UTF8 makes the writer put a byte order mark before the XML declaration.
 			// GetString keeps it, so the returned string starts with U+FEFF ahead of "<?xml".
-			string resp = encoder.GetString(byte_array,0,length);
-			return resp;
+			return encoder.GetString(buffer,0,length);
 		}
 		public void CreateBonusTransaction(System.Boolean Result)
 		{
