@@ -207,17 +207,17 @@ namespace fi.zenleren
                         if (ProcessMessage())
                         {
                             m_methodCallState = m_Lumo.GetLastMethodCall();
-                            bool bpCreated = false;
+                            bool waitLogged = false;
                             TimeOuts startTimeOut = new TimeOuts(30 * 1000);
 
                             // Waits up to 30 seconds, pumping events, until the terminal begins
                             // posting or starts the transaction started by the reply.
                             while (m_methodCallState != EMVLumo.MethodCalls.BeginPosting && m_methodCallState != EMVLumo.MethodCalls.TransactionOnGoing && !startTimeOut.HasTimedOut())
                             {
-                                if (!bpCreated)
+                                if (!waitLogged)
                                 {
                                     m_TxtLogger.Log(TxtLogger.LogLevel.Debug, TxtLogger.LogType.FILE, "Lumo current methodcall " + m_methodCallState + ", waiting for TransactionOnGoing");
-                                    bpCreated = true;
+                                    waitLogged = true;
                                 }
                                 Application.DoEvents();
                                 Thread.Sleep(50);
@@ -305,7 +305,7 @@ namespace fi.zenleren
 
         private void ws_DataArrival(int bytesReceived)
         {
-            byte[] aux = new byte[bytesReceived];
+            byte[] received = new byte[bytesReceived];
             Encoding enc;
             try
             {
@@ -320,8 +320,8 @@ namespace fi.zenleren
 
             // The socket buffer is reused for the next receive, so the bytes are copied out before
             // the next callback.
-            m_WS.GetData(ref aux, bytesReceived);
-            m_MessageBuffer += enc.GetString(aux, 0, bytesReceived);
+            m_WS.GetData(ref received, bytesReceived);
+            m_MessageBuffer += enc.GetString(received, 0, bytesReceived);
             // The open tag alone does not complete a reply; only the closing tag signals
             // SendRFPToOscar.
             if (m_MessageBuffer.IndexOf("</SetRFPError") != -1)
@@ -341,7 +341,7 @@ namespace fi.zenleren
             // Remove all control chars
             for (int i = 0; i < m_MessageBuffer.Length; i++)
             {
-                if ((int)m_MessageBuffer[i] <= 0x1F)
+                if (m_MessageBuffer[i] <= 0x1F)
                 {
                     m_MessageBuffer = m_MessageBuffer.Remove(i, 1);
                     // Steps back because Remove shifts the next character into index i.
@@ -387,7 +387,7 @@ namespace fi.zenleren
         {
             bool succeeded = false;
             // Sends <GetRFP TerminalId="serial">reference</GetRFP>. Neither value is escaped.
-            string result = @"<GetRFP TerminalId=" + '"' + terminalId + '"' + ">" + RFP + "</GetRFP>";
+            string request = @"<GetRFP TerminalId=" + '"' + terminalId + '"' + ">" + RFP + "</GetRFP>";
 
             // A single 5-second deadline covers connect, send and reply together. Each wait gets
             // only the time that is left, for example 3200 ms if 1800 ms were spent connecting.
@@ -418,7 +418,7 @@ namespace fi.zenleren
             }
             if (succeeded)
             {
-                m_WS.SendData(enc.GetBytes(result));
+                m_WS.SendData(enc.GetBytes(request));
                 if (timeOut > Environment.TickCount)
                 {
                     succeeded = m_SendCompleteEvent.WaitOne(timeOut - Environment.TickCount, true);
