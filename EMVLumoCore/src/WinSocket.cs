@@ -48,8 +48,8 @@ namespace fi.zenleren
 			try
 			{
 				_listener = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-				IPEndPoint iep=new IPEndPoint(IPAddress.Any,_localport);
-				_listener.Bind(iep);
+				IPEndPoint localEndPoint=new IPEndPoint(IPAddress.Any,_localport);
+				_listener.Bind(localEndPoint);
 				_listener.Listen(100);
 			}
 			catch(Exception e)
@@ -71,8 +71,8 @@ namespace fi.zenleren
 		{
 			try
 			{
-				Socket s=(Socket)iar.AsyncState;
-				Socket newclient=s.EndAccept(iar);
+				Socket listener=(Socket)iar.AsyncState;
+				Socket newclient=listener.EndAccept(iar);
 				if (OnConnectionRequest!=null) OnConnectionRequest(newclient);
 			
 			}
@@ -182,8 +182,8 @@ namespace fi.zenleren
 		public void Connect()
 		{
 			client=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-			IPEndPoint remote_ep=new IPEndPoint(IPAddress.Parse(_remoteIP),_remoteport);
-			client.BeginConnect(remote_ep,new AsyncCallback(Connected),client);	
+			IPEndPoint remoteEndPoint=new IPEndPoint(IPAddress.Parse(_remoteIP),_remoteport);
+			client.BeginConnect(remoteEndPoint,new AsyncCallback(Connected),client);	
 		}
 		private void Connected(IAsyncResult iar)
 		{
@@ -223,8 +223,8 @@ namespace fi.zenleren
 			int bytessent=0;
 			try
 			{
-				Socket de=(Socket)iar.AsyncState;
-				bytessent=de.EndSend(iar);
+				Socket socket=(Socket)iar.AsyncState;
+				bytessent=socket.EndSend(iar);
                 if (OnSendComplete != null) OnSendComplete(bytessent);
 			}
 			catch(Exception e)
