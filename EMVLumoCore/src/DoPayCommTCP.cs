@@ -129,13 +129,13 @@ namespace fi.zenleren
                 // Get a stream object for reading and writing
                 NetworkStream myStream = m_Client.GetStream();
 
-                int i;
+                int bytesRead;
 
                 // Loop to receive all the data sent by the client.
-                while ((i = myStream.Read(buffer, 0, buffer.Length)) != 0)
+                while ((bytesRead = myStream.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     // Translate data bytes to a UTF-8 string; the decoder keeps a character split between reads.
-                    Data += new String(chars, 0, utf8.GetChars(buffer, 0, i, chars, 0));
+                    Data += new String(chars, 0, utf8.GetChars(buffer, 0, bytesRead, chars, 0));
                     if (Data.IndexOf("</EmvCard>") > 0)
                         break;
                 }
@@ -172,25 +172,25 @@ namespace fi.zenleren
 
             try
             {
-                System.Text.Encoding _defaultEncoding;
+                System.Text.Encoding encoding;
                 try
                 {
-                    _defaultEncoding = System.Text.Encoding.GetEncoding(28605); // Latin 9 (ISO-8859-15)
+                    encoding = System.Text.Encoding.GetEncoding(28605); // Latin 9 (ISO-8859-15)
                 }
                 catch
                 {
-                    _defaultEncoding = System.Text.Encoding.ASCII;
+                    encoding = System.Text.Encoding.ASCII;
                 }
 
                 // Translate the passed message into Latin 9 and store it as a Byte array.
-                Byte[] sendBytes = _defaultEncoding.GetBytes(data);
+                Byte[] sendBytes = encoding.GetBytes(data);
 
                 NetworkStream myStream = m_Client.GetStream();
 
                 // Send the message to the connected TcpServer. 
                 myStream.Write(sendBytes, 0, sendBytes.Length);
 
-                string postString = _defaultEncoding.GetString(sendBytes, 0, sendBytes.Length);
+                string postString = encoding.GetString(sendBytes, 0, sendBytes.Length);
                 m_TxtLogger.Log(TxtLogger.LogLevel.LEVEL_DEBUG, TxtLogger.LogType.TXT_IP_LISTEN, string.Format("Sent: {0}", postString));
 
                 return true;
