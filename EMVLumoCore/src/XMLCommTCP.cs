@@ -150,8 +150,8 @@ namespace fi.zenleren {
         /// </summary>
         private void IsAlive() {
             try {
-                string alive = "60000";
-                m_Storage.GetSettingString(@"EMVLumoAgent_IsAliveInterval", ref alive);
+                string interval = "60000";
+                m_Storage.GetSettingString(@"EMVLumoAgent_IsAliveInterval", ref interval);
 
                 while (m_Running) {
                     XMLCommMessage isAlive = new XMLCommMessage();
@@ -160,7 +160,7 @@ namespace fi.zenleren {
                     if (m_Connected) {
                         m_SendQueue.Enqueue(isAlive.ToString());    
                     }
-                    Thread.Sleep(Convert.ToInt32(alive));
+                    Thread.Sleep(Convert.ToInt32(interval));
                 }
             }
             catch (Exception e) {
