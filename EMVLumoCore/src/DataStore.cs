@@ -38,7 +38,7 @@ sealed partial class DataStore
         }
         try
         {
-            dbpath = ag(dbpath);
+            dbpath = ResolveStoragePath(dbpath);
             // The path is joined to the name with no separator, so the resolved path must already
             // end with one.
             connectionString = "Data Source=" + dbpath + dbname + "; Version=3;";
@@ -46,16 +46,16 @@ sealed partial class DataStore
             // exists.
             if (!File.Exists(dbpath + dbname))
             {
-                ed();
+                CreateDatabase();
             }
             else
             {
-                dq();
+                OpenDatabase();
             }
         }
         catch (Exception e)
         {
-            ag("OfflineDb Instantiation", e.Message);
+            ReportError("OfflineDb Instantiation", e.Message);
             // Rethrowing the caught variable resets the stack trace to this line.
             throw e;
         }

@@ -44,7 +44,7 @@ sealed partial class DataStore
     /// <summary>
     /// The storage folder ending with a separator; an empty path means the current directory.
     /// </summary>
-    private string ag(string dbpath)
+    private string ResolveStoragePath(string dbpath)
     {
         if (dbpath == String.Empty)
             dbpath = Environment.CurrentDirectory;
@@ -55,19 +55,19 @@ sealed partial class DataStore
     /// <summary>
     /// New file: open (which creates it) and create the tables.
     /// </summary>
-    private void ed()
+    private void CreateDatabase()
     {
-        dq();
+        OpenDatabase();
         Exec(Schema);
     }
 
-    private void dq()
+    private void OpenDatabase()
     {
         connection = new SQLiteConnection(connectionString);
         connection.Open();
     }
 
-    private void ag(string functionName, string errorMessage)
+    private void ReportError(string functionName, string errorMessage)
     {
         if (errorMessageHandler != null)
             errorMessageHandler("DataStore", functionName, errorMessage);
@@ -125,7 +125,7 @@ sealed partial class DataStore
             }
             catch (Exception e)
             {
-                ag(functionName, e.Message);
+                ReportError(functionName, e.Message);
                 return failed;
             }
         }

@@ -26,15 +26,15 @@ sealed partial class SqliteDatabase
         try
         {
             // The resolved path is joined directly to "csv" with no separator.
-            dbpath = bc(dbpath);
+            dbpath = ResolveStoragePath(dbpath);
             connectionString = "Data Source=" + dbpath + vdb + "; Version=3;";
             if (!File.Exists(dbpath + vdb))
             {
-                be();
+                CreateDatabase();
             }
             else
             {
-                bc();
+                OpenDatabase();
             }
 
         }
@@ -42,7 +42,7 @@ sealed partial class SqliteDatabase
         {
             // Failures are only reported here and not rethrown, so construction succeeds even when
             // opening fails.
-            bc("OfflineDb Instantiation", e.Message);
+            ReportError("OfflineDb Instantiation", e.Message);
         }
 
     } // Constructor -->

@@ -21,7 +21,7 @@ sealed partial class SqliteDatabase
     /// <summary>
     /// The storage folder ending with a separator; an empty path means the current directory.
     /// </summary>
-    private string bc(string dbpath)
+    private string ResolveStoragePath(string dbpath)
     {
         if (dbpath == String.Empty)
             dbpath = Environment.CurrentDirectory;
@@ -29,19 +29,19 @@ sealed partial class SqliteDatabase
         return dbpath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
     }
 
-    private void be()
+    private void CreateDatabase()
     {
-        bc();
+        OpenDatabase();
         new SQLiteCommand("CREATE TABLE IF NOT EXISTS Errors (RowID INTEGER PRIMARY KEY AUTOINCREMENT, Created DATETIME DEFAULT CURRENT_TIMESTAMP, ClassName TEXT, FunctionName TEXT, ErrorMessage TEXT)", connection).ExecuteNonQuery();
     }
 
-    private void bc()
+    private void OpenDatabase()
     {
         connection = new SQLiteConnection(connectionString);
         connection.Open();
     }
 
-    private void bc(string functionName, string errorMessage)
+    private void ReportError(string functionName, string errorMessage)
     {
         if (errorMessageHandler != null)
             errorMessageHandler("SqliteDatabase", functionName, errorMessage);
@@ -84,7 +84,7 @@ sealed partial class SqliteDatabase
             }
             catch (Exception e)
             {
-                bc("VacuumDB", e.Message);
+                ReportError("VacuumDB", e.Message);
                 return false;
             }
         }
