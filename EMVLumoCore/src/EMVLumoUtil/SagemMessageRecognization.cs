@@ -32,9 +32,9 @@ namespace fi.zenleren.EMVLumoUtil
                 // that bound, or throws when it reaches the end of the array.
                 while (loopidx < (offset + length))
                 {
-                    ushort data1;
-                    ushort data2;
-                    ushort data3;
+                    ushort command;
+                    ushort sequenceId;
+                    ushort blockId;
                     short status;
                     int amount;
                     if (BitConverter.IsLittleEndian)
@@ -43,46 +43,45 @@ namespace fi.zenleren.EMVLumoUtil
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data1 = BitConverter.ToUInt16(operateit, 0);
+                        command = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data1 = BitConverter.ToUInt16(data, loopidx);
+                        command = BitConverter.ToUInt16(data, loopidx);
                     }
                     // This lookup also sets mboolIsEncoded for the payload decoder that runs after
                     // it.
-                    text1 = text1 + "Command: \"" + ce(data1) + "\"(Frame:" + data1 + ")";
+                    text1 = text1 + "Command: \"" + CommandName(command) + "\"(Frame:" + command + ")";
                     loopidx += 2;
                     if (BitConverter.IsLittleEndian)
                     {
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data2 = BitConverter.ToUInt16(operateit, 0);
+                        sequenceId = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data2 = BitConverter.ToUInt16(data, loopidx);
+                        sequenceId = BitConverter.ToUInt16(data, loopidx);
                     }
-                    var text2 = text1;
-                    text1 = text2 + ", SequenceID is \"" + data2;
+                    text1 = text1 + ", SequenceID is \"" + sequenceId;
                     loopidx += 2;
                     if (BitConverter.IsLittleEndian)
                     {
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data3 = BitConverter.ToUInt16(operateit, 0);
+                        blockId = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data3 = BitConverter.ToUInt16(data, loopidx);
+                        blockId = BitConverter.ToUInt16(data, loopidx);
                     }
-                    text1 = text1 + "\", BlockID is \"" + data3;
+                    text1 = text1 + "\", BlockID is \"" + blockId;
                     loopidx += 2;
                     // The status byte is signed, so 0xFF..0xFC give the negative status names.
                     status = (sbyte)data[loopidx];
-                    text1 = text1 + ", Status is \"" + ce(status);
+                    text1 = text1 + ", Status is \"" + StatusName(status);
                     loopidx += 1;
                     if (BitConverter.IsLittleEndian)
                     {
@@ -108,17 +107,17 @@ namespace fi.zenleren.EMVLumoUtil
                         {
                             amount = length - (loopidx - offset);
                         }
-                        var textence = new byte[amount];
-                        Array.Copy(data, loopidx, textence, 0, amount);
+                        var payload = new byte[amount];
+                        Array.Copy(data, loopidx, payload, 0, amount);
                         // Command 1 carries typed return TLVs, and every other command carries a
                         // generic TLV list.
-                        if (data1 == 1)
+                        if (command == 1)
                         {
-                            text1 += cf(ref textence);
+                            text1 += RecognizeReturnedTLVs(ref payload);
                         }
                         else
                         {
-                            text1 = text1 + ", value is \"" + ce(ref textence);
+                            text1 = text1 + ", value is \"" + RecognizeTLVList(ref payload);
                         }
                         // A zero or negative length skips the payload, so the next header starts
                         // right after this one.
@@ -142,9 +141,9 @@ namespace fi.zenleren.EMVLumoUtil
             {
                 while (loopidx < (offset + length))
                 {
-                    ushort data1;
-                    ushort data2;
-                    ushort data3;
+                    ushort command;
+                    ushort sequenceId;
+                    ushort blockId;
                     short status;
                     int amount;
                     if (BitConverter.IsLittleEndian)
@@ -152,42 +151,42 @@ namespace fi.zenleren.EMVLumoUtil
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data1 = BitConverter.ToUInt16(operateit, 0);
+                        command = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data1 = BitConverter.ToUInt16(data, loopidx);
+                        command = BitConverter.ToUInt16(data, loopidx);
                     }
-                    txtCommand = ce(data1) + "\"(Frame:" + data1 + ")";
+                    txtCommand = CommandName(command) + "\"(Frame:" + command + ")";
                     loopidx += 2;
                     if (BitConverter.IsLittleEndian)
                     {
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data2 = BitConverter.ToUInt16(operateit, 0);
+                        sequenceId = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data2 = BitConverter.ToUInt16(data, loopidx);
+                        sequenceId = BitConverter.ToUInt16(data, loopidx);
                     }
-                    txtFrame = "SequenceID:  \"" + data2;
+                    txtFrame = "SequenceID:  \"" + sequenceId;
                     loopidx += 2;
                     if (BitConverter.IsLittleEndian)
                     {
                         var operateit = new byte[2];
                         operateit[0] = data[loopidx + 1];
                         operateit[1] = data[loopidx];
-                        data3 = BitConverter.ToUInt16(operateit, 0);
+                        blockId = BitConverter.ToUInt16(operateit, 0);
                     }
                     else
                     {
-                        data3 = BitConverter.ToUInt16(data, loopidx);
+                        blockId = BitConverter.ToUInt16(data, loopidx);
                     }
-                    txtFrame = txtFrame + "\", BlockID is \"" + data3;
+                    txtFrame = txtFrame + "\", BlockID is \"" + blockId;
                     loopidx += 2;
                     status = (sbyte)data[loopidx];
-                    txtFrame = txtFrame + ", Status is \"" + ce(status);
+                    txtFrame = txtFrame + ", Status is \"" + StatusName(status);
                     loopidx += 1;
                     if (BitConverter.IsLittleEndian)
                     {
@@ -209,15 +208,15 @@ namespace fi.zenleren.EMVLumoUtil
                         {
                             amount = length - (loopidx - offset);
                         }
-                        var textence = new byte[amount];
-                        Array.Copy(data, loopidx, textence, 0, amount);
-                        if (data1 == 1)
+                        var payload = new byte[amount];
+                        Array.Copy(data, loopidx, payload, 0, amount);
+                        if (command == 1)
                         {
-                            txtData = cf(ref textence);
+                            txtData = RecognizeReturnedTLVs(ref payload);
                         }
                         else
                         {
-                            txtData = ce(ref textence);
+                            txtData = RecognizeTLVList(ref payload);
                         }
                         loopidx += amount;
                     }
@@ -230,11 +229,10 @@ namespace fi.zenleren.EMVLumoUtil
         }
 
         //ROUTINE RECOGNIZES: Tag-ja komennot
-        private string ce(ushort data)
+        private string CommandName(ushort data)
         {
             mboolIsEncoded = false;
-            var num = data;
-            switch (num)
+            switch (data)
             {
                 case 1:
                     return "HOST_TAGS";
@@ -324,10 +322,9 @@ namespace fi.zenleren.EMVLumoUtil
         }
 
         //ROUTINE RECOGNIZES: Statukset
-        private string ce(short data)
+        private string StatusName(short data)
         {
-            short num = data;
-            switch (num)
+            switch (data)
             {
                 case -4:
                     return "SAGEM_EMV_ABORT";
@@ -353,64 +350,64 @@ namespace fi.zenleren.EMVLumoUtil
         }
 
         //ROUTINE RECOGNIZES: List of TLVs
-        private string ce(ref byte[] data)
+        private string RecognizeTLVList(ref byte[] data)
         {
             var text1 = string.Empty;
-            var value = 0;
-            int amount;
-            var loopindex = 0;
+            var pos = 0;
+            int type;
+            var length = 0;
             try
             {
-                while (value < data.Length)
+                while (pos < data.Length)
                 {
                     if (BitConverter.IsLittleEndian)
                     {
                         var array = new byte[4];
-                        array[0] = data[value + 3];
-                        array[1] = data[value + 2];
-                        array[2] = data[value + 1];
-                        array[3] = data[value];
-                        amount = BitConverter.ToInt32(array, 0);
+                        array[0] = data[pos + 3];
+                        array[1] = data[pos + 2];
+                        array[2] = data[pos + 1];
+                        array[3] = data[pos];
+                        type = BitConverter.ToInt32(array, 0);
                     }
                     else
                     {
-                        amount = BitConverter.ToInt32(data, value);
+                        type = BitConverter.ToInt32(data, pos);
                     }
-                    text1 = text1 + "Type is \"" + amount;
-                    value += 4;
+                    text1 = text1 + "Type is \"" + type;
+                    pos += 4;
                     if (BitConverter.IsLittleEndian)
                     {
                         var array = new byte[4];
-                        array[0] = data[value + 3];
-                        array[1] = data[value + 2];
-                        array[2] = data[value + 1];
-                        array[3] = data[value];
-                        loopindex = BitConverter.ToInt32(array, 0);
+                        array[0] = data[pos + 3];
+                        array[1] = data[pos + 2];
+                        array[2] = data[pos + 1];
+                        array[3] = data[pos];
+                        length = BitConverter.ToInt32(array, 0);
                     }
                     else
                     {
-                        loopindex = BitConverter.ToInt32(data, value);
+                        length = BitConverter.ToInt32(data, pos);
                     }
-                    text1 = text1 + " And Length is \"" + loopindex;
-                    value += 4;
-                    if (loopindex > 0)
+                    text1 = text1 + " And Length is \"" + length;
+                    pos += 4;
+                    if (length > 0)
                     {
                         // Clips an overlong value to the bytes left, so the last entry is shown
                         // truncated instead of throwing.
-                        if (loopindex > data.Length - value)
+                        if (length > data.Length - pos)
                         {
-                            loopindex = data.Length - value;
+                            length = data.Length - pos;
                         }
                         Encoding ascii = Encoding.ASCII;
                         if (mboolIsEncoded)
                         {
-                            text1 = text1 + ", value is \"" + ascii.GetString(data, value, loopindex);
+                            text1 = text1 + ", value is \"" + ascii.GetString(data, pos, length);
                         }
                         else
                         {
-                            text1 = text1 + ", value is \"" + BitConverter.ToString(data, value, loopindex);
+                            text1 = text1 + ", value is \"" + BitConverter.ToString(data, pos, length);
                         }
-                        value += loopindex;
+                        pos += length;
                     }
                     text1 += ",\n";
                 }
@@ -423,32 +420,31 @@ namespace fi.zenleren.EMVLumoUtil
         }
 
         //ROUTINE RECOGNIZES: returnien TLVs
-        private string cf(ref byte[] data)
+        private string RecognizeReturnedTLVs(ref byte[] data)
         {
             var text1 = string.Empty;
-            var value = 0;
-            int num;
-            int amount;
+            var pos = 0;
+            int type;
+            int length;
             var encoding = Encoding.ASCII;
             try
             {
-                while (value < data.Length)
+                while (pos < data.Length)
                 {
                     if (BitConverter.IsLittleEndian)
                     {
                         var array = new byte[4];
-                        array[0] = data[value + 3];
-                        array[1] = data[value + 2];
-                        array[2] = data[value + 1];
-                        array[3] = data[value];
-                        num = BitConverter.ToInt32(array, 0);
+                        array[0] = data[pos + 3];
+                        array[1] = data[pos + 2];
+                        array[2] = data[pos + 1];
+                        array[3] = data[pos];
+                        type = BitConverter.ToInt32(array, 0);
                     }
                     else
                     {
-                        num = BitConverter.ToInt32(data, value);
+                        type = BitConverter.ToInt32(data, pos);
                     }
-                    var num2 = num;
-                    switch (num2)
+                    switch (type)
                     {
                         case 0:
                             text1 += "STRING";
@@ -466,68 +462,67 @@ namespace fi.zenleren.EMVLumoUtil
                         // declared length.
                         default:
                             Debugging.BreakHere("SagemMessageRecognization", "recognizeReturnedTLVs",
-                                "Unknown type:" + num);
+                                "Unknown type:" + type);
                             break;
                     }
-                    value += 4;
+                    pos += 4;
                     if (BitConverter.IsLittleEndian)
                     {
                         var array = new byte[4];
-                        array[0] = data[value + 3];
-                        array[1] = data[value + 2];
-                        array[2] = data[value + 1];
-                        array[3] = data[value];
-                        amount = BitConverter.ToInt32(array, 0);
+                        array[0] = data[pos + 3];
+                        array[1] = data[pos + 2];
+                        array[2] = data[pos + 1];
+                        array[3] = data[pos];
+                        length = BitConverter.ToInt32(array, 0);
                     }
                     else
                     {
-                        amount = BitConverter.ToInt32(data, value);
+                        length = BitConverter.ToInt32(data, pos);
                     }
-                    text1 = text1 + "\"(Frame:" + amount + "),TLVTag:";
-                    value += 4;
+                    text1 = text1 + "\"(Frame:" + length + "),TLVTag:";
+                    pos += 4;
                     // Unlike the list decoder, the length is not clipped here, so an overlong
                     // value throws and ends decoding.
-                    if (amount > 0)
+                    if (length > 0)
                     {
-                        var num3 = num;
-                        switch (num3)
+                        switch (type)
                         {
                             case 0:
                             case 3:
-                                text1 = text1 + encoding.GetString(data, value, amount) + " => ";
+                                text1 = text1 + encoding.GetString(data, pos, length) + " => ";
                                 break;
                             case 1:
-                                uint num4;
+                                uint dwordValue;
                                 // Type 1 reads 4 bytes and type 2 reads 2, whatever the declared length.
                                 if (BitConverter.IsLittleEndian)
                                 {
                                     var array = new byte[4];
-                                    array[0] = data[value + 3];
-                                    array[1] = data[value + 2];
-                                    array[2] = data[value + 1];
-                                    array[3] = data[value];
-                                    num4 = BitConverter.ToUInt32(array, 0);
+                                    array[0] = data[pos + 3];
+                                    array[1] = data[pos + 2];
+                                    array[2] = data[pos + 1];
+                                    array[3] = data[pos];
+                                    dwordValue = BitConverter.ToUInt32(array, 0);
                                 }
                                 else
                                 {
-                                    num4 = BitConverter.ToUInt32(data, value);
+                                    dwordValue = BitConverter.ToUInt32(data, pos);
                                 }
-                                text1 += num4;
+                                text1 += dwordValue;
                                 break;
                             case 2:
-                                ushort num5;
+                                ushort wordValue;
                                 if (BitConverter.IsLittleEndian)
                                 {
                                     var array = new byte[2];
-                                    array[0] = data[value + 1];
-                                    array[1] = data[value];
-                                    num5 = BitConverter.ToUInt16(array, 0);
+                                    array[0] = data[pos + 1];
+                                    array[1] = data[pos];
+                                    wordValue = BitConverter.ToUInt16(array, 0);
                                 }
                                 else
                                 {
-                                    num5 = BitConverter.ToUInt16(data, value);
+                                    wordValue = BitConverter.ToUInt16(data, pos);
                                 }
-                                if (num5 == 0)
+                                if (wordValue == 0)
                                 {
                                     text1 += "NO";
                                 }
@@ -538,10 +533,10 @@ namespace fi.zenleren.EMVLumoUtil
                                 break;
                             default:
                                 Debugging.BreakHere("SagemMessageRecognization", "recognizeReturnedTLVs",
-                                    "Unknown type:" + num);
+                                    "Unknown type:" + type);
                                 break;
                         }
-                        value += amount;
+                        pos += length;
                     }
                     text1 += ",\n";
                 }
