@@ -165,7 +165,7 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         /// </summary>
         private bool EnsureStorage()
         {
-            var ensureStorage = false;
+            var ready = false;
             try
             {
                 if (StorageType == StorageTypes.SQLite)
@@ -187,25 +187,25 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                         errorStorage = new SqliteDatabase(mstrStoragePath);
                         errorStorage.OnErrorMessage += LogError;
                     }
-                    ensureStorage = true;
+                    ready = true;
                 }
             }
             catch (Exception exception)
             {
                 BreakHere("EnsureStorage", exception.Message);
-                ensureStorage = false;
+                ready = false;
             }
-            return ensureStorage;
+            return ready;
         }
 
         public int NewCounterValue(string CounterName)
         {
-            var num = -1;
+            var counterValue = -1;
             if (EnsureStorage())
             {
-                num = storage.NewCounterValue(CounterName);
+                counterValue = storage.NewCounterValue(CounterName);
             }
-            return num;
+            return counterValue;
         }
 
         public DataTable GetTranslations
@@ -228,27 +228,27 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         {
             // Returns a one-character string holding NUL when the store is unavailable, not an
             // empty string.
-            var text1 = '\0'.ToString();
+            var translation = '\0'.ToString();
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                text1 = storage.GetTranslation(LanguageCode, TranslationID);
+                translation = storage.GetTranslation(LanguageCode, TranslationID);
             }
-            return text1;
+            return translation;
         }
 
         public string GetTranslation(string LanguageCode, string TranslationID, string DefaultText)
         {
-            var text1 = '\0'.ToString();
+            var translation = '\0'.ToString();
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                text1 = storage.GetTranslation(LanguageCode, TranslationID, DefaultText);
+                translation = storage.GetTranslation(LanguageCode, TranslationID, DefaultText);
             }
-            return text1;
+            return translation;
         }
 
         public bool SaveTranslation(string LanguageCode, string TranslationID, string LanguageText)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage())
             {
                 // An empty translations table is reloaded from the database before saving, so the
@@ -259,35 +259,35 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 }
                 if (StorageType == StorageTypes.SQLite)
                 {
-                    flag = storage.SaveTranslation(LanguageCode, TranslationID, LanguageText);
+                    saved = storage.SaveTranslation(LanguageCode, TranslationID, LanguageText);
                 }
             }
-            return flag;
+            return saved;
         }
 
         public bool GetSetting(string SettingID, ref object SettingValue)
         {
-            var flag = false;
+            var found = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.GetSetting(SettingID, ref SettingValue);
+                found = storage.GetSetting(SettingID, ref SettingValue);
             }
-            return flag;
+            return found;
         }
 
         public bool GetSettingString(string SettingID, ref string SettingValue)
         {
-            var flag = false;
+            var found = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.GetSetting(SettingID, ref SettingValue);
+                found = storage.GetSetting(SettingID, ref SettingValue);
             }
-            return flag;
+            return found;
         }
 
         public bool SaveSettingString(string SettingID, string SettingValue)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage())
             {
                 if (storage.EnsureSettingsTableLoaded().Rows.Count == 0)
@@ -296,20 +296,20 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 }
                 if (StorageType == StorageTypes.SQLite)
                 {
-                    flag = storage.SaveSetting(SettingID, SettingValue);
+                    saved = storage.SaveSetting(SettingID, SettingValue);
                 }
             }
-            return flag;
+            return saved;
         }
 
         public bool SetParameterStoreParamDate(DateTime newTime, string MID, string ParamName)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SetParameterStoreParamDate(newTime, MID, ParamName);
+                saved = storage.SetParameterStoreParamDate(newTime, MID, ParamName);
             }
-            return flag;
+            return saved;
         }
 
         public DateTime GetParameterStoreParamDate(string MID, string ParamName)
@@ -334,72 +334,72 @@ namespace fi.zenleren.EMVLumoUtil.Storage
 
         public bool UpdateParameterStore(string MID, string ParamName, byte[] ParamData)
         {
-            var flag = false;
+            var updated = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.UpdateParameterStore(MID, ParamName, ParamData);
+                updated = storage.UpdateParameterStore(MID, ParamName, ParamData);
             }
-            return flag;
+            return updated;
         }
 
         public bool SaveTranslations()
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.LoadSaveData("TRANSLATIONS", true);
+                saved = storage.LoadSaveData("TRANSLATIONS", true);
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveSplitSale()
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.LoadSaveData("SPLITSALE", true);
+                saved = storage.LoadSaveData("SPLITSALE", true);
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveHotcardRows(string[] HotcardRange)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.LoadSaveData(HotcardRange);
+                saved = storage.LoadSaveData(HotcardRange);
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveMessage(string ArchiveID, string MessageType, string MessageData, string ActionCode)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, ActionCode, 0, string.Empty);
+                saved = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, ActionCode, 0, string.Empty);
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveMessage(string ArchiveID, string MessageType, string MessageData, int Amount, string Compare)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, null, Amount, Compare);
+                saved = storage.SaveTransactionMessage(ArchiveID, MessageType, MessageData, null, Amount, Compare);
             }
-            return flag;
+            return saved;
         }
 
         public bool SetSettlementRowStateDelivered(int RowID)
         {
-            var flag = false;
+            var marked = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SetSettlementRowStateDelivered(RowID);
+                marked = storage.SetSettlementRowStateDelivered(RowID);
             }
-            return flag;
+            return marked;
         }
 
         /// <summary>
@@ -407,9 +407,8 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         /// </summary>
         public int RemoveDeliveredRows()
         {
-            var num = -1;
             EnsureStorage();
-            return num;
+            return -1;
         }
 
         public bool SaveTransaction(string DeviceSN, string DeviceType, string AppVerInfo, int TransactionType,
@@ -417,24 +416,24 @@ namespace fi.zenleren.EMVLumoUtil.Storage
             string ReceiptDataMerchant, string ReceiptDataCustomer, string ReceiptTagsMerchant,
             string ReceiptTagsCustomer, int Result, string TVR, string TSI)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SaveTransaction(DeviceSN, DeviceType, AppVerInfo, TransactionType, ArchiveID, Amount,
+                saved = storage.SaveTransaction(DeviceSN, DeviceType, AppVerInfo, TransactionType, ArchiveID, Amount,
                     AmountOther, SettlementID, TerminalID, ReceiptDataMerchant, ReceiptDataCustomer,
                     ReceiptTagsMerchant, ReceiptTagsCustomer, Result, TVR, TSI);
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveError(string className, string functionName, string errorMessage)
         {
-            var flag = false;
+            var saved = false;
             try
             {
                 if (EnsureStorage() && (StorageTypeError == StorageTypes.SQLite))
                 {
-                    flag = errorStorage.SaveError(className, functionName, errorMessage);
+                    saved = errorStorage.SaveError(className, functionName, errorMessage);
                 }
                 // The dump directory is resolved once, from the current working directory. An
                 // empty value turns file logging off for the lifetime of this object.
@@ -470,19 +469,19 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 // This reports through LogError, which the reentrancy guard stops from looping
                 // back here.
                 BreakHere("ErrorHandler", "Error opening dump file - " + exception.Message);
-                flag = false;
+                saved = false;
             }
-            return flag;
+            return saved;
         }
 
         public bool SaveReceipt(int ReceiptType, string ArchiveID, string ReceiptData)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.SaveReceipt(ReceiptType, ArchiveID, ReceiptData);
+                saved = storage.SaveReceipt(ReceiptType, ArchiveID, ReceiptData);
             }
-            return flag;
+            return saved;
         }
 
         public void BeginBulkMode()
@@ -522,7 +521,7 @@ namespace fi.zenleren.EMVLumoUtil.Storage
 
         public bool SaveTransactionData(string TranID)
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage())
             {
                 if (storage.EnsureTransactionDataLoaded().Rows.Count == 0)
@@ -531,30 +530,30 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 }
                 if (StorageType == StorageTypes.SQLite)
                 {
-                    flag = storage.SaveTransactionData(TranID);
+                    saved = storage.SaveTransactionData(TranID);
                 }
             }
-            return flag;
+            return saved;
         }
 
         public bool ReallySaveTransactionData()
         {
-            var flag = false;
+            var saved = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.ReallySaveTransactionData();
+                saved = storage.ReallySaveTransactionData();
             }
-            return flag;
+            return saved;
         }
 
         public bool DeleteTransactionData(string TranID)
         {
-            var flag = false;
+            var deleted = false;
             if (EnsureStorage() && (StorageType == StorageTypes.SQLite))
             {
-                flag = storage.DeleteTransactionData(TranID);
+                deleted = storage.DeleteTransactionData(TranID);
             }
-            return flag;
+            return deleted;
         }
 
         public DataTable GetSettings()
