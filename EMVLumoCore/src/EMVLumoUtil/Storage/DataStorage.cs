@@ -25,8 +25,8 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         private SqliteDatabase errorStorage;
         private LoggedSerialDataEventHandler LoggedSerialDataEvent;
         private string mstrStoragePath = string.Empty;
-        private bool mthLogging;
-        private string sDumpFile;
+        private bool isLogging;
+        private string dumpFolder;
         private StorageTypes StorageType = StorageTypes.SQLite;
         private StorageTypes StorageTypeError = StorageTypes.SQLite;
         private DataStore storage;
@@ -109,15 +109,15 @@ namespace fi.zenleren.EMVLumoUtil.Storage
         /// </summary>
         public void LogError(string className, string functionName, string errorMessage)
         {
-            if (mthLogging)
+            if (isLogging)
             {
                 Thread.Sleep(50);
-                if (mthLogging)
+                if (isLogging)
                 {
                     return;
                 }
             }
-            mthLogging = true;
+            isLogging = true;
             try
             {
                 if (errorStorage == null)
@@ -133,7 +133,7 @@ namespace fi.zenleren.EMVLumoUtil.Storage
             }
             finally
             {
-                mthLogging = false;
+                isLogging = false;
             }
         }
 
@@ -437,28 +437,28 @@ namespace fi.zenleren.EMVLumoUtil.Storage
                 }
                 // The dump directory is resolved once, from the current working directory. An
                 // empty value turns file logging off for the lifetime of this object.
-                if (sDumpFile == null)
+                if (dumpFolder == null)
                 {
-                    sDumpFile = "./";
-                    var info = new DirectoryInfo(sDumpFile);
+                    dumpFolder = "./";
+                    var info = new DirectoryInfo(dumpFolder);
                     if (info.Exists)
                     {
-                        sDumpFile = info.FullName;
+                        dumpFolder = info.FullName;
                     }
                     else
                     {
-                        sDumpFile = string.Empty;
+                        dumpFolder = string.Empty;
                     }
                 }
-                if (sDumpFile != string.Empty)
+                if (dumpFolder != string.Empty)
                 {
                     // Errors are appended as ASCII, one line each, so non-ASCII characters become
                     // '?'. The stream is closed even if Write throws.
-                    using (var stream = new FileStream(string.Concat(sDumpFile, @"\MESSAGELOG.txt"), FileMode.Append,
+                    using (var stream = new FileStream(string.Concat(dumpFolder, @"\MESSAGELOG.txt"), FileMode.Append,
                         FileAccess.Write))
                     {
-                        var s = string.Concat(className, "::", functionName, " => ", errorMessage, "\r\n");
-                        var bytes = Encoding.ASCII.GetBytes(s);
+                        var line = string.Concat(className, "::", functionName, " => ", errorMessage, "\r\n");
+                        var bytes = Encoding.ASCII.GetBytes(line);
                         stream.Write(bytes, 0, bytes.Length);
                         stream.Close();
                     }
