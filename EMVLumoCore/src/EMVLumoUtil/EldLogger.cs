@@ -11,7 +11,7 @@ namespace fi.zenleren.EMVLumoUtil
     /// </summary>
 	public class EldLogger
 	{
-		private DataStorage ds;
+		private DataStorage m_Storage;
         private bool m_DebugOn;
 
         /// <summary>
@@ -27,13 +27,13 @@ namespace fi.zenleren.EMVLumoUtil
 		/// happens either way. Objects built with the parser constructor have no storage, so
 		/// LogSerial swallows its own failure and records nothing.
 		/// </summary>
-		public EldLogger( ref DataStorage ds)
+		public EldLogger( ref DataStorage storage)
 		{
-			this.ds = ds;
-			string s = "";
-			ds.GetSettingString("BoxRS232",ref s);
+			m_Storage = storage;
+			string boxRs232 = "";
+			storage.GetSettingString("BoxRS232",ref boxRs232);
 
-            if (s == "1")
+            if (boxRs232 == "1")
             {
                 m_DebugOn = true;
             }
@@ -258,7 +258,7 @@ namespace fi.zenleren.EMVLumoUtil
 				fuckUpArray(first, ref newData, 4, (newData.Length-4));
 
                 //log it always to ELDServer's SQLite file, first, so a failing daily file cannot skip it
-                ds.PassSerialData(newData);
+                m_Storage.PassSerialData(newData);
 
                 //log it to serial.log if opened running
                 if (m_DebugOn == true)
@@ -269,11 +269,11 @@ namespace fi.zenleren.EMVLumoUtil
 			catch(Exception e) 
 			{
 				string error = e.Message;
-				if (ds != null)
+				if (m_Storage != null)
 				{
 					// Failures never leave this method. They go to the storage error log only if
 					// storage exists.
-					ds.LogError("Box_F", "RS232", error );
+					m_Storage.LogError("Box_F", "RS232", error );
 				}
 			}
 		}
