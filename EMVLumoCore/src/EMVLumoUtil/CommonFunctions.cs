@@ -14,7 +14,7 @@ namespace fi.zenleren.EMVLumoUtil
         /// </summary>
         /// <param name="s">String</param>
         /// <param name="result">Parsed integer.</param>
-        /// <returns>itue or false</returns>
+        /// <returns>true or false</returns>
         public static bool Int32TryParse(string s, out int result)
         {
             // int.Parse failures (null, non-digits, overflow) are caught here, so callers only
@@ -76,15 +76,13 @@ namespace fi.zenleren.EMVLumoUtil
         /// <returns>Splitted string.</returns>
         public static string[] StringSplit(string DataToSplit, char Splitter, char RemoveThis)
         {
-            string[] Splitted = null;
             // Removal runs before trimming, so a removed character next to an outer splitter does
             // not stop the trim. Example: (";a; b;", ';', ' ') gives ["a","b"]. Inner empty
             // entries stay, so "a;;b" gives ["a","","b"], and empty input gives one empty string.
             DataToSplit = DataToSplit.Replace(RemoveThis.ToString(), string.Empty);
             DataToSplit = DataToSplit.TrimStart(Splitter);
             DataToSplit = DataToSplit.TrimEnd(Splitter);
-            Splitted = DataToSplit.Split(Splitter);
-            return Splitted;
+            return DataToSplit.Split(Splitter);
         }
 
         /// <summary>
@@ -93,9 +91,7 @@ namespace fi.zenleren.EMVLumoUtil
         /// </summary>
         public static string[] StringSplit(string DataToSplit, char[] Splitter)
         {
-            string[] Splitted = null;
-            Splitted = DataToSplit.Split(Splitter);
-            return Splitted;
+            return DataToSplit.Split(Splitter);
         }
 
         /// <summary>
@@ -179,11 +175,9 @@ namespace fi.zenleren.EMVLumoUtil
 
         public static string ConvertHexToBitString(string HexValue)
         {
-            string BitString = string.Empty;
             // Convert.ToInt32 accepts at most 8 hex digits. Padding to 4 bits per digit keeps
             // leading zeros, e.g. "1F" gives "00011111".
-            BitString = Convert.ToString(Convert.ToInt32(HexValue, 16), 2).PadLeft(HexValue.Length * 4, '0');
-            return BitString;
+            return Convert.ToString(Convert.ToInt32(HexValue, 16), 2).PadLeft(HexValue.Length * 4, '0');
         }
 
         /// <summary>

@@ -33,8 +33,7 @@ namespace fi.zenleren.EMVLumoUtil
 		/// <returns>empty string</returns>
 		public static String DebugPrintTrace()
 		{
-			String s = String.Empty;
-			return s;
+			return String.Empty;
 		}
     }
 }
