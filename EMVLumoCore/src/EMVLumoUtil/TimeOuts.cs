@@ -4,7 +4,7 @@ namespace fi.zenleren.EMVLumoUtil
 {
     public class TimeOuts
     {
-        private int _TimeOut;
+        private int m_Deadline;
 
         public TimeOuts()
         {
@@ -22,12 +22,12 @@ namespace fi.zenleren.EMVLumoUtil
         {
             // TickCount wraps about every 24.9 days; the deadline wraps with it, and HasTimedOut
             // compares by difference, so a deadline across the wrap still holds.
-            _TimeOut = (Environment.TickCount + milliseconds);
+            m_Deadline = (Environment.TickCount + milliseconds);
         }
 
         public bool HasTimedOut()
         {
-            if (Environment.TickCount - _TimeOut >= 0)
+            if (Environment.TickCount - m_Deadline >= 0)
             {
                 return true;
             }

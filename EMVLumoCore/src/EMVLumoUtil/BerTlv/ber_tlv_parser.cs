@@ -287,19 +287,19 @@ public class ber_tlv_parser
 		string s_data = String.Empty;
 
 		if(item != null && item.data != null) {
-            System.Text.Encoding in_utf;
+            System.Text.Encoding encoding;
             try
             {
                 // Code page 28605 is ISO-8859-15. If it is unavailable ASCII is used instead,
                 // which changes the result for bytes above 0x7F.
-                in_utf = System.Text.Encoding.GetEncoding(28605);
+                encoding = System.Text.Encoding.GetEncoding(28605);
             }
             catch
             {
-                in_utf = System.Text.Encoding.ASCII;
+                encoding = System.Text.Encoding.ASCII;
             }
 
-			s_data = in_utf.GetString(item.data,0,item.data.Length);
+			s_data = encoding.GetString(item.data,0,item.data.Length);
 		}
 		return s_data;
 	}
@@ -334,7 +334,7 @@ public class ber_tlv_parser
 	{
 		ber_tlv_item itemtobereturned = null;
 		ber_tlv_item chain_temporary = chain;
-		bool b_found = false;
+		bool found = false;
 
 		if(chain != null) {
 			// Removing the head means reassigning the caller's reference, which is why chain is
@@ -342,7 +342,7 @@ public class ber_tlv_parser
 			if(chain.tag == tag) {
 				itemtobereturned = chain;
 				chain = chain.next;
-				b_found = true;
+				found = true;
 			} else {
 				// The outer loop runs once; the break after the inner scan always ends it.
 				while(true) {
@@ -350,7 +350,7 @@ public class ber_tlv_parser
 						itemtobereturned = chain_temporary.next;
 						if(itemtobereturned.tag == tag) {
 							chain_temporary.next = itemtobereturned.next;
-							b_found = true;
+							found = true;
 							break;
 						}
 						chain_temporary = chain_temporary.next;
@@ -361,7 +361,7 @@ public class ber_tlv_parser
 		}
 		// A flag is needed because itemtobereturned holds the last item examined even when no tag
 		// matched.
-		if(b_found == true)
+		if(found == true)
 			return itemtobereturned;
 		else
 			return null;
