@@ -34,8 +34,8 @@ namespace LumoAPI {
                 lock (myLoggerLockObject) {
                     try {
                         // One file per local calendar day, opened in append mode as UTF-8.
-                        using (StreamWriter s = new StreamWriter(myLoggingFolder + "\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt", true, Encoding.GetEncoding(65001))) {
-                            s.WriteLine(DateTime.Now.ToString().PadRight(20) + paMessage);
+                        using (StreamWriter writer = new StreamWriter(myLoggingFolder + "\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt", true, Encoding.UTF8)) {
+                            writer.WriteLine(DateTime.Now.ToString().PadRight(20) + paMessage);
                         }
                     }
                     catch (Exception) { }
