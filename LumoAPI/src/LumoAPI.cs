@@ -1272,7 +1272,7 @@ namespace LumoAPI
 
                 // Only children of EMVLumo elements in this namespace are handled. Elements
                 // outside it are ignored.
-                XmlNodeList nodes = doc.GetElementsByTagName("EMVLumo", "http://www.paymentterminal.example/EMVLumo");
+                XmlNodeList nodes = doc.GetElementsByTagName(Constant.RootElement, Constant.NameSpace);
                 foreach (XmlNode node in nodes)
                 {
                     // One message may carry several child elements, and each is dispatched in

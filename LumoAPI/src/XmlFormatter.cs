@@ -11,7 +11,7 @@ namespace LumoAPI
     /// </summary>
     static class XmlFormatter
     {
-        private const string xmlns = "http://www.paymentterminal.example/EMVLumo";
+        private const string xmlns = Constant.NameSpace;
 
         /// <summary>
         /// For example, property Amount with value 1500 gives &lt;EMVLumo
@@ -21,7 +21,7 @@ namespace LumoAPI
         public static string GetSetPropertyMessage(LumoProperty property, object value)
         {
             var doc = new XmlDocument();
-            var root = doc.CreateElement("EMVLumo", xmlns);
+            var root = doc.CreateElement(Constant.RootElement, xmlns);
             var setPropertyNode = doc.CreateElement("Set" + property.ToString(), xmlns);
             var valueNode = doc.CreateElement("Value", xmlns);
             var valueText = doc.CreateTextNode(value.ToString());
@@ -38,7 +38,7 @@ namespace LumoAPI
         public static string GetGetPropertyMessage(LumoProperty property)
         {
             var doc = new XmlDocument();
-            var root = doc.CreateElement("EMVLumo", xmlns);
+            var root = doc.CreateElement(Constant.RootElement, xmlns);
             var getPropertyNode = doc.CreateElement("Get" + property.ToString(), xmlns);
             root.AppendChild(getPropertyNode);
             doc.AppendChild(root);
@@ -49,7 +49,7 @@ namespace LumoAPI
         public static string GetMethodMessage(LumoMethod method, Dictionary<LumoParameter, string> parameters)
         {
             var doc = new XmlDocument();
-            var root = doc.CreateElement("EMVLumo", xmlns);
+            var root = doc.CreateElement(Constant.RootElement, xmlns);
             var methodNode = doc.CreateElement(method.ToString(), xmlns);
 
             // A null or empty parameter set produces an empty method element, such as
@@ -77,7 +77,7 @@ namespace LumoAPI
         public static string GetEventMessage(LumoEvent lumoEvent, Dictionary<LumoParameter, string> parameters)
         {
             var doc = new XmlDocument();
-            var root = doc.CreateElement("EMVLumo", xmlns);
+            var root = doc.CreateElement(Constant.RootElement, xmlns);
             var eventNode = doc.CreateElement(lumoEvent.ToString(), xmlns);
 
             if (parameters != null)
