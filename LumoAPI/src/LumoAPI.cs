@@ -1894,7 +1894,7 @@ namespace LumoAPI
 
             if (node != null)
             {
-                string merchantdId = string.Empty;
+                string merchantId = string.Empty;
                 string pan = string.Empty;
                 string amount = string.Empty;
                 string phoneNumber = string.Empty;
@@ -1904,7 +1904,7 @@ namespace LumoAPI
                 {
                     if (childNode.Name == LumoParameter.MerchantID.ToString())
                     {
-                        merchantdId = childNode.InnerText;
+                        merchantId = childNode.InnerText;
                     }
                     else if (childNode.Name == LumoParameter.PAN.ToString())
                     {
@@ -1923,8 +1923,8 @@ namespace LumoAPI
                 if (OnManualAuthorizationRequestEvent != null)
                 {
                     // The PAN is passed to listeners but left out of the log line.
-                    Logger.Instance.WriteLog("Firing OnManualAuthorizationRequest. Merchand ID: " + merchantdId + ", Amount: " + amount + ", Phone number: " + phoneNumber);
-                    OnManualAuthorizationRequestEvent(merchantdId, pan, amount, phoneNumber, ref authorizationCode);
+                    Logger.Instance.WriteLog("Firing OnManualAuthorizationRequest. Merchand ID: " + merchantId + ", Amount: " + amount + ", Phone number: " + phoneNumber);
+                    OnManualAuthorizationRequestEvent(merchantId, pan, amount, phoneNumber, ref authorizationCode);
                     Logger.Instance.WriteLog("OnManualAuthorizationRequest handled. Authorization code: " + authorizationCode);
                 }
                 else
