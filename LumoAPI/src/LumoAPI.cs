@@ -139,12 +139,12 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    BonusInformationReadenHandler value2 =
+                    BonusInformationReadenHandler updated =
                         (BonusInformationReadenHandler)Delegate.Combine(objA, value);
                     // CompareExchange returns the value that was in the field. If it differs from
                     // objA, another thread won the race and the loop repeats.
                     obj = System.Threading.Interlocked.CompareExchange<BonusInformationReadenHandler>(
-                        ref OnBonusInformationReadenEvent, value2, objA);
+                        ref OnBonusInformationReadenEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -156,10 +156,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    BonusInformationReadenHandler value2 =
+                    BonusInformationReadenHandler updated =
                         (BonusInformationReadenHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<BonusInformationReadenHandler>(
-                        ref OnBonusInformationReadenEvent, value2, objA);
+                        ref OnBonusInformationReadenEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -176,10 +176,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    BypassPINRequestHandler value2 =
+                    BypassPINRequestHandler updated =
                         (BypassPINRequestHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<BypassPINRequestHandler>(
-                        ref OnBypassPINRequestEvent, value2, objA);
+                        ref OnBypassPINRequestEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -189,10 +189,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    BypassPINRequestHandler value2 =
+                    BypassPINRequestHandler updated =
                         (BypassPINRequestHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<BypassPINRequestHandler>(
-                        ref OnBypassPINRequestEvent, value2, objA);
+                        ref OnBypassPINRequestEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -209,10 +209,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    CheckIdentityHandler value2 =
+                    CheckIdentityHandler updated =
                         (CheckIdentityHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<CheckIdentityHandler>(ref OnCheckIdentityEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -222,9 +222,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    CheckIdentityHandler value2 = (CheckIdentityHandler)Delegate.Remove(objA, value);
+                    CheckIdentityHandler updated = (CheckIdentityHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<CheckIdentityHandler>(ref OnCheckIdentityEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
         }
@@ -241,9 +241,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    CheckSignatureHandler value2 = (CheckSignatureHandler)Delegate.Combine(objA, value);
+                    CheckSignatureHandler updated = (CheckSignatureHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<CheckSignatureHandler>(
-                        ref OnCheckSignatureEvent, value2, objA);
+                        ref OnCheckSignatureEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -253,9 +253,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    CheckSignatureHandler value2 = (CheckSignatureHandler)Delegate.Remove(objA, value);
+                    CheckSignatureHandler updated = (CheckSignatureHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<CheckSignatureHandler>(
-                        ref OnCheckSignatureEvent, value2, objA);
+                        ref OnCheckSignatureEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -272,9 +272,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    GenericEventHandler value2 = (GenericEventHandler)Delegate.Combine(objA, value);
+                    GenericEventHandler updated = (GenericEventHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<GenericEventHandler>(
-                        ref OnGenericEventEvent, value2, objA);
+                        ref OnGenericEventEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -284,9 +284,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    GenericEventHandler value2 = (GenericEventHandler)Delegate.Remove(objA, value);
+                    GenericEventHandler updated = (GenericEventHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<GenericEventHandler>(ref OnGenericEventEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
         }
@@ -303,8 +303,8 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    GotInputHandler value2 = (GotInputHandler)Delegate.Combine(objA, value);
-                    obj = System.Threading.Interlocked.CompareExchange<GotInputHandler>(ref OnGotInputEvent, value2,
+                    GotInputHandler updated = (GotInputHandler)Delegate.Combine(objA, value);
+                    obj = System.Threading.Interlocked.CompareExchange<GotInputHandler>(ref OnGotInputEvent, updated,
                         objA);
                 } while (obj != objA);
             }
@@ -315,8 +315,8 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    GotInputHandler value2 = (GotInputHandler)Delegate.Remove(objA, value);
-                    obj = System.Threading.Interlocked.CompareExchange<GotInputHandler>(ref OnGotInputEvent, value2,
+                    GotInputHandler updated = (GotInputHandler)Delegate.Remove(objA, value);
+                    obj = System.Threading.Interlocked.CompareExchange<GotInputHandler>(ref OnGotInputEvent, updated,
                         objA);
                 } while (obj != objA);
             }
@@ -334,9 +334,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    HotCardActionHandler value2 = (HotCardActionHandler)Delegate.Combine(objA, value);
+                    HotCardActionHandler updated = (HotCardActionHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<HotCardActionHandler>(ref OnHotCardActionEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -346,9 +346,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    HotCardActionHandler value2 = (HotCardActionHandler)Delegate.Remove(objA, value);
+                    HotCardActionHandler updated = (HotCardActionHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<HotCardActionHandler>(ref OnHotCardActionEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
         }
@@ -365,9 +365,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    IsCardPresentHandler value2 = (IsCardPresentHandler)Delegate.Combine(objA, value);
+                    IsCardPresentHandler updated = (IsCardPresentHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<IsCardPresentHandler>(ref OnIsCardPresentEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -377,9 +377,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    IsCardPresentHandler value2 = (IsCardPresentHandler)Delegate.Remove(objA, value);
+                    IsCardPresentHandler updated = (IsCardPresentHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<IsCardPresentHandler>(ref OnIsCardPresentEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
         }
@@ -396,10 +396,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    ManualAuthorizationRequestHandler value2 =
+                    ManualAuthorizationRequestHandler updated =
                         (ManualAuthorizationRequestHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<ManualAuthorizationRequestHandler>(
-                        ref OnManualAuthorizationRequestEvent, value2, objA);
+                        ref OnManualAuthorizationRequestEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -409,10 +409,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    ManualAuthorizationRequestHandler value2 =
+                    ManualAuthorizationRequestHandler updated =
                         (ManualAuthorizationRequestHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<ManualAuthorizationRequestHandler>(
-                        ref OnManualAuthorizationRequestEvent, value2, objA);
+                        ref OnManualAuthorizationRequestEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -429,9 +429,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    MgStripeReadenHandler value2 = (MgStripeReadenHandler)Delegate.Combine(objA, value);
+                    MgStripeReadenHandler updated = (MgStripeReadenHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<MgStripeReadenHandler>(
-                        ref OnMgStripeReadenEvent, value2, objA);
+                        ref OnMgStripeReadenEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -441,9 +441,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    MgStripeReadenHandler value2 = (MgStripeReadenHandler)Delegate.Remove(objA, value);
+                    MgStripeReadenHandler updated = (MgStripeReadenHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<MgStripeReadenHandler>(
-                        ref OnMgStripeReadenEvent, value2, objA);
+                        ref OnMgStripeReadenEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -460,10 +460,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintGenericReceiptHandler value2 =
+                    PrintGenericReceiptHandler updated =
                         (PrintGenericReceiptHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintGenericReceiptHandler>(
-                        ref OnPrintGenericReceiptEvent, value2, objA);
+                        ref OnPrintGenericReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -473,9 +473,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintGenericReceiptHandler value2 = (PrintGenericReceiptHandler)Delegate.Remove(objA, value);
+                    PrintGenericReceiptHandler updated = (PrintGenericReceiptHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintGenericReceiptHandler>(
-                        ref OnPrintGenericReceiptEvent, value2, objA);
+                        ref OnPrintGenericReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -492,10 +492,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintTransactionReceiptHandler value2 =
+                    PrintTransactionReceiptHandler updated =
                         (PrintTransactionReceiptHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintTransactionReceiptHandler>(
-                        ref OnPrintTransactionReceiptEvent, value2, objA);
+                        ref OnPrintTransactionReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -505,10 +505,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintTransactionReceiptHandler value2 =
+                    PrintTransactionReceiptHandler updated =
                         (PrintTransactionReceiptHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintTransactionReceiptHandler>(
-                        ref OnPrintTransactionReceiptEvent, value2, objA);
+                        ref OnPrintTransactionReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -525,10 +525,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintTransmissionReceiptHandler value2 =
+                    PrintTransmissionReceiptHandler updated =
                         (PrintTransmissionReceiptHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintTransmissionReceiptHandler>(
-                        ref OnPrintTransmissionReceiptEvent, value2, objA);
+                        ref OnPrintTransmissionReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -538,10 +538,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    PrintTransmissionReceiptHandler value2 =
+                    PrintTransmissionReceiptHandler updated =
                         (PrintTransmissionReceiptHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<PrintTransmissionReceiptHandler>(
-                        ref OnPrintTransmissionReceiptEvent, value2, objA);
+                        ref OnPrintTransmissionReceiptEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -558,9 +558,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    RefundRequestHandler value2 = (RefundRequestHandler)Delegate.Combine(objA, value);
+                    RefundRequestHandler updated = (RefundRequestHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<RefundRequestHandler>(ref OnRefundRequestEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -570,9 +570,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    RefundRequestHandler value2 = (RefundRequestHandler)Delegate.Remove(objA, value);
+                    RefundRequestHandler updated = (RefundRequestHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<RefundRequestHandler>(ref OnRefundRequestEvent,
-                        value2, objA);
+                        updated, objA);
                 } while (obj != objA);
             }
         }
@@ -589,9 +589,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    StatusUpdateReceivedHandler value2 = (StatusUpdateReceivedHandler)Delegate.Combine(objA, value);
+                    StatusUpdateReceivedHandler updated = (StatusUpdateReceivedHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<StatusUpdateReceivedHandler>(
-                        ref OnStatusUpdateReceivedEvent, value2, objA);
+                        ref OnStatusUpdateReceivedEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -601,9 +601,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    StatusUpdateReceivedHandler value2 = (StatusUpdateReceivedHandler)Delegate.Remove(objA, value);
+                    StatusUpdateReceivedHandler updated = (StatusUpdateReceivedHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<StatusUpdateReceivedHandler>(
-                        ref OnStatusUpdateReceivedEvent, value2, objA);
+                        ref OnStatusUpdateReceivedEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -620,9 +620,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TerminalStateChangedHandler value2 = (TerminalStateChangedHandler)Delegate.Combine(objA, value);
+                    TerminalStateChangedHandler updated = (TerminalStateChangedHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TerminalStateChangedHandler>(
-                        ref OnTerminalStateChangedEvent, value2, objA);
+                        ref OnTerminalStateChangedEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -632,9 +632,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TerminalStateChangedHandler value2 = (TerminalStateChangedHandler)Delegate.Remove(objA, value);
+                    TerminalStateChangedHandler updated = (TerminalStateChangedHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TerminalStateChangedHandler>(
-                        ref OnTerminalStateChangedEvent, value2, objA);
+                        ref OnTerminalStateChangedEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -651,9 +651,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TransactionFinishedHandler value2 = (TransactionFinishedHandler)Delegate.Combine(objA, value);
+                    TransactionFinishedHandler updated = (TransactionFinishedHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TransactionFinishedHandler>(
-                        ref OnTransactionFinishedEvent, value2, objA);
+                        ref OnTransactionFinishedEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -663,9 +663,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TransactionFinishedHandler value2 = (TransactionFinishedHandler)Delegate.Remove(objA, value);
+                    TransactionFinishedHandler updated = (TransactionFinishedHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TransactionFinishedHandler>(
-                        ref OnTransactionFinishedEvent, value2, objA);
+                        ref OnTransactionFinishedEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -682,9 +682,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TransactionStateChangedHandler value2 = (TransactionStateChangedHandler)Delegate.Combine(objA, value);
+                    TransactionStateChangedHandler updated = (TransactionStateChangedHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TransactionStateChangedHandler>(
-                        ref OnTransactionStateChangedEvent, value2, objA);
+                        ref OnTransactionStateChangedEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -694,9 +694,9 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    TransactionStateChangedHandler value2 = (TransactionStateChangedHandler)Delegate.Remove(objA, value);
+                    TransactionStateChangedHandler updated = (TransactionStateChangedHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<TransactionStateChangedHandler>(
-                        ref OnTransactionStateChangedEvent, value2, objA);
+                        ref OnTransactionStateChangedEvent, updated, objA);
                 } while (obj != objA);
             }
         }
@@ -713,10 +713,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    VisualIdentificationRequestHandler value2 =
+                    VisualIdentificationRequestHandler updated =
                         (VisualIdentificationRequestHandler)Delegate.Combine(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<VisualIdentificationRequestHandler>(
-                        ref OnVisualIdentificationRequestEvent, value2, objA);
+                        ref OnVisualIdentificationRequestEvent, updated, objA);
                 } while (obj != objA);
             }
             remove
@@ -726,10 +726,10 @@ namespace LumoAPI
                 do
                 {
                     objA = obj;
-                    VisualIdentificationRequestHandler value2 =
+                    VisualIdentificationRequestHandler updated =
                         (VisualIdentificationRequestHandler)Delegate.Remove(objA, value);
                     obj = System.Threading.Interlocked.CompareExchange<VisualIdentificationRequestHandler>(
-                        ref OnVisualIdentificationRequestEvent, value2, objA);
+                        ref OnVisualIdentificationRequestEvent, updated, objA);
                 } while (obj != objA);
             }
         }
