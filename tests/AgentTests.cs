@@ -82,6 +82,17 @@ namespace LumoTests
         }
 
         [Fact]
+        public void TcpPortAboveAPortsRangeIsAnInvalidParameter()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe");
+            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " -NOGUI -TCPPORT:99999")
+                { UseShellExecute = false, WorkingDirectory = m_Folder, RedirectStandardOutput = true });
+            var output = m_Agent.StandardOutput.ReadToEndAsync();
+            Assert.True(m_Agent.WaitForExit(10000));
+            Assert.Contains("Invalid parameter: -TCPPORT:99999", output.Result);
+        }
+
+        [Fact]
         public void LoadConfigurationReadsBackSavedSettings()
         {
             var saved = new LumoBase();

@@ -176,8 +176,9 @@ namespace fi.zenleren
 								try
 								{
 									// Sets only the XMLCOMM port. The DoPay and RFP ports come
-									// from defaults or stored settings.
-									TCPPort = System.Convert.ToInt32(Argument.Substring("-TCPPORT:".Length, Argument.Length - "-TCPPORT:".Length));
+									// from defaults or stored settings. Convert.ToUInt16 limits it to
+									// 0..65535; anything else throws and ends as an invalid parameter below.
+									TCPPort = System.Convert.ToUInt16(Argument.Substring("-TCPPORT:".Length, Argument.Length - "-TCPPORT:".Length));
 									continue;
 								}
 								catch (Exception E)
