@@ -42,10 +42,10 @@ namespace LumoTests
             }
         }
 
-        private void StartAgent(string args)
+        private void StartAgent(string args, bool readOutput = false)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe");
-            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " " + args) { UseShellExecute = false, WorkingDirectory = m_Folder });
+            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " " + args) { UseShellExecute = false, WorkingDirectory = m_Folder, RedirectStandardOutput = readOutput });
         }
 
         private static TcpClient Connect(int port)
@@ -84,9 +84,7 @@ namespace LumoTests
         [Fact]
         public void TcpPortAboveAPortsRangeIsAnInvalidParameter()
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EMVLumoAgent.exe");
-            m_Agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -DATAPATH:" + m_Folder + " -NOGUI -TCPPORT:99999")
-                { UseShellExecute = false, WorkingDirectory = m_Folder, RedirectStandardOutput = true });
+            StartAgent("-NOGUI -TCPPORT:99999", true);
             var output = m_Agent.StandardOutput.ReadToEndAsync();
             Assert.True(m_Agent.WaitForExit(10000));
             Assert.Contains("Invalid parameter: -TCPPORT:99999", output.Result);
